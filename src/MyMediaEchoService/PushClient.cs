@@ -1,0 +1,901 @@
+using MyMediaEchoWeb.Models;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using WebSocketSharp;
+using System.Net.Http;
+
+namespace MyMediaEchoService
+{
+    public class PushClient
+    {
+        WebSocket ws;
+
+        private System.Timers.Timer _tmrMain;
+        private bool _inTmrMain = false;
+        private bool _isConnected = false;
+        private bool _isConnecting = false;
+        private bool _canConnect = false;
+        private bool _forceRetry = false;
+        private long _retry = 50000;
+        private DateTime _lastConnect = new DateTime(0, DateTimeKind.Utc);
+        private HttpClient _client;
+
+        private string _mediaClientGuid = "";
+
+        const string _url = "wss://www.music-relay.example/api/push";
+
+        public bool IsConnecting
+        {
+            get
+            {
+                return _isConnecting;
+            }
+        }
+
+        public bool IsConnected
+        {
+            get
+            {
+                return _isConnected;
+            }
+        }
+
+
+        public void Connect(HttpClient client, string mediaclientguid)
+        {
+            _canConnect = true;
+
+            _client = client;
+            _mediaClientGuid = mediaclientguid;
+
+            if (_tmrMain != null)
+            {
+                _tmrMain.Dispose();
+                _tmrMain = null;
+            }
+
+            _tmrMain = new System.Timers.Timer(_retry);
+
+            handler = new System.Timers.ElapsedEventHandler(_tmrMain_Elapsed);
+
+            _tmrMain.Elapsed += handler;
+            _tmrMain.Start();
+
+            // Runs the timer handler once right away on a thread-pool thread, so the first
+            // connection attempt doesn't wait a full timer interval of 50 seconds.
+            handler.BeginInvoke(this, null, new AsyncCallback(Timer_ElapsedCallback), handler);
+        }
+
+        private void Timer_ElapsedCallback(IAsyncResult result)
+        {
+            var handler = result.AsyncState as System.Timers.ElapsedEventHandler;
+
+            // If the handler is null, EndInvoke is never called and the result of the async call
+            // is simply dropped.
+            if (handler != null) // If we don't do this then the EndInvoke call can fail as _tmrMain gets set to null
+                handler.EndInvoke(result);
+            
+        }
+
+        private bool _firstFailure = true;
+
+        private System.Timers.ElapsedEventHandler handler;
+
+        /// <summary>
+        /// This is async void, so any exception that escapes it cannot be observed by a caller. The
+        /// outer catch logs it and resets the state flags so that the next tick can try again.
+        /// </summary>
+        private async void _tmrMain_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            try
+            {
+                // This check and the flag it reads aren't atomic. A timer tick and a BeginInvoke
+                // from Ws_OnClose can both pass it before either one sets _inTmrMain.
+                if (_inTmrMain)
+                {
+                    // If we were already in there then don't start again!
+                    return;
+                }
+
+                // A connection that never raises OnOpen or OnClose would leave _isConnecting set
+                // forever. After ten minutes the attempt is treated as stale and replaced.
+                if (_isConnecting)
+                {
+                    // DateTime.Now is local time, while _lastConnect starts as a UTC tick-zero
+                    // value. The very first comparison gives a huge difference, so it never counts
+                    // as "in progress".
+                    if (DateTime.Now - _lastConnect < new TimeSpan(0, 10, 0))
+                    {
+                        Logger.Log("A connection attempt is in progress but is less than 10 minutes so waiting....");
+                        return;
+                    }
+                    else
+                    {
+                        Logger.Log("A connection attempt has been in progress for at least 10 minutes, reconnecting...");
+                    }
+                }
+
+                // While connected, a tick only sends a ping. If the ping throws, control falls
+                // through and a reconnect is attempted.
+                if (_isConnected)
+                {
+                    // This is where we'd send a auth / heart beat message
+                    try
+                    {
+                        Logger.Log("Ping");
+                        ws.Ping();
+
+                        return;
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Log("Error pinging - " + ex.ToString());
+                    }
+                }
+
+                // Disconnect clears this flag, so the ping above can still run after a disconnect
+                // but no new connection is opened.
+                if (!_canConnect)
+                {
+                    return;
+                }
+                
+                Logger.Log("Connecting...");
+
+                // The flag is set only after the early returns above, so those paths never leave
+                // it stuck at true. Both the success path and the catch clear it again.
+                _inTmrMain = true;
+
+                // The old socket's handlers are detached so that its late OnClose or OnError
+                // events can't reset the flags of the new connection. Close runs first, so events
+                // raised during Close still reach these handlers.
+                if (ws != null)
+                {
+                    try
+                    {
+                        ws.Close();
+                        ws.OnMessage -= Ws_OnMessage;
+                        ws.OnError -= Ws_OnError;
+                        ws.OnClose -= Ws_OnClose;
+                        ws.OnOpen -= Ws_OnOpen;
+                        ws = null;
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Log("Error disposing websocket - " + ex.ToString());
+                    }
+                }
+
+                // The relay identifies this client by the GUID in the URL path. An empty GUID
+                // produces a URL ending in "/".
+                ws = new WebSocket(_url + "/" + _mediaClientGuid);
+                // Login runs before the Authorization header is read. The header is taken from
+                // _client's default headers, which by this point are expected to hold the current
+                // credentials.
+                await AmazonLoginManager.Login();
+                if (_client != null)
+                {
+                    Logger.Log("Logged in");
+                    // This throws a NullReferenceException if the client has no Authorization
+                    // header set. The outer catch then aborts this attempt.
+                    var auth = _client.DefaultRequestHeaders.Authorization.ToString();
+                    var cookies = new Dictionary<string, string>() { { "Authorization", auth } };
+                    ws.CustomHeaders = cookies;
+                }
+                else
+                {
+                    Logger.Log("No login");
+                }
+
+                // _lastConnect is stamped here, before _isConnecting is set, so the ten-minute
+                // staleness window is measured from this attempt.
+                _isConnected = false;
+                _lastConnect = DateTime.Now;
+
+                ws.OnMessage += Ws_OnMessage;
+                ws.OnError += Ws_OnError;
+                ws.OnClose += Ws_OnClose;
+                ws.OnOpen += Ws_OnOpen;
+
+                _isConnecting = true;
+                Logger.Log("Before connect...");
+                // ws.Connect blocks, so it runs on another task and is waited on for up to 60
+                // seconds. The timeout throws to the outer catch, which clears _isConnecting. The
+                // Connect call itself may still be running in the background.
+                if (Task.Run(() =>
+                {
+                    ws.Connect();
+                }).Wait(TimeSpan.FromSeconds(60)))
+                {
+                    Logger.Log("Connect returned within timeout");
+                }
+                else
+                {
+                    _isConnected = false;
+                    throw new Exception("Connect Timed out");
+                }
+
+                Logger.Log("After connect.");
+
+                _inTmrMain = false;
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("Error - " + ex.ToString());
+                _isConnecting = false;
+                _inTmrMain = false;
+            }
+        }
+
+        private void Ws_OnOpen(object sender, EventArgs e)
+        {
+            // _firstFailure is reset so that the next close after a successful connection triggers
+            // one immediate reconnect.
+            _isConnected = true;
+            _isConnecting = false;
+            _firstFailure = true;
+
+            Logger.Log("Connected successfully.");
+        }
+
+        public void Disconnect()
+        {
+            _canConnect = false;
+            // Close is only called while connected. A socket that is still mid-connect is left
+            // alone, although the timer stops reconnecting because _canConnect is false.
+            if (IsConnected)
+            {
+                Logger.Log("Disconnecting....");
+                try
+                {
+                    ws.Close();
+                    Logger.Log("Disconnected successfully.");
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log("Error disconnecting - " + ex.ToString());
+                }
+            }
+        }
+
+
+        private void Ws_OnClose(object sender, CloseEventArgs e)
+        {
+            Logger.Log("Close on WebSocket message: " + e.Reason);
+                        
+            _isConnected = false;
+            _isConnecting = false;
+
+            // Only the first close after a successful open triggers an immediate reconnect through
+            // the timer handler. Further closes wait for the regular 50-second tick, which keeps
+            // repeated failures from looping quickly.
+            if (_firstFailure)
+            {
+                _firstFailure = false;
+                try
+                {
+                    // This reuses the handler field set in Connect. If Connect was never called,
+                    // the field is null and the catch logs the exception.
+                    handler.BeginInvoke(this, null, new AsyncCallback(Timer_ElapsedCallback), handler);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log("Error - " + ex.ToString());
+                }
+            }
+            
+        }
+
+        /// <summary>
+        /// Both flags are cleared so that the next tick reconnects instead of pinging or waiting on
+        /// a broken socket.
+        /// </summary>
+        private void Ws_OnError(object sender, WebSocketSharp.ErrorEventArgs e)
+        {
+            Logger.Log("Error on WebSocket message: " + e.Exception.ToString());
+           
+            _isConnected = false;
+            _isConnecting = false;
+        }
+
+        /// <summary>
+        /// These counters live only for this instance and feed the SocialMediaReminderStatus
+        /// decision below. They are updated from message callbacks without synchronisation.
+        /// </summary>
+        public long TrackPlaySuccesses;
+        public long TrackPlayFailures;
+
+        /// <summary>
+        /// async void event handler. Every path sits inside try/finally, so MarkCriticalEnd always
+        /// pairs with the MarkCriticalStart below, even on failure. If the message is unknown, the
+        /// method returns before the start call, so there is nothing to end.
+        /// </summary>
+        private async void Ws_OnMessage(object sender, MessageEventArgs e)
+        {
+            try
+            {
+                Logger.Log("Received message: " + e.Data);
+                var msgBase = PushMessage.Deserialize(e.Data);
+
+                if (msgBase == null)
+                {
+                    Logger.Log("Unknown message type.");
+                    return;
+                }
+
+                // This marks the start of a critical section for the service agent. The finally
+                // block always calls MarkCriticalEnd.
+                Program.ServiceAgent.MarkCriticalStart();
+
+                switch (msgBase.MessageType)
+                {
+                    case PushMessageType.GetPlaylistRequest:
+
+                        // The as cast yields null if the payload type doesn't match the
+                        // MessageType, and the first member access then throws into the outer
+                        // catch.
+                        var req1 = msgBase as PushMessageGetPlaylistRequest;
+
+                        Logger.Log("Search was for : " + req1.Album);
+
+                        var resp1 = new PushMessageGetPlaylistResponse();
+                        resp1.MessageType = PushMessageType.GetPlaylistResponse;
+                        resp1.TransactionID = msgBase.TransactionID;
+
+                        Playlist pl = null;
+
+                        // An empty or null playlist name means a fresh search built from the
+                        // album, song, artist, genre and book fields. The result becomes
+                        // LastPlaylist, which SPECIAL_LAST later replays.
+                        if (req1.Playlist == null || req1.Playlist == "")
+                        {
+                            Logger.Log("About to create new playlist");
+                            pl = Program.ServiceAgent.CreatePlaylist(req1.Album, req1.AlbumEN, req1.Song, req1.SongEN, req1.Artist, req1.ArtistEN, req1.Genre, req1.GenreEN, req1.BookTitle, req1.BookTitleEN, req1.BookChapter, req1.BookResume, true, req1.Locale, req1.Shuffle);
+                            Program.ServiceAgent.LastPlaylist = pl;
+                        }
+                        else
+                        {
+                            switch (req1.Playlist)
+                            {
+                                case "SPECIAL_THIS":
+                                    // SPECIAL_THIS copies the current playlist rather than
+                                    // returning it, so changes made to the response don't affect
+                                    // the shared instance.
+                                    pl = Program.ServiceAgent.CopyPlaylist(Program.ServiceAgent.ThisPlaylist);
+                                    break;
+                                case "SPECIAL_LAST":
+                                    // When nothing has been requested since startup, any stored
+                                    // SPECIAL_LAST bookmark would point into a playlist that no
+                                    // longer exists. It is cleared, and an unfiltered playlist of
+                                    // everything is built instead.
+                                    if (Program.ServiceAgent.LastPlaylist == null)
+                                    {
+                                        Logger.Log("Creating everything playlist as no playlist has been requested yet");
+                                        var b1 = BookmarkController.GetBookmark("SPECIAL_LAST");
+                                        if (b1 != null)
+                                        {
+                                            BookmarkController.ClearBookmark(b1.ID);
+                                        }
+                                        Program.ServiceAgent.LastPlaylist = Program.ServiceAgent.CreatePlaylist(null, null, null, null, null, null, null, null, null, null, 0, false, true, req1.Locale, req1.Shuffle);
+                                    }
+                                    pl = Program.ServiceAgent.CopyPlaylist(Program.ServiceAgent.LastPlaylist);
+                                    
+                                    // The SPECIAL_LAST bookmark is attached only to the copy, so a
+                                    // resume applies to this response alone.
+                                    var b = BookmarkController.GetBookmark("SPECIAL_LAST");
+                                    if (b != null)
+                                    {
+                                        pl.Bookmark = b;
+                                    }                                    
+                                    break;
+                                default:
+                                    // The result of a named-playlist search also becomes
+                                    // LastPlaylist, even if it is null or empty.
+                                    pl = Program.ServiceAgent.SearchPlaylists(req1.Type, req1.Playlist, req1.Shuffle, true);
+                                    Program.ServiceAgent.LastPlaylist = pl;
+                                    break;
+                            }
+                        }
+
+                        // An empty playlist is answered with NotFound, the same as a missing one.
+                        if (pl != null && pl.TrackCount > 0)
+                        {
+                            resp1.Playlist = pl;
+                            resp1.ResponseCode = System.Net.HttpStatusCode.OK;
+                        }
+                        else
+                        {
+                            resp1.ResponseCode = System.Net.HttpStatusCode.NotFound;
+                        }
+
+                        var s1 = JsonConvert.SerializeObject(resp1);
+
+                        Logger.Log("Sending response: " + s1);
+                        ws.Send(s1);
+                        break;
+
+                    case PushMessageType.NotifyPlaybackUpdate:                        
+                        var req4 = msgBase as PushMessageNotifyPlaybackUpdateRequest;
+
+                        // SingleOrDefault throws if two keys share the same ID. pl4 is null for an
+                        // unknown playlist, and the PlaybackStarted branch reads pl4 and mi4
+                        // without checking them.
+                        var pl4 = Program.ServiceAgent.LibraryPlaylistMediaItems.Keys.SingleOrDefault(x => x.ID == req4.PlaylistID);
+                        var pmi = Program.ServiceAgent.GetPlaylistMediaItem(req4.PlaylistID, req4.MediaPlaylistItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
+
+                        MediaItem mi4 = null;
+                        // Index lookups are serialised on the shared searcher lock. Note that the
+                        // later handlers in this switch call GetMediaItem without taking it.
+                        lock (Program.ServiceAgent.LuceneManager.SharedIndexSearcherLock)
+                        {
+                            mi4 = pmi == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(pmi.MediaItemID);
+                        }
+
+                        var dispMI = mi4 == null ? "Unknown" : mi4.FileName;
+
+                        // The device is registered before the switch, so the
+                        // AlexaDeviceManager.Get calls in the branches below can find it.
+                        Program.ServiceAgent.AlexaDeviceManager.Add(req4.DeviceID);
+
+                        switch (req4.NotifyType)
+                        {                            
+                            case PushMessageNotifyPlaybackUpdateRequest.NotifyTypes.PlaybackFailed:
+                                
+                                Logger.Log("Received PlaybackFailed notification");
+                                TrackPlayFailures++;
+
+                                var msg = "";
+                                var txt = "";
+
+                                // The ffmpeg advice is shown only when FLAC support is off and the
+                                // track needs transcoding. mi4 is dereferenced on both branches.
+                                if (!DynamicConfigurationManager.DynamicConfiguration.FlacSupport && Program.ServiceAgent.FileRequiresTranscoding(mi4))
+                                {
+                                    msg = "Alexa reported an error streaming the track " + mi4.Title + " - " + req4.ErrorCode + ".  The track is encoded using " + mi4.Codec + " which most Alexa devices cannot decode natively, therefore, please install ffmpeg and enable support for Additional File Formats in the Settings tab.";
+                                    txt = "Your Alexa device reported an error streaming the current track (" + dispMI + ").\n\nThe error code was: " + req4.ErrorCode + "\nThe detailed message was: " + req4.ErrorMessage + ".\n\nThe track is encoded using " + mi4.Codec + " which most Alexa devices cannot decode natively, therefore, please install ffmpeg and enable support for Additional File Formats in the Settings tab.";
+                                }
+                                else
+                                {
+                                    msg = "Alexa reported an error streaming the track " + mi4.Title + " - " + req4.ErrorCode + ".  If this happens on every track, please check your computer firewall settings or <a href='/index.html#!/faq'>review our FAQ</a>.";
+                                    txt = "Your Alexa device reported an error streaming the current track (" + dispMI + ").\n\nThe error code was: " + req4.ErrorCode + "\nThe detailed message was: " + req4.ErrorMessage + ".\n\nIf this happens on every track, please check your computer firewall settings or <a href='/index.html#!/faq'>review our FAQ</a>.";
+                                }
+
+
+                                MessageController.AddMessage(new Message(Message.Contexts.Streaming, Message.MessageTypes.Warning, msg, txt));
+                                
+
+                                break;
+
+                            case PushMessageNotifyPlaybackUpdateRequest.NotifyTypes.PlaybackPaused:
+                            case PushMessageNotifyPlaybackUpdateRequest.NotifyTypes.PlaybackStopped:
+                                Bookmark bm4 = null;
+
+                                var src = Program.ServiceAgent.AlexaDeviceManager.Get(req4.DeviceID);
+                                // src comes from the registration above. Its NowPlayingInfo holds
+                                // whatever the last PlaybackStarted stored.
+                                Logger.Log("Received " + req4.NotifyType.ToString() + " for media item id " + src.NowPlayingInfo.MediaItemId);
+
+                                var p1 = Program.ServiceAgent.LibraryPlaylistMediaItems.Keys.SingleOrDefault(x => x.ID == req4.PlaylistID);
+
+                                if (p1 != null)
+                                {
+                                    // Bookmarks for ordinary playlists are keyed by the playlist's
+                                    // SearchHash. Only bookmarks that already exist are updated;
+                                    // none are created here.
+                                    bm4 = BookmarkController.GetBookmark(p1.SearchHash);
+
+                                    if (bm4 != null)
+                                    {
+                                        Logger.Log("Updating bookmark " + bm4.ID + " with current position of " + req4.Offset);
+                                        bm4.CurrentPosition = req4.Offset;
+                                        bm4.CurrentMediaItemID = req4.MediaItemID;
+                                        bm4.LastUsed = DateTime.Now;
+                                        BookmarkController.UpdateBookmark(bm4);
+                                    }
+
+                                }
+
+
+                                // Reference equality: only the exact LastPlaylist instance updates
+                                // the SPECIAL_LAST bookmark. This is the bookmark that the
+                                // SPECIAL_LAST request branch reattaches.
+                                if (p1 != null && p1 == Program.ServiceAgent.LastPlaylist)
+                                {
+
+                                    var add = false;
+                                    bm4 = BookmarkController.GetBookmark("SPECIAL_LAST");
+                                    if (bm4 == null)
+                                    {
+                                        bm4 = new Bookmark();
+                                        bm4.SearchHash = "SPECIAL_LAST";
+                                        add = true;
+                                    }
+
+                                    // For a new bookmark, the logged ID is whatever a fresh
+                                    // Bookmark holds before AddBookmark runs.
+                                    Logger.Log("Updating bookmark " + bm4.ID + " with current position of " + req4.Offset);
+                                    bm4.CurrentPosition = req4.Offset;
+                                    bm4.CurrentMediaItemID = req4.MediaItemID;
+                                    bm4.LastUsed = DateTime.Now;
+
+
+                                    if (add)
+                                    {
+                                        BookmarkController.AddBookmark(bm4);
+                                    }
+                                    else
+                                    {
+                                        BookmarkController.UpdateBookmark(bm4);
+                                    }
+                                }                                
+                                break;
+
+                            case PushMessageNotifyPlaybackUpdateRequest.NotifyTypes.PlaybackStarted:
+                                TrackPlaySuccesses++;
+
+                                var p3 = Program.ServiceAgent.AlexaDeviceManager.Get(req4.DeviceID);
+                                p3.NowPlayingInfo.PlaylistName = pl4.Name;
+                                p3.NowPlayingInfo.MediaItem = mi4;
+                                p3.NowPlayingInfo.MediaItemId = mi4.ID;
+                                p3.NowPlayingInfo.PlaylistMediaItemId = req4.MediaPlaylistItemID;
+                                p3.NowPlayingInfo.PlaylistId = pl4.ID;
+                                p3.NowPlayingInfo.Offset = req4.Offset;
+
+                                var m = new Message(Message.Contexts.Streaming, Message.MessageTypes.Information, "Streaming the track " + p3.NowPlayingInfo.MediaItem.Title + " by " + p3.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + p3.Name + "'", "My Media for Alexa has started streaming the track " + p3.NowPlayingInfo.MediaItem.Title + " by " + p3.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + p3.Name + "'.\n\nThe filename was: " + p3.NowPlayingInfo.MediaItem.FileName);
+
+                                // The same create-or-update pattern for SPECIAL_LAST as in the
+                                // pause/stop case, except the media item ID comes from the
+                                // resolved item rather than from the request.
+                                if (pl4 == Program.ServiceAgent.LastPlaylist)
+                                {
+                                    var add = false;
+                                    var bm = BookmarkController.GetBookmark("SPECIAL_LAST");
+                                    if (bm == null)
+                                    {
+                                        bm = new Bookmark();
+                                        bm.SearchHash = "SPECIAL_LAST";
+                                        add = true;
+                                    }
+
+                                    Logger.Log("Updating bookmark " + bm.ID + " with current position of " + req4.Offset);
+                                    bm.CurrentPosition = req4.Offset;
+                                    bm.CurrentMediaItemID = mi4.ID;
+                                    bm.LastUsed = DateTime.Now;
+
+                                    if (add)
+                                    {
+                                        BookmarkController.AddBookmark(bm);
+                                    }
+                                    else
+                                    {
+                                        BookmarkController.UpdateBookmark(bm);
+                                    }
+                                }
+
+                                // Cleanup is fire-and-forget so that the reply path isn't delayed.
+                                // Exceptions in it aren't observed here.
+                                ExtensionMethods.Forget(Task.Run(() =>
+                                    {
+                                        Program.ServiceAgent.CleanUpPlaylists();
+                                    }));
+
+
+                                MessageController.AddMessage(m);
+
+                                // Status 0 moves to 1 after more than 10 successes with fewer than
+                                // 3 failures. Status 1 moves back to 0 once failures exceed 10.
+                                // For example, 11 successes and 2 failures give 1, and a 12th
+                                // failure later resets it to 0.
+                                if (DynamicConfigurationManager.DynamicConfiguration.SocialMediaReminderStatus == 0)
+                                {
+                                    if (TrackPlaySuccesses > 10 && TrackPlayFailures < 3)
+                                    {
+                                        DynamicConfigurationManager.DynamicConfiguration.SocialMediaReminderStatus = 1;
+                                    }
+                                }
+                                else if (DynamicConfigurationManager.DynamicConfiguration.SocialMediaReminderStatus == 1)
+                                {
+                                    if (TrackPlayFailures > 10)
+                                    {
+                                        DynamicConfigurationManager.DynamicConfiguration.SocialMediaReminderStatus = 0;
+                                    }
+                                }
+
+                                break;
+                        }
+
+                        break;
+
+                    case PushMessageType.GetPlaylistItemRequest:
+                        var req2 = msgBase as PushMessageGetPlaylistItemRequest;
+
+                        Logger.Log("PlaylistItem request was for : PlaylistId:" + req2.PlaylistId + ", PreviousMedaiItemId:" + req2.PreviousPlaylistMediaItem + ", TrackRequest:" + req2.TrackRequest);
+
+                        var resp2 = new PushMessageGetPlaylistItemResponse();
+                        resp2.TransactionID = msgBase.TransactionID;
+                        resp2.MessageType = PushMessageType.GetPlaylistItemResponse;
+                       
+                        var pmi1 = Program.ServiceAgent.GetPlaylistMediaItem(req2.PlaylistId, req2.PreviousPlaylistMediaItem, req2.TrackRequest, req2.Loop, req2.Shuffle);
+                        Logger.Log("Got playlistmediaitem - " + (pmi1 == null ? "NULL" : pmi1.ID.ToString()));
+                        
+                        // A null item means there is no next or previous track for this request,
+                        // and NotFound is sent.
+                        if (pmi1 != null)
+                        {
+                            MediaItem mi1 = null;
+                            lock (Program.ServiceAgent.LuceneManager.SharedIndexSearcherLock)
+                            {
+                                mi1 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi1.MediaItemID);
+                            }
+
+                            Logger.Log("Searched for " + pmi1.MediaItemID + ", Got media item - " + (mi1 == null ? "NULL" : mi1.ID.ToString()));
+
+                            // mi1 is used without a null check. A missing local file is reported
+                            // both to the user message list and to the caller, while web streams
+                            // skip the existence check.
+                            if (!File.Exists(mi1.FileName) && !Program.ServiceAgent.IsWebStream(mi1.FileName))
+                            {
+                                MessageController.AddMessage(new Message(Message.Contexts.Streaming, Message.MessageTypes.Error, "Could not play " + mi1.FileName + " as file not found", "My Media for Alexa could not play the track " + mi1.FileName + " as it was not found.  If this is a NAS or removeable drive, is the drive still connected / contactable?", 13));
+                                resp2.ResponseCode = System.Net.HttpStatusCode.NotFound;
+                            }
+                            else
+                            {
+                                if (!Program.ServiceAgent.IsWebStream(mi1.FileName))
+                                {
+                                    // Preloading or starting transcoding runs in the background,
+                                    // so the device gets its answer without waiting for the file
+                                    // to be read.
+                                    ExtensionMethods.Forget(Task.Run(async () =>
+                                    {
+                                        if (!Program.ServiceAgent.FileRequiresTranscoding(mi1))
+                                        {
+                                            Logger.Log("Preloading " + mi1.FileName);
+                                            await Program.ServiceAgent.PreloadFile(mi1.FileName);
+                                        }
+                                        else
+                                        {
+                                            Logger.Log("Initiating transcoding for " + mi1.FileName);
+                                            await FFmpegTranscoder.CreateTranscodeStream(mi1.FileName, true);
+                                        }
+                                    }));
+
+                                    if (req2.SendImages && DynamicConfigurationManager.DynamicConfiguration.SendAlbumArt == 1)
+                                    {
+                                        try
+                                        {
+                                            // Artwork is cached per checksum at a size of 720. The
+                                            // same size is passed to MediaItemFromFile below, so
+                                            // that call can fill this cache entry.
+                                            var filename = ImageCache.GetImageFilename(mi1.CheckSum, 720);
+                                            var bRetrieveWorked = true;
+                                            if (!File.Exists(filename))
+                                            {
+                                                // Image hasn't been cached yet so don't wait more than 2s to retrieve it...
+                                                Logger.Log("Generating artwork as we can't find it...");
+                                                var ts = 2000;
+                                                var t = Task.Run(async () =>
+                                                    {
+                                                        Program.ServiceAgent.MediaItemFromFile(mi1.FileName, mi1.CheckSum, new int[] { 720 }, false);
+                                                        // Return but on a different thread so the main proc isn't blocked
+                                                        await Task.Yield();
+                                                    });
+                                                    
+                                                // Waits at most 2000 ms. On timeout, the generation
+                                                // task keeps running and may fill the cache for a
+                                                // later request, but this response is sent without
+                                                // an image.
+                                                var task = await Task.WhenAny(t, Task.Delay(ts));
+                                                if (task == t)
+                                                {
+                                                    Logger.Log("Image generation was within timeout threshold");
+                                                }
+                                                else
+                                                {
+                                                    Logger.Log("Image generation timed out");
+                                                    bRetrieveWorked = false;
+                                                }
+                                                Logger.Log("Done");
+                                            }
+
+                                            if (bRetrieveWorked)
+                                            {
+                                                // The file is checked again because generation can
+                                                // finish without producing an image.
+                                                if (File.Exists(filename))
+                                                    resp2.SmallImage = File.ReadAllBytes(filename);
+                                            }
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            Logger.Log("Error extracting artwork " + ex.ToString());
+                                        }
+
+
+                                    }
+
+                                }
+
+                                resp2.PlaylistMediaItem = pmi1;
+                                resp2.MediaItem = mi1;
+
+                                resp2.ResponseCode = System.Net.HttpStatusCode.OK;
+                            }
+                        }
+                        else
+                        {
+                            resp2.ResponseCode = System.Net.HttpStatusCode.NotFound;
+                        }
+
+
+                        Logger.Log("Serializing response...");
+                        var s2 = JsonConvert.SerializeObject(resp2);
+
+                        Logger.Log("Sending response: " + s2);
+                        Logger.Log("Sending response (length): " + s2.Length);
+
+                        ws.Send(s2);
+                        break;
+
+                    case PushMessageType.PushMediaItemRequest:
+                        var req3 = msgBase as PushMessagePushMediaItemRequest;
+
+                        Logger.Log("Push Media Request for : mediaitemid :" + req3.MediaItemID);
+                            
+                        // This request is fire-and-forget and sends no response over the socket.
+                        Program.ServiceAgent.PushMediaClient.PushMediaAsync(req3.MediaItemID);
+
+                        break;
+
+                    case PushMessageType.GetMediaItemInfoRequest:
+                        var req6 = msgBase as PushMessageGetMediaItemInfoRequest;
+
+                        Logger.Log("Getting Playlist Media Item Info Request for : playlistmediaitemid :" + req6.PlaylistMediaItemID);
+
+                        // pmi2 is used without a null check, so an unknown item throws into the
+                        // outer catch and no response is sent for this transaction.
+                        var pmi2 = Program.ServiceAgent.GetPlaylistMediaItem(req6.PlaylistID, req6.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
+
+                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + pmi2.MediaItemID);
+
+                        var mi2 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi2.MediaItemID);
+                        Logger.Log("Got media item - " + (mi2 == null ? "NULL" : mi2.ID.ToString()));
+
+                        var resp6 = new PushMessageGetMediaItemInfoResponse { MessageType = PushMessageType.GetMediaItemInfoResponse, TransactionID = msgBase.TransactionID, MediaItem = mi2 };
+                        resp6.ResponseCode = mi2 == null ? System.Net.HttpStatusCode.NotFound : System.Net.HttpStatusCode.OK;
+
+                        Logger.Log("Serializing response...");
+                        var s6 = JsonConvert.SerializeObject(resp6);
+
+                        Logger.Log("Sending response: " + s6);
+                        ws.Send(s6);
+                        break;
+
+                    case PushMessageType.AddMediaItemToPlaylistRequest:
+                        var req7 = msgBase as PushMessageAddMediaItemToPlaylistRequest;
+
+                        Logger.Log("Add Track to Playlist - Playlist Media Item Info Request for : playlistmediaitemid :" + req7.PlaylistMediaItemID);
+
+                        // The destination is looked up by name among MyMedia playlists only,
+                        // without shuffle.
+                        var pl7 = Program.ServiceAgent.SearchPlaylists(Playlist.PlaylistType.MyMedia, req7.DestinationPlaylist, false, false);
+
+                        var resp7 = new PushMessageAddMediaItemToPlaylistResponse();
+                        resp7.MessageType = PushMessageType.AddMediaItemToPlaylistResponse;
+                        resp7.TransactionID = msgBase.TransactionID;
+
+                        if (pl7 == null)
+                        {
+                            Logger.Log("No playlist found");
+                            resp7.ResponseCode = System.Net.HttpStatusCode.NotFound;                            
+                        }
+                        else
+                        {
+                            Logger.Log("Playlist found - " + pl7.ID + " - " + pl7.Name);
+
+                            // pmi7 and mi7 are dereferenced outside or before the try, so a
+                            // missing item ends in the outer catch with no reply instead of a
+                            // BadRequest.
+                            var pmi7 = Program.ServiceAgent.GetPlaylistMediaItem(req7.PlaylistID, req7.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
+
+                            Logger.Log("Get Media Item Info Request for : mediaitemid :" + pmi7.MediaItemID);
+
+                            var mi7 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi7.MediaItemID);
+                            Logger.Log("Got media item - " + (mi7 == null ? "NULL" : mi7.ID.ToString()));
+
+                            try
+                            {
+                                Logger.Log("Adding track " + mi7.ID + " to playlist " + pl7.ID);
+                                Program.ServiceAgent.AddTracksToPlaylist(pl7.ID, new List<string>() { mi7.ID.ToString() });
+                                resp7.ResponseCode = System.Net.HttpStatusCode.OK;
+                                Logger.Log("Added track ok");
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.Log("Error adding playlist - " + ex.ToString());
+                                resp7.ResponseCode = System.Net.HttpStatusCode.BadRequest;
+                            }
+
+                        }
+
+
+                        Logger.Log("Serializing response...");
+                        var s7 = JsonConvert.SerializeObject(resp7);
+
+                        Logger.Log("Sending response: " + s7);
+                        ws.Send(s7);
+                        break;
+
+                    case PushMessageType.IgnoreMediaItemRequest:
+
+                        var req8 = msgBase as PushMessageIgnoreMediaItemRequest;
+
+                        Logger.Log("Ignore Media Item - Playlist Media Item Info Request for : playlistmediaitemid :" + req8.PlaylistMediaItemID);
+
+                        var resp8 = new PushMessageIgnoreMediaItemResponse();
+
+                        resp8.MessageType = PushMessageType.IgnoreMediaItemResponse;
+                        resp8.TransactionID = msgBase.TransactionID;
+
+                        // This is the same lookup chain as above. A null pmi8 throws before any
+                        // response is built or sent.
+                        var pmi8 = Program.ServiceAgent.GetPlaylistMediaItem(req8.PlaylistID, req8.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
+
+                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + pmi8.MediaItemID);
+
+                        var mi8 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi8.MediaItemID);
+                        Logger.Log("Got media item - " + (mi8 == null ? "NULL" : mi8.ID.ToString()));
+
+                        try
+                        {
+                            Logger.Log("Ignoring track " + mi8.ID);
+                            // The item is hidden rather than deleted. The true argument selects
+                            // hiding, not unhiding.
+                            Program.ServiceAgent.HideUnHideMediaItems(true, new List<Guid>() { mi8.ID });
+                            resp8.ResponseCode = System.Net.HttpStatusCode.OK;
+                            Logger.Log("Ignored track ok");
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Log("Error adding playlist - " + ex.ToString());
+                            resp8.ResponseCode = System.Net.HttpStatusCode.BadRequest;
+                        }
+
+
+                        Logger.Log("Serializing response...");
+                        var s8 = JsonConvert.SerializeObject(resp8);
+
+                        Logger.Log("Sending response: " + s8);
+                        ws.Send(s8);
+                        break;
+
+
+
+                    // Responses that the relay echoes back need no action. Any message type not
+                    // listed falls through the switch with nothing sent.
+                    case PushMessageType.GetPlaylistResponse:
+                    case PushMessageType.GetPlaylistItemResponse:
+                    case PushMessageType.PushMediaItemResponse:
+                    case PushMessageType.GetMediaItemInfoResponse:
+                    case PushMessageType.AddMediaItemToPlaylistResponse:                    
+                        break;
+                }
+
+
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("Error - " + ex.ToString());
+            }
+            finally
+            {
+                Logger.Log("Done.");
+                Program.ServiceAgent.MarkCriticalEnd();
+            }
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace MyMediaEchoService
+{
+    public static class SingleThreadSchedulerExtensions
+    {
+        /// <summary>
+        /// Both methods forward to LINQ for Task sequences. ToList returns a materialized List
+        /// typed as IEnumerable.
+        /// </summary>
+        public static Boolean Any(this IEnumerable<Task> te)
+        {
+            return System.Linq.Enumerable.Any(te);
+        }
+
+        public static IEnumerable<Task> ToList(this IEnumerable<Task> te)
+        {
+            return System.Linq.Enumerable.ToList(te);
+        }
+    }
+}
