@@ -3,7 +3,6 @@ using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
-using MyMediaEchoWeb.Controllers;
 using MyMediaEchoWeb.Models;
 using System;
 using System.Collections.Generic;

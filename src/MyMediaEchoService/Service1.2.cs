@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using MediaCrawler;
 namespace MyMediaEchoService
 {
     public class Service1 : ServiceBase

@@ -222,10 +222,10 @@ namespace MyMediaEchoService
                                 // group prefix, such as "album_name_na" or "artist_guid". Each hit
                                 // is one album or artist, not one track.
                                 Query query = new WildcardQuery(new Term(fieldname + "_name_na", "*" + filter.ToLower() + "*"));
-                                Sort sort = new Sort(new SortField[] { new SortField(fieldname + "_name_na", SortField.STRING, false) });
+                                Sort luceneSort = new Sort(new SortField[] { new SortField(fieldname + "_name_na", SortField.STRING, false) });
                                 // Paging works the same way as in the songs branch: fetch up to
                                 // the end of the page, then keep only that page's slice.
-                                TopDocs topDocs = searcher.Search(query, null, pagesize * (page + 1), sort);
+                                TopDocs topDocs = searcher.Search(query, null, pagesize * (page + 1), luceneSort);
                                 Logger.Log("3");
                                 
                                  results_count = topDocs.TotalHits;

@@ -2,8 +2,6 @@ using System;
 using System.Data;
 using System.Xml;
 using System.IO;
-using MyMediaEchoWeb.Filesystem;
-using MyMediaEchoWeb.Data;
 using System.ServiceModel;
 using Microsoft.Win32;
 using System.Management;
