@@ -29,7 +29,7 @@ namespace MyMediaEchoService
             _mymediaClient = new HttpClient();
           }
 
-          _mymediaClient.BaseAddress = new Uri("https://www.skillhost.example/");
+          _mymediaClient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("MYMEDIAAPIURL") ?? "https://www.skillhost.example/");
           _mymediaClient.DefaultRequestHeaders.Accept.Clear();
           _mymediaClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
           // Five minutes, well above HttpClient's 100-second default, so long backend calls are

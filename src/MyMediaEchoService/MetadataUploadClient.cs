@@ -24,7 +24,7 @@ namespace MyMediaEchoService
 				httpClientHandler = new HttpClientHandler { Proxy = new System.Net.WebProxy() };
 			}
 			client = bypassProxy ? new HttpClient(httpClientHandler) : new HttpClient();
-			client.BaseAddress = new Uri("https://www.service.example/");
+			client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("MYMEDIAUPLOADURL") ?? "https://www.service.example/");
 
 			client.DefaultRequestHeaders.Accept.Clear();
 			client.Timeout = new TimeSpan(0, 5, 0); // 5 minutes

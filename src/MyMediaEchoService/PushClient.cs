@@ -27,7 +27,7 @@ namespace MyMediaEchoService
 
         private string _mediaClientGuid = "";
 
-        const string _url = "wss://www.music-relay.example/api/push";
+        static readonly string _url = Environment.GetEnvironmentVariable("MYMEDIARELAYURL") ?? "wss://www.music-relay.example/api/push";
 
         public bool IsConnecting
         {
