@@ -652,7 +652,7 @@ namespace MyMediaEchoService
             {
                 if (w == null)
                 {
-                    w = new IndexWriter(LuceneDirectoryPlaylist, LuceneAnalyzer, false, IndexWriter.MaxFieldLength.UNLIMITED);
+                    w = new IndexWriter(LuceneDirectoryWatchFolder, LuceneAnalyzer, false, IndexWriter.MaxFieldLength.UNLIMITED);
                     disposewriter = true;
                 }
 
@@ -1391,7 +1391,7 @@ namespace MyMediaEchoService
             {
                 if (w == null)
                 {
-                    w = new IndexWriter(LuceneDirectoryPlaylist, LuceneAnalyzer, false, IndexWriter.MaxFieldLength.UNLIMITED);
+                    w = new IndexWriter(LuceneDirectoryWatchFolder, LuceneAnalyzer, false, IndexWriter.MaxFieldLength.UNLIMITED);
                     disposewriter = true;
                 }
 
@@ -1424,7 +1424,7 @@ namespace MyMediaEchoService
             {
                 if (w == null)
                 {
-                    w = new IndexWriter(LuceneDirectoryPlaylist, LuceneAnalyzer, false, IndexWriter.MaxFieldLength.UNLIMITED);
+                    w = new IndexWriter(LuceneDirectoryWatchFolder, LuceneAnalyzer, false, IndexWriter.MaxFieldLength.UNLIMITED);
                     disposewriter = true;
                 }
 

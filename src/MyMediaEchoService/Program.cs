@@ -231,9 +231,9 @@ namespace MyMediaEchoService
             ConfigureWebListener();
 
             Logger.Log("Checking if network is up...");
-            // Waits up to 5 minutes for the LanmanServer service so that network shares are
+            // On Windows, waits up to 5 minutes for the LanmanServer service so that network shares are
             // reachable before the library loads. Startup goes on even if it times out.
-            if (ServiceController.WaitForServiceToStart("LanmanServer", new TimeSpan(0, 5, 0)))
+            if (ConfigurationStatic.OS != "win" || ServiceController.WaitForServiceToStart("LanmanServer", new TimeSpan(0, 5, 0)))
             {
                 Logger.Log("\tNetwork is running");
             }
