@@ -335,6 +335,7 @@ namespace MyMediaEchoService
             {
                 Logger.Log("Error scanning " + wf.Path + " - " + ex.ToString());
                 unavailable.Add(wf.Path);
+                if (wf.Type == MyMediaEchoWeb.Models.WatchFolder.WatchFolderType.iTunes) seen.UnionWith(_iTunesSourcedFiles);
                 wf.Status = MyMediaEchoWeb.Models.WatchFolder.Statuses.Error;
             }
         }
