@@ -18,6 +18,7 @@ namespace MyMediaEchoWeb.Models
         /// Hidden is -1, so a check like "type at least Information" leaves hidden messages out.
         /// </summary>
         public enum MessageTypes { Information = 0, Warning = 1, Error = 2, Hidden = -1};
+        public static class Severities { public const int High = 0; } // passed as the help message id: names no help entry
 
         [DataMember]
         public Guid ID
@@ -90,7 +91,7 @@ namespace MyMediaEchoWeb.Models
             ForceShow = false;
         }
 
-        public Message( Contexts context, MessageTypes messagetype, string title, string description, int helpMessageID, bool forceShow=false)
+        public Message( Contexts context, MessageTypes messagetype, string title, string description, int helpMessageID = 0, bool forceShow=false)
         {
             ID = System.Guid.NewGuid();
             Context = context;
