@@ -335,6 +335,111 @@ namespace MyMediaEchoService
         }
 
         /// <summary>
+        /// Null when the account has no preferred media client (empty body).
+        /// </summary>
+        public static async Task<MediaClient> GetPreferredMediaClient()
+        {
+            await AmazonLoginManager.Login();
+
+            using (HttpResponseMessage response = await client.GetAsync("api/mediaclients/preferred"))
+            {
+                response.EnsureSuccessStatusCode();
+
+                return await response.Content.ReadAsAsync<MediaClient>();
+            }
+        }
+
+        /// <summary>
+        /// False when the account can't see the given media client.
+        /// </summary>
+        public static async Task<bool> SetPreferredMediaClient(Guid id)
+        {
+            await AmazonLoginManager.Login();
+
+            using (HttpResponseMessage response = await client.PostAsync("api/mediaclients/" + id + "/preferred", null))
+            {
+                response.EnsureSuccessStatusCode();
+
+                return await response.Content.ReadAsAsync<bool>();
+            }
+        }
+
+        /// <summary>
+        /// The users this server is shared with (email addresses).
+        /// </summary>
+        public static async Task<List<string>> GetSharedUsers()
+        {
+            await AmazonLoginManager.Login();
+
+            using (HttpResponseMessage response = await client.GetAsync("api/mediaclients/" + GetGuid() + "/sharedusers"))
+            {
+                response.EnsureSuccessStatusCode();
+
+                return await response.Content.ReadAsAsync<List<string>>();
+            }
+        }
+
+        public static async Task RemoveSharedUser(string emailaddress)
+        {
+            await AmazonLoginManager.Login();
+
+            using (HttpResponseMessage response = await client.DeleteAsync("api/mediaclients/" + GetGuid() + "/sharedusers/" + Uri.EscapeDataString(emailaddress)))
+            {
+                response.EnsureSuccessStatusCode();
+            }
+        }
+
+        /// <summary>
+        /// The open invitations to share this server.
+        /// </summary>
+        public static async Task<List<MediaClientShareUserInvitation>> GetInvitations()
+        {
+            await AmazonLoginManager.Login();
+
+            using (HttpResponseMessage response = await client.GetAsync("api/mediaclients/" + GetGuid() + "/invitations"))
+            {
+                response.EnsureSuccessStatusCode();
+
+                return await response.Content.ReadAsAsync<List<MediaClientShareUserInvitation>>();
+            }
+        }
+
+        public static async Task CreateInvitation(string emailaddress)
+        {
+            await AmazonLoginManager.Login();
+
+            using (HttpResponseMessage response = await client.PostAsJsonAsync("api/mediaclients/" + GetGuid() + "/invitations", new { Email = emailaddress }))
+            {
+                response.EnsureSuccessStatusCode();
+            }
+        }
+
+        /// <summary>
+        /// invitation is the invitation's ID.
+        /// </summary>
+        public static async Task CancelInvitation(string invitation)
+        {
+            await AmazonLoginManager.Login();
+
+            using (HttpResponseMessage response = await client.DeleteAsync("api/mediaclients/" + GetGuid() + "/invitations/" + Uri.EscapeDataString(invitation)))
+            {
+                response.EnsureSuccessStatusCode();
+            }
+        }
+
+        public static async Task<UserInstalls> GetUserInstalls()
+        {
+            await AmazonLoginManager.Login();
+
+            using (HttpResponseMessage response = await client.GetAsync("api/account/userinstalls"))
+            {
+                response.EnsureSuccessStatusCode();
+
+                return await response.Content.ReadAsAsync<UserInstalls>();
+            }
+        }
+
+        /// <summary>
         /// Throws a FormatException when no GUID is stored, because Guid.Parse rejects "".
         /// </summary>
         public static Guid GetGuidAsGuid()
