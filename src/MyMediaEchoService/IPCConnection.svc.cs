@@ -297,7 +297,7 @@ namespace MyMediaEchoService
                   RequestFormat = WebMessageFormat.Json,
                   ResponseFormat = WebMessageFormat.Json,
                   BodyStyle = WebMessageBodyStyle.Wrapped)]
-        [OperationContract(IsOneWay = false)]
+        [OperationContract(IsOneWay = false, Name = "GetAllPlaylistHistory")]
         [return: System.ServiceModel.MessageParameter(Name = "GetPlaylistHistoryResult")]
         List<PlaylistHistory> GetPlaylistHistory();
         /// <summary>

@@ -521,7 +521,7 @@ namespace MyMediaEchoService
         /// With forceUpdate set, an existing entry is re-read and rewritten even when its checksum
         /// is unchanged.
         /// </summary>
-        private async Task<MediaItem> ProcessFile(String filename, MediaItem metadata, bool forceUpdate)
+        internal async Task<MediaItem> ProcessFile(String filename, MediaItem metadata, bool forceUpdate)
         {
             bool VERBOSE_ServiceAgentFileOp = DynamicConfigurationManager.DynamicConfiguration.VerboseLogging;
 
