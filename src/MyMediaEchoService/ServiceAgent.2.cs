@@ -299,7 +299,7 @@ namespace MyMediaEchoService
                                 {
                                     Logger.Log("Swapping artist for song - " + originalSongQuery);
                                     artistQuery = originalSongQuery;
-                                    originalSongQuery = null;
+                                    songQuery = null;
                                     fuzzyTerms = false;
                                 }
                                 break;
