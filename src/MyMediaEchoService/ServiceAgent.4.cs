@@ -192,15 +192,13 @@ namespace MyMediaEchoService
                 await ScanWatchFolder(wf, seen, unavailable, plsFiles, libraries, full, checkAll);
             }
 
-            // Playlists and the clean-up below look files up through the shared searcher, which
+            // The clean-up and the playlists below look files up through the shared searcher, which
             // sees committed documents only.
             CommitIndex();
 
             bool playlistsChanged = false;
             if (!_shuttingDown)
             {
-                playlistsChanged = StoreScannedPlaylists(plsFiles, libraries, unavailable);
-
                 foreach (var file in IndexedFiles())
                 {
                     if (!seen.Contains(file) && !IsWebStream(file) && !unavailable.Any(root => IsUnder(file, root)))
@@ -209,6 +207,8 @@ namespace MyMediaEchoService
                     }
                 }
                 CommitIndex();
+
+                playlistsChanged = StoreScannedPlaylists(plsFiles, libraries, unavailable);
             }
 
             lock (LuceneManager.SharedIndexSearcherLock)
