@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.ServiceModel;
 using System.Threading.Tasks;
 using MyMediaEchoWeb.Models;
 
@@ -12,7 +11,6 @@ namespace MyMediaEchoService
     /// The web console's and companion app's API (IPCServer hosts it). Each FooAsyncEx and its Foo
     /// are the two forms of one operation.
     /// </summary>
-    [ServiceBehavior(IncludeExceptionDetailInFaults = true)]
     public class IPCConnection : IIPCConnection
     {
         private static ServiceAgent Agent { get { return Program.ServiceAgent; } }

@@ -1,7 +1,7 @@
 using System;
-using System.Collections.ObjectModel;
 using System.IdentityModel.Tokens;
 using System.Net;
+using System.Runtime.Serialization.Json;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
@@ -42,6 +42,7 @@ namespace MyMediaEchoService
             _jsonHost = new WebServiceHost(typeof(IPCConnection), new Uri(ConfigurationStatic.WCFAddressJSON));
             var endpoint = _jsonHost.AddServiceEndpoint(typeof(IIPCConnection), webBinding, "");
             endpoint.Behaviors.Add(new WebHttpBehavior { DefaultOutgoingResponseFormat = WebMessageFormat.Json });
+            endpoint.Behaviors.Add(new JsonErrorBehavior());
             // The API sits on the console port, so it asks for the same password as the console
             foreach (var operation in endpoint.Contract.Operations)
             {
@@ -78,6 +79,40 @@ namespace MyMediaEchoService
             }
             _jsonHost = null;
             _pipeHost = null;
+        }
+
+        /// <summary>
+        /// Answers a failed call with 500 and the error as a JSON string, such as
+        /// "DllNotFoundException: mpr.dll". (Mono cannot write its own fault for a request that
+        /// fails to deserialize: the write throws on a pool thread and ends the process.)
+        /// </summary>
+        class JsonErrorBehavior : IEndpointBehavior, IErrorHandler
+        {
+            public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
+            public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime) { }
+            public void Validate(ServiceEndpoint endpoint) { }
+
+            public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+            {
+                endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(this);
+            }
+
+            public bool HandleError(Exception error)
+            {
+                return true;
+            }
+
+            public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+            {
+                while ((error is System.Reflection.TargetInvocationException || error is AggregateException) && error.InnerException != null)
+                    error = error.InnerException;
+                Logger.Log("IPC call failed - " + error.ToString());
+                fault = Message.CreateMessage(version, "", error.GetType().Name + ": " + error.Message, new DataContractJsonSerializer(typeof(string)));
+                fault.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
+                var response = new HttpResponseMessageProperty { StatusCode = HttpStatusCode.InternalServerError };
+                response.Headers[HttpResponseHeader.ContentType] = "application/json";
+                fault.Properties.Add(HttpResponseMessageProperty.Name, response);
+            }
         }
 
         /// <summary>

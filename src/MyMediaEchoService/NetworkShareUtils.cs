@@ -474,7 +474,7 @@ namespace MyMediaEchoService
             }
             finally
             {
-                Marshal.ZeroFreeGlobalAllocAnsi(ssPtr);
+                if (ssPtr != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocAnsi(ssPtr);
             }
 
         }
