@@ -190,8 +190,8 @@ namespace MyMediaEchoService
                 {
                     // A 404 means the backend no longer has this registration. The same body,
                     // still holding the old ID, is posted, and whatever ID the server returns is
-                    // adopted. This branch drops the push connection tied to the old GUID and does
-                    // not reconnect here.
+                    // adopted. The push connection tied to the old GUID is dropped and made again
+                    // under the new one.
                     if (response.StatusCode == HttpStatusCode.NotFound) //its been deleted so lets reset
                     {
                         Logger.Log("Server thinks this GUID is deleted, so resetting and creating a new one...");
@@ -206,6 +206,7 @@ namespace MyMediaEchoService
                             SetGuid(mediaClientResp2.ID.ToString());
 
                             Program.ServiceAgent.PushClient.Disconnect();
+                            Program.ServiceAgent.PushClient.Connect(client, mediaClientResp2.ID.ToString());
 
                             //we ARE registered so load the configuration
                             await ServerConfigurationManager.Load();
