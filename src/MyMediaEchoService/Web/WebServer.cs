@@ -397,7 +397,7 @@ namespace MyMediaEchoService.Web
                             }
 
                             // save playlist
-                            filePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.WatchFolderLogsDirectory, pl.Name + ".m3u");
+                            filePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.WatchFolderLogsDirectory, string.Concat(pl.Name.Split(Path.GetInvalidFileNameChars())) + ".m3u");
                             using (StreamWriter sw = new StreamWriter(filePath))
                             {
                                 sw.WriteLine(M3UParser.ExportPlaylist(pl));
