@@ -1,5 +1,6 @@
 using System;
 using System.IdentityModel.Tokens;
+using System.Linq;
 using System.Net;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel;
@@ -47,6 +48,10 @@ namespace MyMediaEchoService
             foreach (var operation in endpoint.Contract.Operations)
             {
                 operation.Behaviors.Add(new PasswordCheckBehavior());
+                var invoke = operation.Behaviors.Find<WebInvokeAttribute>();
+                var parts = operation.Messages[0].Body.Parts;
+                if (invoke != null && !invoke.UriTemplate.Contains("{") && parts.Count > 1 && parts.All(p => p.Type == typeof(string)))
+                    operation.Behaviors.Add(new WrappedStringsFormatter());
             }
             _jsonHost.Open();
             Logger.Log("JSON endpoint open.");
@@ -112,6 +117,44 @@ namespace MyMediaEchoService
                 var response = new HttpResponseMessageProperty { StatusCode = HttpStatusCode.InternalServerError };
                 response.Headers[HttpResponseHeader.ContentType] = "application/json";
                 fault.Properties.Add(HttpResponseMessageProperty.Name, response);
+            }
+        }
+
+        /// <summary>
+        /// Reads every parameter of a wrapped JSON body of strings (ConnectNetworkDrive's four): Mono's
+        /// formatter reads the first one only, then fails and answers an empty 200 without calling.
+        /// </summary>
+        class WrappedStringsFormatter : IOperationBehavior, IDispatchMessageFormatter
+        {
+            private IDispatchMessageFormatter _inner;
+            private string[] _names;
+
+            public void AddBindingParameters(OperationDescription operationDescription, BindingParameterCollection bindingParameters) { }
+            public void ApplyClientBehavior(OperationDescription operationDescription, ClientOperation clientOperation) { }
+            public void Validate(OperationDescription operationDescription) { }
+
+            public void ApplyDispatchBehavior(OperationDescription operationDescription, DispatchOperation dispatchOperation)
+            {
+                _inner = dispatchOperation.Formatter;
+                _names = operationDescription.Messages[0].Body.Parts.Select(p => p.Name).ToArray();
+                dispatchOperation.Formatter = this;
+            }
+
+            public void DeserializeRequest(Message message, object[] parameters)
+            {
+                var reader = message.GetReaderAtBodyContents();
+                reader.ReadStartElement("root");
+                while (reader.IsStartElement())
+                {
+                    int i = Array.IndexOf(_names, reader.LocalName);
+                    if (i < 0) reader.Skip();
+                    else parameters[i] = reader.ReadElementContentAsString();
+                }
+            }
+
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+            {
+                return _inner.SerializeReply(messageVersion, parameters, result);
             }
         }
 
