@@ -416,10 +416,7 @@ namespace MyMediaEchoService
             lock (Agent)
             {
                 Agent.LuceneManager.AddMediaItemToLucene(mi);
-                lock (Agent.LuceneManager.SharedIndexSearcherLock)
-                {
-                    Agent.LuceneManager.CommitIndex();
-                }
+                Agent.CommitIndex();
             }
             return AddStoredPlaylist(name, Playlist.PlaylistType.WebStream, new List<Guid> { mi.ID });
         }
@@ -479,10 +476,7 @@ namespace MyMediaEchoService
                         if (mi != null && Agent.IsWebStream(mi.FileName))
                             Agent.LuceneManager.DeleteMediaItemFromLucene(mi);
                     }
-                    lock (Agent.LuceneManager.SharedIndexSearcherLock)
-                    {
-                        Agent.LuceneManager.CommitIndex();
-                    }
+                    Agent.CommitIndex();
                 }
             }
         }
@@ -512,15 +506,11 @@ namespace MyMediaEchoService
             }
             lock (Agent.LuceneManager.SharedIndexSearcherLock)
             {
-                return items.Select(x => new PlaylistMediaItemInfo
+                return items.Select(x =>
                 {
-                    ID = x.ID,
-                    PlaylistID = x.PlaylistID,
-                    MediaItemID = x.MediaItemID,
-                    PlayOrder = x.PlayOrder,
-                    PlayOrderRandom = x.PlayOrderRandom,
-                    Offset = x.Offset,
-                    MediaItem = Agent.LuceneManager.GetMediaItem(x.MediaItemID)
+                    var info = new PlaylistMediaItemInfo { MediaItem = Agent.LuceneManager.GetMediaItem(x.MediaItemID) };
+                    info.MergeFrom(x);
+                    return info;
                 }).ToList();
             }
         }
@@ -533,29 +523,8 @@ namespace MyMediaEchoService
         {
             Guid mediaClientID;
             Guid.TryParse(MediaClientController.GetGuid(), out mediaClientID);
-            var pl = new Playlist();
-            pl.ID = Guid.NewGuid();
-            pl.Name = "Selected tracks";
-            pl.Type = Playlist.PlaylistType.QueryBased;
-            pl.Temporary = true;
-            pl.CreateDate = DateTime.Now;
-            pl.LastUsed = DateTime.Now;
-            pl.MediaClientID = mediaClientID;
-            var random = new Random();
-            var items = tracksguids.Select((id, i) => new PlaylistMediaItem
-            {
-                ID = Guid.NewGuid(),
-                PlaylistID = pl.ID,
-                MediaItemID = Guid.Parse(id),
-                PlayOrder = i,
-                PlayOrderRandom = random.Next(1000)
-            }).ToList();
-            pl.TrackCount = items.Count;
-            lock (Agent.LibraryPlaylistMediaItems)
-            {
-                Agent.LibraryPlaylistMediaItems.Add(pl, items);
-                Agent.ThisPlaylist = pl;
-            }
+            var source = new Playlist { Name = "Selected tracks", Type = Playlist.PlaylistType.QueryBased, MediaClientID = mediaClientID };
+            Agent.ThisPlaylist = Agent.AddLivePlaylist(source, tracksguids.Select(Guid.Parse).ToList(), false);
         }
 
         public List<MediaItem> GetQueryItems(string type, string filter)
@@ -593,10 +562,7 @@ namespace MyMediaEchoService
                 if (mi != null)
                     Agent.ProcessFile(mi.FileName, mi, true).Wait();
             }
-            lock (Agent.LuceneManager.SharedIndexSearcherLock)
-            {
-                Agent.LuceneManager.CommitIndex();
-            }
+            Agent.CommitIndex();
         }
 
         public void MarkAudioBook(string guid)
@@ -614,10 +580,7 @@ namespace MyMediaEchoService
             lock (Agent)
             {
                 Agent.LuceneManager.MarkUnMarkAudioBook(Guid.Parse(albumGuid), set);
-                lock (Agent.LuceneManager.SharedIndexSearcherLock)
-                {
-                    Agent.LuceneManager.CommitIndex();
-                }
+                Agent.CommitIndex();
             }
         }
 

@@ -384,7 +384,7 @@ namespace MyMediaEchoService
             return files;
         }
 
-        private void CommitIndex()
+        internal void CommitIndex()
         {
             lock (LuceneManager.SharedIndexSearcherLock)
             {
@@ -746,7 +746,7 @@ namespace MyMediaEchoService
             return AddLivePlaylist(found, ids, shuffle);
         }
 
-        private Playlist AddLivePlaylist(Playlist source, List<Guid> mediaItemIDs, bool shuffle)
+        internal Playlist AddLivePlaylist(Playlist source, List<Guid> mediaItemIDs, bool shuffle)
         {
             var playlist = new Playlist
             {
