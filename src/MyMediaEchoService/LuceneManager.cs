@@ -882,7 +882,7 @@ namespace MyMediaEchoService
                         var doc = reader.Document(itemdocs.Doc);
 
                        // Group counts are adjusted below only while wasHidden stays true. When
-                       // hiding, it becomes false only if "hidden" is stored as "false". When
+                       // hiding, it becomes false if the track is hidden already. When
                        // unhiding, it becomes false only if "hidden" is absent.
                        var wasHidden = true;
                        var field = doc.GetField("hidden");
@@ -891,7 +891,7 @@ namespace MyMediaEchoService
                             if(field!=null)
                                 {
 
-                                    if(field.StringValue=="false")
+                                    if(field.StringValue=="true")
                                     {
                                         wasHidden = false;
                                     }
