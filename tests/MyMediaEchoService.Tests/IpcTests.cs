@@ -134,6 +134,7 @@ namespace MyMediaEchoService.Tests
 
             string song1 = (string)Song("Song 1")["ID"];
             _server.Post("api/HideTracks", new { tracksguids = new[] { song1 } });
+            _server.Post("api/HideTracks", new { tracksguids = new[] { song1 } }); // hiding a hidden track changes nothing
             try
             {
                 Assert.True((bool)Song("Song 1")["Hidden"]);
