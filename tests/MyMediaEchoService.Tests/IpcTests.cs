@@ -139,6 +139,9 @@ namespace MyMediaEchoService.Tests
             {
                 Assert.True((bool)Song("Song 1")["Hidden"]);
                 Assert.Equal(2, (int)Album("First Album")["TrackCount"]);
+                _server.Post("api/RescanTracks", new { tracksguids = new[] { song1 } }); // read again, still hidden
+                Assert.True((bool)Song("Song 1")["Hidden"]);
+                Assert.Equal(2, (int)Album("First Album")["TrackCount"]);
             }
             finally
             {
