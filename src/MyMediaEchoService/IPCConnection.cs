@@ -192,7 +192,7 @@ namespace MyMediaEchoService
         {
             if (!Directory.Exists(folder))
                 throw new DirectoryNotFoundException("Folder not found: " + folder);
-            folder = new DirectoryInfo(folder).FullName;
+            folder = new DirectoryInfo(Path.Combine(folder, ".")).FullName; // no trailing separator, so a folder is found once
             var wf = new WatchFolder();
             wf.Path = folder;
             wf.Type = WatchFolder.WatchFolderType.Folder;
