@@ -70,10 +70,11 @@ namespace MyMediaEchoService.Tests
             string dir = Path.Combine(_server.Dir, "ipc-folder");
             Directory.CreateDirectory(dir);
             ServerFixture.MakeMedia(Path.Combine(dir, "visit.mp3"), "Visiting Song", "Visitor", "Visits", "Pop", 1);
-            Func<JToken> folder = () => _server.Get("api/WatchFolders").SingleOrDefault(f => (string)f["Path"] == dir);
+            Func<JToken> folder = () => _server.Get("api/WatchFolders").SingleOrDefault(f => ((string)f["Path"]).StartsWith(dir));
             try
             {
                 _server.Post("api/WatchFolder?label=Extra", new { folder = dir });
+                _server.Post("api/WatchFolder?label=Again", new { folder = dir + "/" }); // a folder is watched once
                 ServerFixture.WaitUntil(() => (int)folder()["Count"] == 1 && (int)folder()["Status"] == 2, 60, "folder scanned");
                 Assert.Equal("Extra", (string)folder()["Label"]);
                 Assert.Single(_server.Songs("visiting song"));
