@@ -37,7 +37,12 @@ namespace MyMediaEchoService
                 Logger.Log("Server is ready, opening " + url);
                 try
                 {
-                    Process.Start(url);
+                    // Mono 6 on Linux finds xdg-open for a URL but never runs it (mono/mono#19836), so
+                    // there the opener is started by name.
+                    if (ConfigurationStatic.OS == "linux")
+                        Process.Start("xdg-open", url);
+                    else
+                        Process.Start(url);
                 }
                 catch (Exception ex)
                 {
