@@ -412,11 +412,14 @@ namespace MyMediaEchoService
                 }
             }
 
+            // iTunes playlists stay while a watched library can't be read, and go with the library.
+            bool iTunesWatched;
+            lock (this) iTunesWatched = WatchFolders.Any(w => w.Type == MyMediaEchoWeb.Models.WatchFolder.WatchFolderType.iTunes);
             lock (serverPlaylists)
             {
                 var gone = serverPlaylists.Keys.Where(p =>
                     (p.Type == Playlist.PlaylistType.File && p.SourceName == "PLS" && !plsFiles.Contains(p.SourceID) && !unavailable.Any(root => IsUnder(p.SourceID, root)))
-                    || (p.Type == Playlist.PlaylistType.iTunes && libraries.Count > 0 && !libraries.Any(l => l.Playlists.Keys.Any(x => x.SourceID == p.SourceID)))).ToList();
+                    || (p.Type == Playlist.PlaylistType.iTunes && (libraries.Count > 0 || !iTunesWatched) && !libraries.Any(l => l.Playlists.Keys.Any(x => x.SourceID == p.SourceID)))).ToList();
                 foreach (var p in gone)
                 {
                     Logger.Log("Removing playlist " + p.Name + " as its source " + p.SourceID + " is gone");
