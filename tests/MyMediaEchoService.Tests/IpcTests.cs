@@ -62,6 +62,7 @@ namespace MyMediaEchoService.Tests
             Assert.Contains("'/api/'", page);
             var image = _server.Http.GetByteArrayAsync("img/placeholder.png").Result;
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, image.Take(4).ToArray());
+            Assert.Equal(image, _server.Http.GetByteArrayAsync("thumbnailplaceholder?mediaitem=" + _server.Songs("")[0]["ID"]).Result);
         }
 
         [Fact]

@@ -496,6 +496,7 @@ namespace MyMediaEchoService.Web
                     {
                         fileStreamOrCompressed = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist.img.placeholder.png");
                         requestType = "thumbnailplaceholder";
+                        filePath = "placeholder.png";
                     }
                     else if (ctx.Request.Url.LocalPath == "/thumbnail")
                     {
