@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using MyMediaEchoWeb.Models;
 
@@ -52,12 +51,8 @@ namespace MyMediaEchoService
                 data.BlockSize = BlockSize;
                 data.Blocks = (int)((fi.Length + BlockSize - 1) / BlockSize);
                 data.Extension = fi.Extension;
-                // MD5 of the content, which the receiver can check on the reassembled file.
-                using (var md5 = MD5.Create())
-                using (var fs = File.OpenRead(fi.FullName))
-                {
-                    data.CheckSum = BitConverter.ToString(md5.ComputeHash(fs)).Replace("-", "").ToLower();
-                }
+                // The content's checksum, which the receiver can check on the reassembled file.
+                data.CheckSum = Program.ServiceAgent.CalculateChecksum(fi.FullName);
 
                 var uri = "api/mediaclients/" + MediaClientController.GetGuid() + "/pushmedia/" + mediaItemId;
                 Logger.Log("Pushing " + fi.FullName + " (" + data.Length + " bytes in " + data.Blocks + " blocks)");
