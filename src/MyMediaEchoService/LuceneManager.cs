@@ -1325,6 +1325,8 @@ namespace MyMediaEchoService
                 GroupCounts["song"]--;
 
 
+                // Hiding took a hidden track out of its groups already.
+                if (mi.Hidden) return;
                 DeleteMediaItemFromLuceneGroup("album", mi.Album);
                 DeleteMediaItemFromLuceneGroup("artist", mi.ContributingArtists);
 

@@ -571,10 +571,9 @@ namespace MyMediaEchoService
                                 // Delete then add replaces the document. Both happen under this
                                 // lock, so queries that take the same lock never see the item
                                 // missing.
-                                // A hidden track goes back into its groups first and is hidden again after.
-                                if (checkMetadata.Hidden) this.LuceneManager.HideUnhideMediaItem(false, id);
                                 this.LuceneManager.DeleteMediaItemFromLucene(checkMetadata);
                                 this.LuceneManager.AddMediaItemToLucene(metadata);
+                                // The new entry of a hidden track is hidden too.
                                 if (checkMetadata.Hidden) this.LuceneManager.HideUnhideMediaItem(true, id);
 
                                 _summaryInfoStale = true;
