@@ -165,7 +165,8 @@ namespace MyMediaEchoService.Tests
             StopServer();
             if (_cloud != null && !_cloud.HasExited)
                 _cloud.Kill();
-            Try(() => { Directory.Delete(Dir, true); return true; });
+            // A process that has just ended may still be releasing files: try again for a while.
+            Try(() => { WaitUntil(() => Try(() => { Directory.Delete(Dir, true); return true; }) || !Directory.Exists(Dir), 10, "the test folder to go"); return true; });
         }
     }
 }
