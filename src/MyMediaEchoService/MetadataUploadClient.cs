@@ -31,7 +31,7 @@ namespace MyMediaEchoService
 		}
 
 		/// <summary>
-		/// Diffs the fresh export against the ".processed" file and uploads only the ADD and REMOVE
+		/// Diffs the fresh export against the media client's ".processed" file and uploads only the ADD and REMOVE
 		/// lines. The lock serializes uploads on this instance because they share the delta, zip
 		/// and state files.
 		/// </summary>
@@ -56,7 +56,7 @@ namespace MyMediaEchoService
 					// We now have a way to do delta uploads!
 
 					var filename = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.MetadataDumpFilename);
-					var laststate = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.MetadataDumpFilename + ".processed");
+					var laststate = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.MetadataDumpFilename + "." + MediaClientController.GetGuid() + ".processed");
 					var deltastate = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.MetadataDumpFilename + ".delta");
 
 					if (!File.Exists(filename))

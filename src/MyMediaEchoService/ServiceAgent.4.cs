@@ -49,6 +49,8 @@ namespace MyMediaEchoService
         // the last scan.
         private bool _maybeStale = true;
         private DateTime _lastWatchFolderSync = new DateTime(0, DateTimeKind.Utc);
+        // The media client the last metadata upload went to: a new registration is sent the whole library.
+        private string _metadataUploadedFor = "";
         private object _summaryInfoLock = new object();
         private SemaphoreSlim _semaphoreAddFile = new SemaphoreSlim(1);
         private Random rnd = new Random();
@@ -165,7 +167,6 @@ namespace MyMediaEchoService
             }
 
             var scanStarted = DateTime.Now;
-            bool firstScan = _lastWatchFolderSync.Ticks == 0;
             bool checkAll = _maybeStale, full = _inFullScan, notify = _notifyOnNextScan;
             _maybeStale = false;
             _inFullScan = false;
@@ -222,8 +223,9 @@ namespace MyMediaEchoService
             await SaveState();
             if (playlistsChanged) PersistPlaylists();
 
-            if (_summaryInfoStale || playlistsChanged || firstScan)
+            if (_summaryInfoStale || playlistsChanged || _metadataUploadedFor != MediaClientController.GetGuid())
             {
+                _metadataUploadedFor = MediaClientController.GetGuid();
                 MetadataUploadClient.Upload();
                 await MediaClientController.MarkAsSynchronized();
             }
