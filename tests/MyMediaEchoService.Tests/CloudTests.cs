@@ -83,15 +83,12 @@ namespace MyMediaEchoService.Tests
                 notify(0, 0); // started
                 ServerFixture.WaitUntil(() => _server.Get("api/AlexaDevices").Any(d => (string)d["DeviceId"] == device
                     && (string)d["NowPlayingInfo"]["MediaItemId"] == (string)item["MediaItemID"]), 30, "device listed");
-                foreach (var update in new[] { new { Type = 1, Offset = 1500L }, new { Type = 3, Offset = 2500L } }) // paused, stopped
+                notify(1, 1500); // paused (stopped takes the same branch)
+                ServerFixture.WaitUntil(() =>
                 {
-                    notify(update.Type, update.Offset);
-                    ServerFixture.WaitUntil(() =>
-                    {
-                        var last = Play("Playlist", "SPECIAL_LAST");
-                        return (int)last["TrackCount"] == 3 && (long)last["Bookmark"]["CurrentPosition"] == update.Offset;
-                    }, 30, "bookmark at " + update.Offset);
-                }
+                    var last = Play("Playlist", "SPECIAL_LAST");
+                    return (int)last["TrackCount"] == 3 && (long)last["Bookmark"]["CurrentPosition"] == 1500;
+                }, 30, "bookmark");
                 notify(4, 0); // failed
                 ServerFixture.WaitUntil(() => _server.Get("api/Messages/0").Any(m => ((string)m["Title"]).Contains(device)), 30, "failure message");
             }

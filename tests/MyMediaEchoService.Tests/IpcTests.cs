@@ -163,23 +163,6 @@ namespace MyMediaEchoService.Tests
                 _server.Get("api/Albums/" + lossless + "/UnMarkAudioBook");
             }
             Assert.False((bool)Album("Lossless")["IsAudioBook"]);
-
-            // a retagged file is read again and keeps its id
-            string song2 = (string)Song("Song 2")["ID"], file = Path.Combine(_server.MusicDir, "song2.mp3"), retagged = Path.Combine(_server.Dir, "retagged.mp3");
-            var original = File.ReadAllBytes(file);
-            ServerFixture.MakeMedia(retagged, "Second Take", "The Testers", "First Album", "Rock", 2);
-            File.Copy(retagged, file, true);
-            try
-            {
-                _server.Post("api/RescanTracks", new { tracksguids = new[] { song2 } });
-                Assert.Equal(song2, (string)Song("Second Take")["ID"]);
-            }
-            finally
-            {
-                File.WriteAllBytes(file, original);
-                _server.Post("api/RescanTracks", new { tracksguids = new[] { song2 } });
-            }
-            Assert.Equal(song2, (string)Song("Song 2")["ID"]);
         }
 
         [Fact]

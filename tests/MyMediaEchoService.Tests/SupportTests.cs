@@ -109,6 +109,29 @@ namespace MyMediaEchoService.Tests
             AssertWholeMp3(response.Content.ReadAsByteArrayAsync().Result, 3);
         }
 
+        [Fact]
+        public void Mp3StreamsAsTheFileAndAnswersARange()
+        {
+            var stream = Client("http://127.0.0.1:52050/");
+            string url = "stream?mediaitem=" + (string)Song("Song 1")["ID"];
+            var file = File.ReadAllBytes(Path.Combine(_server.MusicDir, "song1.mp3"));
+            Assert.Equal(file, stream.GetAsync(url).Result.Content.ReadAsByteArrayAsync().Result);
+            var request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Range = new RangeHeaderValue(100, 199);
+            var part = stream.SendAsync(request).Result;
+            Assert.Equal(HttpStatusCode.PartialContent, part.StatusCode);
+            Assert.Equal(file.Skip(100).Take(100).ToArray(), part.Content.ReadAsByteArrayAsync().Result);
+        }
+
+        [Fact]
+        public void PlayTokenFromTheCloudStreamsItsTrack()
+        {
+            var stream = Client("http://127.0.0.1:52050/");
+            var token = _server.Post(ServerFixture.Cloud + "test/playtoken", new { MediaClientID = _server.MediaClientGuid, MediaItemID = (string)Song("Song 2")["ID"] });
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_server.MusicDir, "song2.mp3")), stream.GetAsync("stream?token=" + token["ID"]).Result.Content.ReadAsByteArrayAsync().Result);
+            Assert.Empty(stream.GetAsync("stream?token=" + Guid.NewGuid()).Result.Content.ReadAsByteArrayAsync().Result);
+        }
+
         /// <summary>Walks the MPEG-1 Layer III frames after the ID3v2 tag: they must fill the body exactly and last the seconds.</summary>
         static void AssertWholeMp3(byte[] b, double seconds)
         {
