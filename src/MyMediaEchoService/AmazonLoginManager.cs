@@ -80,7 +80,7 @@ namespace MyMediaEchoService
                         using (var amazonlogin = await client.PostAsJsonAsync("api/account/amazonlogin", new { token = accessToken }))
                         {
                             // A non-success status throws here. It is logged and rethrown, and the
-                            // cached token and user stay unchanged.
+                            // cached token is dropped so that the next call logs in again.
                             amazonlogin.EnsureSuccessStatusCode();
                             AmazonLoginResponse amazonloginresponse = await amazonlogin.Content.ReadAsAsync<AmazonLoginResponse>();
                             // This is removed again before adding, because Add would append a
@@ -97,6 +97,7 @@ namespace MyMediaEchoService
                         // request relies on it.
                         using (var userinfohttp = await client.GetAsync("api/account/UserInfo"))
                         {
+                            userinfohttp.EnsureSuccessStatusCode();
                             var userinfojson = await userinfohttp.Content.ReadAsStringAsync();
                             IPCServer.UserInfoData userinfo = JsonConvert.DeserializeObject<IPCServer.UserInfoData>(userinfojson);
                             Logger.Log("User Email: " + userinfo.Email);
@@ -110,6 +111,8 @@ namespace MyMediaEchoService
                 catch (Exception Ex)
                 {
                     Logger.Log("Error getting token - " + Ex.ToString());
+                    // The next call logs in again instead of trusting a token it may not hold.
+                    lastAmazonloginresponse = null;
                     throw Ex;
                 }
                 finally

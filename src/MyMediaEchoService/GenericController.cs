@@ -128,10 +128,10 @@ namespace MyMediaEchoService
 
     void _tmrMain_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
+      // Skips a tick while the previous save is still running, so saves never overlap.
+      if (_inTmrMain) return;
       try
       {
-        // Skips a tick while the previous save is still running, so saves never overlap.
-        if (_inTmrMain) return;
         _inTmrMain = true;
         if (stale) Save();
       }
@@ -141,8 +141,6 @@ namespace MyMediaEchoService
       }
       finally
       {
-        // This reset runs even on the early return, and it clears the flag set by the running
-        // tick.
         _inTmrMain = false ;
       }
     }
@@ -199,6 +197,7 @@ namespace MyMediaEchoService
             {
               Logger.Log("Cannot load playlist history, resetting...");
               mydict = new Dictionary<Guid, T>();
+              stale = true;
               Save();
             }
 

@@ -85,11 +85,11 @@ namespace MyMediaEchoService
 
         static void _tmrMain_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
+            // Elapsed fires on a pool thread and can overlap a slow save. This flag makes an
+            // overlapping tick return at once, before the finally that clears it.
+            if (_inTmrMain) return;
             try
             {
-                // Elapsed fires on a pool thread and can overlap a slow save. This flag makes an
-                // overlapping tick return at once.
-                if (_inTmrMain) return;
                 _inTmrMain = true;
                 if (stale) Save();
             }
@@ -146,6 +146,7 @@ namespace MyMediaEchoService
                         {
                             Logger.Log("Could not load messages data, resetting...");
                             tmp = new Dictionary<Guid, Message>();
+                            stale = true;
                             Save(); // re create the file as a new one
                         };
                         _Messages.Clear(); // Prefered to overwriting the original in case of error via exception - preserves in memory data on Load Exception

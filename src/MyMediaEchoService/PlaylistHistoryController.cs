@@ -84,10 +84,10 @@ namespace MyMediaEchoService
 
 		private static void _tmrMain_Elapsed(object sender, ElapsedEventArgs e)
 		{
+			// If the previous tick is still running, this tick is skipped.
+			if (_inTmrMain) return;
 			try
 			{
-				// If the previous tick is still running, this tick is skipped.
-				if (_inTmrMain) return;
 				_inTmrMain = true;
                 if (stale) Save();
                 
@@ -155,6 +155,7 @@ namespace MyMediaEchoService
 						{
 							Logger.Log("Cannot load playlist history, resetting...");
 							tempHistory = new Dictionary<Guid, PlaylistHistory>();
+							stale = true;
 							Save();
 						}
                         _History.Clear();

@@ -17,6 +17,7 @@ namespace MyMediaEchoService
 
         private System.Timers.Timer _tmrMain;
         private bool _inTmrMain = false;
+        private readonly object _inTmrMainLock = new object();
         private bool _isConnected = false;
         private bool _isConnecting = false;
         private bool _canConnect = false;
@@ -94,8 +95,8 @@ namespace MyMediaEchoService
         {
             try
             {
-                // This check and the flag it reads aren't atomic. A timer tick and a BeginInvoke
-                // from Ws_OnClose can both pass it before either one sets _inTmrMain.
+                // A timer tick and a BeginInvoke from Ws_OnClose can both pass this check, so it
+                // is made again under a lock where _inTmrMain is set.
                 if (_inTmrMain)
                 {
                     // If we were already in there then don't start again!
@@ -120,17 +121,16 @@ namespace MyMediaEchoService
                     }
                 }
 
-                // While connected, a tick only sends a ping. If the ping throws, control falls
-                // through and a reconnect is attempted.
+                // While connected, a tick only sends a ping. If the ping throws or gets no pong,
+                // control falls through and a reconnect is attempted.
                 if (_isConnected)
                 {
                     // This is where we'd send a auth / heart beat message
                     try
                     {
                         Logger.Log("Ping");
-                        ws.Ping();
-
-                        return;
+                        if (ws.Ping())
+                            return;
                     }
                     catch (Exception ex)
                     {
@@ -149,7 +149,14 @@ namespace MyMediaEchoService
 
                 // The flag is set only after the early returns above, so those paths never leave
                 // it stuck at true. Both the success path and the catch clear it again.
-                _inTmrMain = true;
+                lock (_inTmrMainLock)
+                {
+                    if (_inTmrMain)
+                    {
+                        return;
+                    }
+                    _inTmrMain = true;
+                }
 
                 // The old socket's handlers are detached so that its late OnClose or OnError
                 // events can't reset the flags of the new connection. Close runs first, so events
@@ -317,6 +324,7 @@ namespace MyMediaEchoService
         /// </summary>
         private async void Ws_OnMessage(object sender, MessageEventArgs e)
         {
+            var critical = false;
             try
             {
                 Logger.Log("Received message: " + e.Data);
@@ -329,8 +337,9 @@ namespace MyMediaEchoService
                 }
 
                 // This marks the start of a critical section for the service agent. The finally
-                // block always calls MarkCriticalEnd.
+                // block ends it.
                 Program.ServiceAgent.MarkCriticalStart();
+                critical = true;
 
                 switch (msgBase.MessageType)
                 {
@@ -423,8 +432,7 @@ namespace MyMediaEchoService
                         var req4 = msgBase as PushMessageNotifyPlaybackUpdateRequest;
 
                         // SingleOrDefault throws if two keys share the same ID. pl4 is null for an
-                        // unknown playlist, and the PlaybackStarted branch reads pl4 and mi4
-                        // without checking them.
+                        // unknown playlist, and mi4 then comes from the media item the device names.
                         var pl4 = Program.ServiceAgent.LibraryPlaylistMediaItems.Keys.SingleOrDefault(x => x.ID == req4.PlaylistID);
                         var pmi = Program.ServiceAgent.GetPlaylistMediaItem(req4.PlaylistID, req4.MediaPlaylistItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
 
@@ -433,7 +441,7 @@ namespace MyMediaEchoService
                         // later handlers in this switch call GetMediaItem without taking it.
                         lock (Program.ServiceAgent.LuceneManager.SharedIndexSearcherLock)
                         {
-                            mi4 = pmi == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(pmi.MediaItemID);
+                            mi4 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi == null ? req4.MediaItemID : pmi.MediaItemID);
                         }
 
                         var dispMI = mi4 == null ? "Unknown" : mi4.FileName;
@@ -453,7 +461,7 @@ namespace MyMediaEchoService
                                 var txt = "";
 
                                 // The ffmpeg advice is shown only when FLAC support is off and the
-                                // track needs transcoding. mi4 is dereferenced on both branches.
+                                // track needs transcoding. A track not in the index is named by dispMI.
                                 if (!DynamicConfigurationManager.DynamicConfiguration.FlacSupport && Program.ServiceAgent.FileRequiresTranscoding(mi4))
                                 {
                                     msg = "Alexa reported an error streaming the track " + mi4.Title + " - " + req4.ErrorCode + ".  The track is encoded using " + mi4.Codec + " which most Alexa devices cannot decode natively, therefore, please install ffmpeg and enable support for Additional File Formats in the Settings tab.";
@@ -461,7 +469,7 @@ namespace MyMediaEchoService
                                 }
                                 else
                                 {
-                                    msg = "Alexa reported an error streaming the track " + mi4.Title + " - " + req4.ErrorCode + ".  If this happens on every track, please check your computer firewall settings or <a href='/index.html#!/faq'>review our FAQ</a>.";
+                                    msg = "Alexa reported an error streaming the track " + (mi4 == null ? dispMI : mi4.Title) + " - " + req4.ErrorCode + ".  If this happens on every track, please check your computer firewall settings or <a href='/index.html#!/faq'>review our FAQ</a>.";
                                     txt = "Your Alexa device reported an error streaming the current track (" + dispMI + ").\n\nThe error code was: " + req4.ErrorCode + "\nThe detailed message was: " + req4.ErrorMessage + ".\n\nIf this happens on every track, please check your computer firewall settings or <a href='/index.html#!/faq'>review our FAQ</a>.";
                                 }
 
@@ -539,19 +547,19 @@ namespace MyMediaEchoService
                                 TrackPlaySuccesses++;
 
                                 var p3 = Program.ServiceAgent.AlexaDeviceManager.Get(req4.DeviceID);
-                                p3.NowPlayingInfo.PlaylistName = pl4.Name;
+                                p3.NowPlayingInfo.PlaylistName = pl4 == null ? null : pl4.Name;
                                 p3.NowPlayingInfo.MediaItem = mi4;
-                                p3.NowPlayingInfo.MediaItemId = mi4.ID;
+                                p3.NowPlayingInfo.MediaItemId = req4.MediaItemID;
                                 p3.NowPlayingInfo.PlaylistMediaItemId = req4.MediaPlaylistItemID;
-                                p3.NowPlayingInfo.PlaylistId = pl4.ID;
+                                p3.NowPlayingInfo.PlaylistId = req4.PlaylistID;
                                 p3.NowPlayingInfo.Offset = req4.Offset;
 
-                                var m = new Message(Message.Contexts.Streaming, Message.MessageTypes.Information, "Streaming the track " + p3.NowPlayingInfo.MediaItem.Title + " by " + p3.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + p3.Name + "'", "My Media for Alexa has started streaming the track " + p3.NowPlayingInfo.MediaItem.Title + " by " + p3.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + p3.Name + "'.\n\nThe filename was: " + p3.NowPlayingInfo.MediaItem.FileName);
+                                // A track that is not in the index gets no message.
+                                var m = mi4 == null ? null : new Message(Message.Contexts.Streaming, Message.MessageTypes.Information, "Streaming the track " + p3.NowPlayingInfo.MediaItem.Title + " by " + p3.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + p3.Name + "'", "My Media for Alexa has started streaming the track " + p3.NowPlayingInfo.MediaItem.Title + " by " + p3.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + p3.Name + "'.\n\nThe filename was: " + p3.NowPlayingInfo.MediaItem.FileName);
 
                                 // The same create-or-update pattern for SPECIAL_LAST as in the
-                                // pause/stop case, except the media item ID comes from the
-                                // resolved item rather than from the request.
-                                if (pl4 == Program.ServiceAgent.LastPlaylist)
+                                // pause/stop case.
+                                if (pl4 != null && pl4 == Program.ServiceAgent.LastPlaylist)
                                 {
                                     var add = false;
                                     var bm = BookmarkController.GetBookmark("SPECIAL_LAST");
@@ -564,7 +572,7 @@ namespace MyMediaEchoService
 
                                     Logger.Log("Updating bookmark " + bm.ID + " with current position of " + req4.Offset);
                                     bm.CurrentPosition = req4.Offset;
-                                    bm.CurrentMediaItemID = mi4.ID;
+                                    bm.CurrentMediaItemID = req4.MediaItemID;
                                     bm.LastUsed = DateTime.Now;
 
                                     if (add)
@@ -585,7 +593,8 @@ namespace MyMediaEchoService
                                     }));
 
 
-                                MessageController.AddMessage(m);
+                                if (m != null)
+                                    MessageController.AddMessage(m);
 
                                 // Status 0 moves to 1 after more than 10 successes with fewer than
                                 // 3 failures. Status 1 moves back to 0 once failures exceed 10.
@@ -635,10 +644,14 @@ namespace MyMediaEchoService
 
                             Logger.Log("Searched for " + pmi1.MediaItemID + ", Got media item - " + (mi1 == null ? "NULL" : mi1.ID.ToString()));
 
-                            // mi1 is used without a null check. A missing local file is reported
-                            // both to the user message list and to the caller, while web streams
-                            // skip the existence check.
-                            if (!File.Exists(mi1.FileName) && !Program.ServiceAgent.IsWebStream(mi1.FileName))
+                            // A track missing from the index is NotFound. A missing local file is
+                            // reported both to the user message list and to the caller, while web
+                            // streams skip the existence check.
+                            if (mi1 == null)
+                            {
+                                resp2.ResponseCode = System.Net.HttpStatusCode.NotFound;
+                            }
+                            else if (!File.Exists(mi1.FileName) && !Program.ServiceAgent.IsWebStream(mi1.FileName))
                             {
                                 MessageController.AddMessage(new Message(Message.Contexts.Streaming, Message.MessageTypes.Error, "Could not play " + mi1.FileName + " as file not found", "My Media for Alexa could not play the track " + mi1.FileName + " as it was not found.  If this is a NAS or removeable drive, is the drive still connected / contactable?", 13));
                                 resp2.ResponseCode = System.Net.HttpStatusCode.NotFound;
@@ -756,13 +769,12 @@ namespace MyMediaEchoService
 
                         Logger.Log("Getting Playlist Media Item Info Request for : playlistmediaitemid :" + req6.PlaylistMediaItemID);
 
-                        // pmi2 is used without a null check, so an unknown item throws into the
-                        // outer catch and no response is sent for this transaction.
+                        // An unknown item has no media item and is answered NotFound.
                         var pmi2 = Program.ServiceAgent.GetPlaylistMediaItem(req6.PlaylistID, req6.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
 
-                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + pmi2.MediaItemID);
+                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + (pmi2 == null ? "NULL" : pmi2.MediaItemID.ToString()));
 
-                        var mi2 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi2.MediaItemID);
+                        var mi2 = pmi2 == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(pmi2.MediaItemID);
                         Logger.Log("Got media item - " + (mi2 == null ? "NULL" : mi2.ID.ToString()));
 
                         var resp6 = new PushMessageGetMediaItemInfoResponse { MessageType = PushMessageType.GetMediaItemInfoResponse, TransactionID = msgBase.TransactionID, MediaItem = mi2 };
@@ -797,14 +809,12 @@ namespace MyMediaEchoService
                         {
                             Logger.Log("Playlist found - " + pl7.ID + " - " + pl7.Name);
 
-                            // pmi7 and mi7 are dereferenced outside or before the try, so a
-                            // missing item ends in the outer catch with no reply instead of a
-                            // BadRequest.
+                            // A missing item fails inside the try and is answered BadRequest.
                             var pmi7 = Program.ServiceAgent.GetPlaylistMediaItem(req7.PlaylistID, req7.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
 
-                            Logger.Log("Get Media Item Info Request for : mediaitemid :" + pmi7.MediaItemID);
+                            Logger.Log("Get Media Item Info Request for : mediaitemid :" + (pmi7 == null ? "NULL" : pmi7.MediaItemID.ToString()));
 
-                            var mi7 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi7.MediaItemID);
+                            var mi7 = pmi7 == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(pmi7.MediaItemID);
                             Logger.Log("Got media item - " + (mi7 == null ? "NULL" : mi7.ID.ToString()));
 
                             try
@@ -841,13 +851,13 @@ namespace MyMediaEchoService
                         resp8.MessageType = PushMessageType.IgnoreMediaItemResponse;
                         resp8.TransactionID = msgBase.TransactionID;
 
-                        // This is the same lookup chain as above. A null pmi8 throws before any
-                        // response is built or sent.
+                        // This is the same lookup chain as above. A missing item fails inside the
+                        // try and is answered BadRequest.
                         var pmi8 = Program.ServiceAgent.GetPlaylistMediaItem(req8.PlaylistID, req8.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
 
-                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + pmi8.MediaItemID);
+                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + (pmi8 == null ? "NULL" : pmi8.MediaItemID.ToString()));
 
-                        var mi8 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi8.MediaItemID);
+                        var mi8 = pmi8 == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(pmi8.MediaItemID);
                         Logger.Log("Got media item - " + (mi8 == null ? "NULL" : mi8.ID.ToString()));
 
                         try
@@ -894,7 +904,8 @@ namespace MyMediaEchoService
             finally
             {
                 Logger.Log("Done.");
-                Program.ServiceAgent.MarkCriticalEnd();
+                if (critical)
+                    Program.ServiceAgent.MarkCriticalEnd();
             }
         }
     }

@@ -61,8 +61,17 @@ namespace MyMediaEchoService
         public static void ExpireAccessToken()
         {
             Logger.Log("Expiring access token.");
-            lastAccessToken = null;
-            lastAccessTokenTimeStamp = new DateTime(0, DateTimeKind.Utc);
+            // Taken so that a RetrieveAccessToken in progress never reads the cleared token.
+            _amazonToken.Wait();
+            try
+            {
+                lastAccessToken = null;
+                lastAccessTokenTimeStamp = new DateTime(0, DateTimeKind.Utc);
+            }
+            finally
+            {
+                _amazonToken.Release();
+            }
         }
 
         public static async Task<String> RetrieveAccessToken()

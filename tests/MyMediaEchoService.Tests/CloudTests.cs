@@ -77,20 +77,28 @@ namespace MyMediaEchoService.Tests
             var playlist = Play("Artist", "The Testers");
             var item = FirstItem(playlist);
             string device = "device-" + Guid.NewGuid().ToString("N");
-            Func<int, long, object> notify = (type, offset) => _server.Relay(new { MessageType = 9, DeviceID = device, PlaylistID = playlist["ID"], MediaItemID = item["MediaItemID"], MediaPlaylistItemID = item["ID"], NotifyType = type, Offset = offset, ErrorCode = device });
+            Func<int, long, string, object> notify = (type, offset, list) => _server.Relay(new { MessageType = 9, DeviceID = device, PlaylistID = list, MediaItemID = item["MediaItemID"], MediaPlaylistItemID = item["ID"], NotifyType = type, Offset = offset, ErrorCode = device + list });
+            Action<string> playing = list => ServerFixture.WaitUntil(() => _server.Get("api/AlexaDevices").Any(d => (string)d["DeviceId"] == device
+                && (string)d["NowPlayingInfo"]["PlaylistId"] == list && (string)d["NowPlayingInfo"]["MediaItemId"] == (string)item["MediaItemID"]), 30, "device listed");
+            Action<string> reported = list => ServerFixture.WaitUntil(() => _server.Get("api/Messages/0").Any(m => ((string)m["Title"]).Contains(device + list)), 30, "failure message");
             try
             {
-                notify(0, 0); // started
-                ServerFixture.WaitUntil(() => _server.Get("api/AlexaDevices").Any(d => (string)d["DeviceId"] == device
-                    && (string)d["NowPlayingInfo"]["MediaItemId"] == (string)item["MediaItemID"]), 30, "device listed");
-                notify(1, 1500); // paused (stopped takes the same branch)
+                notify(0, 0, (string)playlist["ID"]); // started
+                playing((string)playlist["ID"]);
+                notify(1, 1500, (string)playlist["ID"]); // paused (stopped takes the same branch)
                 ServerFixture.WaitUntil(() =>
                 {
                     var last = Play("Playlist", "SPECIAL_LAST");
                     return (int)last["TrackCount"] == 3 && (long)last["Bookmark"]["CurrentPosition"] == 1500;
                 }, 30, "bookmark");
-                notify(4, 0); // failed
-                ServerFixture.WaitUntil(() => _server.Get("api/Messages/0").Any(m => ((string)m["Title"]).Contains(device)), 30, "failure message");
+                notify(4, 0, (string)playlist["ID"]); // failed
+                reported((string)playlist["ID"]);
+                // A playlist the server no longer holds: the device's track still shows, and its failure is reported.
+                string gone = Guid.NewGuid().ToString();
+                notify(0, 0, gone);
+                playing(gone);
+                notify(4, 0, gone);
+                reported(gone);
             }
             finally
             {
@@ -105,6 +113,7 @@ namespace MyMediaEchoService.Tests
             var answer = _server.Relay(new { MessageType = 7, PlaylistID = playlist["ID"], PlaylistMediaItemID = FirstItem(playlist)["ID"] });
             Assert.Equal(200, (int)answer["ResponseCode"]);
             Assert.Equal("Blue Note", (string)answer["MediaItem"]["Title"]);
+            Assert.Equal(404, (int)_server.Relay(new { MessageType = 7, PlaylistID = playlist["ID"], PlaylistMediaItemID = Guid.NewGuid() })["ResponseCode"]);
         }
 
         [Fact]
@@ -118,6 +127,7 @@ namespace MyMediaEchoService.Tests
                 Assert.Equal(200, add("xylophone quartet"));
                 Assert.Equal(new[] { "Blue Note" }, _server.Get("api/PlaylistLibraryTracks/" + stored["ID"]).Select(t => (string)t["Title"]).ToArray());
                 Assert.Equal(404, add("Zebra Kazoo"));
+                Assert.Equal(400, (int)_server.Relay(new { MessageType = 10, PlaylistID = playlist["ID"], PlaylistMediaItemID = Guid.NewGuid(), DestinationPlaylist = "xylophone quartet" })["ResponseCode"]);
             }
             finally
             {
@@ -135,6 +145,7 @@ namespace MyMediaEchoService.Tests
                 var answer = _server.Relay(new { MessageType = 12, PlaylistID = playlist["ID"], PlaylistMediaItemID = FirstItem(playlist)["ID"] });
                 Assert.Equal(200, (int)answer["ResponseCode"]);
                 Assert.True((bool)Song("Blue Note")["Hidden"]);
+                Assert.Equal(400, (int)_server.Relay(new { MessageType = 12, PlaylistID = playlist["ID"], PlaylistMediaItemID = Guid.NewGuid() })["ResponseCode"]);
             }
             finally
             {
