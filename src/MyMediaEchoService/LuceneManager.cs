@@ -392,6 +392,12 @@ namespace MyMediaEchoService
 
             MigrateFromXML();
 
+            // An import above counted as it added; the loop below counts every document from zero.
+            foreach (var key in GroupCounts.Keys.ToList())
+            {
+                GroupCounts[key] = 0;
+            }
+
             IndexReader reader = SharedIndexWriterReader;
 
            
@@ -1156,9 +1162,10 @@ namespace MyMediaEchoService
                                 Logger.Log("Cannot find first track for group " + groupname + " "+query_name_na);
                           
                                 // The group name plus "s" names the query, for example "album"
-                                // becomes "albums". An empty result throws here and is caught
-                                // below, which ends the scan.
-                                Guid repl_id = Program.ServiceAgent.GetQueryItems(groupname + 's', query_name_na)[0].ID;
+                                // becomes "albums". A group with no items left is skipped.
+                                var groupItems = Program.ServiceAgent.GetQueryItems(groupname + 's', query_name_na);
+                                if (groupItems.Count == 0) continue;
+                                Guid repl_id = groupItems[0].ID;
 
                                 Logger.Log("Replacing first track for group " + groupname + " " +query_name_na+ " with "+repl_id.ToString());
                   
@@ -1327,8 +1334,8 @@ namespace MyMediaEchoService
 
                 // Hiding took a hidden track out of its groups already.
                 if (mi.Hidden) return;
-                DeleteMediaItemFromLuceneGroup("album", mi.Album);
-                DeleteMediaItemFromLuceneGroup("artist", mi.ContributingArtists);
+                DeleteMediaItemFromLuceneGroup("album", PreProcessTextForLucene(mi.Album));
+                DeleteMediaItemFromLuceneGroup("artist", PreProcessTextForLucene(mi.ContributingArtists));
 
 
             }

@@ -186,6 +186,7 @@ namespace MyMediaEchoService
             catch (Exception ex)
             {
                 Logger.Log("MergeUpdate::MergeUpdateAsync - " + ex.ToString(), "MergeUpdateFields");
+                throw;
             }
         }
 
@@ -263,6 +264,7 @@ namespace MyMediaEchoService
             catch (Exception ex)
             {
                 Logger.Log("WhatsChanged::MergeUpdateAsync - " + ex.ToString(), "WhatsChanged");
+                throw;
             }
         } 
     }

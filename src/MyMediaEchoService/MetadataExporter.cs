@@ -93,10 +93,12 @@ namespace MyMediaEchoService
                 catch (Exception e)
                 {
                     Logger.Log("Error - "+e.ToString());
+                    // A partial dump would be diffed as removals, so the caller uploads nothing.
+                    throw;
                 }
 
-                // This is a separate try so that a failure while reading tracks still lets the
-                // playlists be written.
+                // This is a separate try so that a failure while writing playlists still leaves the
+                // tracks written.
                 try
                 {
                     lock (Program.ServiceAgent.ServerPlaylists)

@@ -97,8 +97,9 @@ private static bool IsNumberWord(string word)
 		
 		/// <summary>
 		/// Sums groups in the style "three hundred twenty thousand five": a multiplier word scales
-		/// the running value, and the next plain number word folds it into the total. Example: "two
-		/// thousand five" is 2*1000 + 5 = 2005. Large values overflow int without a check.
+		/// the running value, and the next plain number word keeps a hundreds group running or folds
+		/// a larger group into the total. Example: "two thousand five" is 2*1000 + 5 = 2005. Large
+		/// values overflow int without a check.
 		/// </summary>
 		public static int ParseEnglish(string number) {
 			string[] words = number.ToLower().Split(new char[] { ' ', '-', ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -116,9 +117,13 @@ private static bool IsNumberWord(string word)
 					factor *= modifiers[word];
 				} else {
 					if (factor > 1) {
-						globalResult += result * factor;
+						if (factor < 1000) {
+							result *= factor;
+						} else {
+							globalResult += result * factor;
+							result = 0;
+						}
 						factor = 1;
-						result = 0;
 					}
 					int i;
 					if ((i = Array.IndexOf(ones, word) + 1) > 0) {

@@ -46,7 +46,7 @@ namespace MyMediaEchoService
 
                             // This is an exact term match on the "_na" field, with no wildcards as
                             // in GetQuery, so a filter that is only part of a name finds nothing.
-                            Query query = new TermQuery(new Term(type == "albums" ? "album_na" : "artist_na", filter.ToLower()));
+                            Query query = new TermQuery(new Term(type == "albums" ? "album_na" : "artist_na", (filter ?? "").ToLower()));
                             Logger.Log("2");
                             // Int32.MaxValue asks for every match, so the loop below can walk all
                             // TotalHits entries.
@@ -111,7 +111,7 @@ namespace MyMediaEchoService
                                     Logger.Log("2s");
                                     // Setup song query                   
                                     BooleanQuery booleanQuery = new BooleanQuery();
-                                    Query q1 = new WildcardQuery(new Term("song_na", "*" + filter.ToLower() + "*"));                         // Song and filename appear on Index fields, to allow song field to be edited                    
+                                    Query q1 = new WildcardQuery(new Term("song_na", "*" + (filter ?? "").ToLower() + "*"));                         // Song and filename appear on Index fields, to allow song field to be edited                    
                                     booleanQuery.Add(q1, Occur.SHOULD);
                                     if ((filter != null) && (filter != ""))
                                     {
@@ -221,7 +221,7 @@ namespace MyMediaEchoService
                                 // These queries run against group documents whose fields carry the
                                 // group prefix, such as "album_name_na" or "artist_guid". Each hit
                                 // is one album or artist, not one track.
-                                Query query = new WildcardQuery(new Term(fieldname + "_name_na", "*" + filter.ToLower() + "*"));
+                                Query query = new WildcardQuery(new Term(fieldname + "_name_na", "*" + (filter ?? "").ToLower() + "*"));
                                 Sort luceneSort = new Sort(new SortField[] { new SortField(fieldname + "_name_na", SortField.STRING, false) });
                                 // Paging works the same way as in the songs branch: fetch up to
                                 // the end of the page, then keep only that page's slice.
@@ -451,7 +451,7 @@ namespace MyMediaEchoService
                                 // changes from call to call.
                                 for (int attempt = 0; attempt < 10; attempt++)
                                 {
-                                    int docNumber = random.Next(0, reader.MaxDoc - 1);
+                                    int docNumber = random.Next(0, reader.MaxDoc);
                                     if (!reader.IsDeleted(docNumber))
                                     {
                                         Document doc = reader.Document(docNumber);
@@ -551,6 +551,7 @@ namespace MyMediaEchoService
                     // The existing ID is kept across an update, so anything that refers to the
                     // item by ID still finds it.
                     id = checkMetadata.ID;
+                    oldChecksum = checkMetadata.CheckSum;
 
                     if (checkMetadata.CheckSum == null) Logger.Log("ASSERT:  Exising hash is null."); // this is actually not an assert - when moving from a system that did not store CRC to oen that does we will find this true.
 

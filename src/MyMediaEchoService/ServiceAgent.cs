@@ -167,8 +167,8 @@ namespace MyMediaEchoService
                 foreach (var p in playlistsTemp.Keys)
                 {
                     // Older iTunes playlist ids hold a prefix and a dash; only the part after the
-                    // first dash is kept. If a loaded playlist already uses that shortened id, the
-                    // whole loop stops, so later playlists in the file are not loaded either.
+                    // first dash is kept. If a loaded playlist already uses that shortened id, this
+                    // one is skipped.
                     if (p.Type == MyMediaEchoWeb.Models.Playlist.PlaylistType.iTunes && p.SourceID.Contains("-"))
                     {
                         // For "A-B-C" this keeps "B", because Split returns every segment and only
@@ -176,7 +176,7 @@ namespace MyMediaEchoService
                         string persistentID = p.SourceID.Split('-')[1];
                         if (serverPlaylists.Keys.Where(x => x.SourceID == persistentID).Count() != 0)
                         {
-                            break;
+                            continue;
                         }
                         p.SourceID = persistentID;
                     }

@@ -133,6 +133,10 @@ namespace MyMediaEchoService.Tests
         public void LibraryTracksAreHiddenRescannedAndAlbumsMarkedAsAudiobooks()
         {
             Assert.Equal(new[] { "Song 1", "Song 2", "Song 3" }, _server.Get("api/QueryItems?type=albums&filter=" + Esc("first album")).Select(t => (string)t["Title"]).ToArray());
+            // Without a filter a page lists everything, and an exact match nothing.
+            Assert.Equal(4, _server.Get("api/Query?type=songs&page=0&pagesize=100&sort=title&sortorder=asc")["MediaItems"].Count());
+            Assert.Equal(2, _server.Get("api/Query?type=albums&page=0&pagesize=100&sort=title&sortorder=asc")["MediaItems"].Count());
+            Assert.Empty(_server.Get("api/QueryItems?type=albums"));
 
             string song1 = (string)Song("Song 1")["ID"];
             _server.Post("api/HideTracks", new { tracksguids = new[] { song1 } });
@@ -157,6 +161,7 @@ namespace MyMediaEchoService.Tests
             try
             {
                 Assert.True((bool)Album("Lossless")["IsAudioBook"]);
+                Assert.Equal(1, (int)_server.Relay(new JObject { ["MessageType"] = 1, ["BookTitle"] = "Lossless" })["Playlist"]["TrackCount"]);
             }
             finally
             {
