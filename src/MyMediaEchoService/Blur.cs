@@ -92,7 +92,7 @@ namespace MyMediaEchoService
 				yp = -radius * w;
 				for (i = -radius; i <= radius; i++)
 				{
-					yi = max(0, yp) + x;
+					yi = max(0, min(yp, hm * w)) + x;
 					rsum += r[yi];
 					gsum += g[yi];
 					bsum += b[yi];

@@ -277,7 +277,7 @@ namespace MyMediaEchoService
                     }
                 }
 
-                _userSpecificDirectory = dir + "\\MyMediaForAlexa";
+                _userSpecificDirectory = Path.Combine(dir, "MyMediaForAlexa");
                 return _userSpecificDirectory;
             }
         }

@@ -82,6 +82,8 @@ namespace MyMediaEchoService
                         cred.LocalDrive = drive.ToString();
                         Logger.Log("Allocating managed path " + cred.URI + " to drive letter " + cred.LocalDrive + ":", "Migrate");
                         MyMediaEchoService.PersistanceManager.SerializeObject<List<Credential>>(Credentials, System.IO.Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.CredentialFile));
+                        // The next credential starts below the letter just given out.
+                        drive--;
                     }
                     else
                     {

@@ -29,11 +29,11 @@ namespace MyMediaEchoService
     {
       try
       {
-        var wmiData = new ManagementObjectSearcher(
+        using var wmiData = new ManagementObjectSearcher(
                   string.Format(@"\\{0}\root\SecurityCenter2", Environment.MachineName),
                   string.Format("SELECT * FROM {0}", classname));
 
-        var data = wmiData.Get();
+        using var data = wmiData.Get();
         // Only entries that carry both displayName and pathToSignedProductExe are kept.
         var virusCheckerNames = data
             .OfType<ManagementObject>()
@@ -46,10 +46,10 @@ namespace MyMediaEchoService
             }).ToArray();
 
         string Name = "";
-        // Several products are joined with no separator between them, so two names run together.
+        // Several products are joined with a comma between them.
         foreach (var name in virusCheckerNames)
         {
-          Name = Name + name.Name;
+          Name = Name + (Name == "" ? "" : ", ") + name.Name;
         }
 
         Name = Name.Replace("McAfee", "MA");

@@ -381,10 +381,17 @@ namespace MyMediaEchoService
                     Logger.Log("Attempting to reconnect using saved credentials...");
                     foreach (Credential c in saved)
                     {
-                        Logger.Log("Creating connection " + c.LocalDrive + ": to " + c.URI + " using user account " + c.Username + "...");
-                        string resp = connectToRemote(c.LocalDrive, false);
-                        if (resp == null) Logger.Log("Success");
-                        else Logger.Log("Error - " + resp);
+                        try
+                        {
+                            Logger.Log("Creating connection " + c.LocalDrive + ": to " + c.URI + " using user account " + c.Username + "...");
+                            string resp = connectToRemote(c.LocalDrive, false);
+                            if (resp == null) Logger.Log("Success");
+                            else Logger.Log("Error - " + resp);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Log("Error - " + ex.ToString());
+                        }
                     }
                 }
             }

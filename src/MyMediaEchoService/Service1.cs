@@ -324,6 +324,8 @@ namespace MyMediaEchoService
 
                     // Pointer arithmetic in a long works for both 32-bit and 64-bit pointers.
                     long bufptr = buffer.ToInt64();
+                    // Shares are named after the server that was asked; "localhost" is this machine.
+                    string machine = server == "localhost" ? System.Environment.MachineName : server.TrimStart('\\');
 
                     while (current < entriesRead)
                     {
@@ -336,7 +338,7 @@ namespace MyMediaEchoService
                             Share share = new Share();
 
                             share.Name = info1.NetName;
-                            share.QualifiedName = System.Environment.MachineName + @"\" + share.Name;
+                            share.QualifiedName = machine + @"\" + share.Name;
 
                             share.Path = ""; // Not available at info level 1
                             share.ShareType = info1.ShareType;
@@ -350,7 +352,7 @@ namespace MyMediaEchoService
                             Share share = new Share();
 
                             share.Name = info2.NetName;
-                            share.QualifiedName = System.Environment.MachineName + @"\" + share.Name;
+                            share.QualifiedName = machine + @"\" + share.Name;
                             share.Path = info2.Path;
                             share.ShareType = info2.ShareType;
                             share.Comment = info2.Remark;

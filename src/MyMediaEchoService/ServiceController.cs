@@ -190,8 +190,9 @@ namespace MyMediaEchoService
                 System.Security.PermissionSet permissionSet = new System.Security.PermissionSet(System.Security.Permissions.PermissionState.Unrestricted);
                 permissionSet.Demand();
                 string escapedName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-                System.Management.ManagementObjectSearcher managementSearcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name='" + escapedName + "'");
-                foreach (System.Management.ManagementObject managementObject in managementSearcher.Get())
+                using System.Management.ManagementObjectSearcher managementSearcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name='" + escapedName + "'");
+                using System.Management.ManagementObjectCollection services = managementSearcher.Get();
+                foreach (System.Management.ManagementObject managementObject in services)
                 {
                     if (managementObject["StartMode"].ToString() == "Disabled")
                         ret = StartupState.Disabled;

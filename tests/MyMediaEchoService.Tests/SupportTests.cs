@@ -121,6 +121,12 @@ namespace MyMediaEchoService.Tests
             var part = stream.SendAsync(request).Result;
             Assert.Equal(HttpStatusCode.PartialContent, part.StatusCode);
             Assert.Equal(file.Skip(100).Take(100).ToArray(), part.Content.ReadAsByteArrayAsync().Result);
+            // A range past the end answers up to the last byte.
+            request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Range = new RangeHeaderValue(100, 99999999);
+            Assert.Equal(file.Skip(100).ToArray(), stream.SendAsync(request).Result.Content.ReadAsByteArrayAsync().Result);
+            // A media item on a path the server doesn't serve is not found.
+            Assert.Equal(HttpStatusCode.NotFound, _server.Http.GetAsync("unknown?mediaitem=" + (string)Song("Song 1")["ID"]).Result.StatusCode);
         }
 
         [Fact]

@@ -137,6 +137,16 @@ namespace MyMediaEchoService.Web
                 {
                     while (_listener != null && _listener.IsListening)
                     {
+                        // One failing connection is dropped; the loop ends once the listener stops.
+                        HttpListenerContext context;
+                        try
+                        {
+                            context = _listener.GetContext();
+                        }
+                        catch
+                        {
+                            continue;
+                        }
                         ThreadPool.QueueUserWorkItem(async (c) =>
                         {
                             try
@@ -147,7 +157,7 @@ namespace MyMediaEchoService.Web
                             {
                                 Logger.Log("Error - " + ex.ToString());
                             }
-                        }, _listener.GetContext());
+                        }, context);
                     }
                 }
                 catch { } // suppress any exceptions
@@ -173,8 +183,7 @@ namespace MyMediaEchoService.Web
             }
 
             bool fServerStarted = false;
-            GlobalRequestID++;
-            int id = GlobalRequestID;
+            int id = Interlocked.Increment(ref GlobalRequestID);
             RequestMode requestMode = RequestMode.Download;
             string requestType = "";
             AlexaDeviceType alexaDevice = AlexaDeviceType.Generic;
@@ -570,10 +579,11 @@ namespace MyMediaEchoService.Web
                                 darkenAmount = Convert.ToDouble(ctx.Request.QueryString["darken"]);
                             }
 
-                            Bitmap superBmp = new Bitmap(srcImage);
-
-                            FastBlur(superBmp, Math.Min(srcImage.Height,srcImage.Width) / 4, darkenAmount);
-                            buffer = superBmp.ToBinary();
+                            using (Bitmap superBmp = new Bitmap(srcImage))
+                            {
+                                FastBlur(superBmp, Math.Min(srcImage.Height,srcImage.Width) / 4, darkenAmount);
+                                buffer = superBmp.ToBinary();
+                            }
                         }
 
                         fileStreamOrCompressed = new MemoryStream(buffer);
@@ -601,7 +611,7 @@ namespace MyMediaEchoService.Web
                 if (fileStreamOrCompressed == null && !fakeFileExists)
                 {
                     // check file exists before we try to open it
-                    if (!fi.Exists)
+                    if (fi == null || !fi.Exists)
                     {
                         Logger.Log("WebServer::DoRequest - file does not exist - " + filePath);
                         ctx.Response.StatusCode = (int)HttpStatusCode.NotFound;
@@ -684,7 +694,7 @@ namespace MyMediaEchoService.Web
                             }
                             else
                             {
-                                to = Convert.ToInt64(ranges[1]);
+                                to = Math.Min(Convert.ToInt64(ranges[1]), totalLen - 1);
                             }
                         }
                     }
@@ -784,7 +794,7 @@ namespace MyMediaEchoService.Web
 
                 if (acceptsRange)
                 {
-                    ctx.Response.AddHeader("Accept-Range", "bytes");
+                    ctx.Response.AddHeader("Accept-Ranges", "bytes");
                 }
 
                 ctx.Response.AddHeader("Content-Type", mimeType);
@@ -1070,7 +1080,7 @@ namespace MyMediaEchoService.Web
         private bool CacheAndCheckModified(HttpListenerContext ctx, string uniqueID, DateTime dtLastChanged, bool expires, TimeSpan expiresAfter, string cacheControl)
         {
             string strLastModified = dtLastChanged.ToString("r");
-            string strExpires = (DateTime.Now + expiresAfter).ToString("r");
+            string strExpires = (DateTime.UtcNow + expiresAfter).ToString("r");
 
             string sEtag = HttpUtility.UrlEncode(uniqueID, Encoding.UTF8) + strLastModified;
             ctx.Response.AddHeader("ETag", "\"" + sEtag + "\"");
@@ -1105,9 +1115,10 @@ namespace MyMediaEchoService.Web
 
                     CultureInfo provider = new CultureInfo("en-US");
 
-                    if (DateTime.TryParseExact(ctx.Request.Headers["If-Modified-Since"].Replace("\"", ""), "ddd MMM dd H:mm:ss \"GMT\" yyyy", provider, DateTimeStyles.NoCurrentDateDefault, out dtIfModifiedSince))
+                    if (DateTime.TryParseExact(ctx.Request.Headers["If-Modified-Since"].Replace("\"", ""), "r", provider, DateTimeStyles.NoCurrentDateDefault, out dtIfModifiedSince))
                     {
-                        if (dtIfModifiedSince == dtLastChanged)
+                        // HTTP dates hold whole seconds, so they are compared as sent.
+                        if (dtIfModifiedSince.ToString("r") == strLastModified)
                         {
                             ctx.Response.StatusCode = (int)HttpStatusCode.NotModified;
                             return true;
@@ -1126,7 +1137,10 @@ namespace MyMediaEchoService.Web
             _fShuttingDown = true;
 
             // kill all current requests
-            currentRequests.Clear();
+            lock (typeof(WebServer))
+            {
+                currentRequests.Clear();
+            }
 
             // good to go
             _listener.Stop();
