@@ -17,7 +17,7 @@ namespace MyMediaEchoService
     /// </summary>
     class AmazonLoginManager
     {
-        static DateTime lastToken = new DateTime(0, DateTimeKind.Utc);
+        static DateTime lastTokenTimeStamp = new DateTime(0, DateTimeKind.Utc);
         /// <summary>
         /// The bearer token is renewed this many seconds early. With expires_in of 3600, a refresh
         /// happens once 3480 seconds have passed.
@@ -34,8 +34,7 @@ namespace MyMediaEchoService
 
         public static async Task<string> Login()
         {
-            var temp = await Login(false);
-            return temp;
+            return await Login(false);
         }
 
         /// <summary>
@@ -47,14 +46,14 @@ namespace MyMediaEchoService
             Logger.Log("Expiring access token.");
             lastAmazonloginresponse = null;
             accessToken = "";
-            lastToken = new DateTime(0, DateTimeKind.Utc);
-            _login = "";
+            lastTokenTimeStamp = new DateTime(0, DateTimeKind.Utc);
+            _loggedInUser = "";
         }
 
-        static string _login = "";
+        static string _loggedInUser = "";
         public static string LoggedInUser
         {
-            get { return _login; }
+            get { return _loggedInUser; }
         }
         public static async Task<string> Login(bool forceRefresh)
         {
@@ -66,7 +65,7 @@ namespace MyMediaEchoService
                     // The stored account token is read on every call, even when the cached bearer
                     // token is still used.
                     accessToken = await RefreshTokenRepository.RetrieveAccessToken();
-                    if (forceRefresh || lastAmazonloginresponse == null || DateTime.Now > lastToken.AddSeconds(lastAmazonloginresponse.expires_in - expiryGrace))
+                    if (forceRefresh || lastAmazonloginresponse == null || DateTime.Now > lastTokenTimeStamp.AddSeconds(lastAmazonloginresponse.expires_in - expiryGrace))
                     {
                         if (forceRefresh)
                             Logger.Log("Forcing a token refresh...");
@@ -90,7 +89,7 @@ namespace MyMediaEchoService
                             //This object will be cached for 3600 seconds by either the browser, IIS, or the HTTP client, 
                             //so there is no point in re-checking the set expiry time, we'll just use our own clock.
                             lastAmazonloginresponse = amazonloginresponse;
-                            lastToken = DateTime.Now;
+                            lastTokenTimeStamp = DateTime.Now;
                             Logger.Log("New token received, will expire in " + amazonloginresponse.expires_in + " seconds");
                         }
                         // This must come after the new bearer header is set, since the user info
@@ -101,12 +100,12 @@ namespace MyMediaEchoService
                             var userinfojson = await userinfohttp.Content.ReadAsStringAsync();
                             IPCServer.UserInfoData userinfo = JsonConvert.DeserializeObject<IPCServer.UserInfoData>(userinfojson);
                             Logger.Log("User Email: " + userinfo.Email);
-                            _login = userinfo.Email;
+                            _loggedInUser = userinfo.Email;
                         }
                     }
                     // While the cached token is still valid, the last known user is returned
                     // without any network call.
-                    return _login;
+                    return _loggedInUser;
                 }
                 catch (Exception Ex)
                 {

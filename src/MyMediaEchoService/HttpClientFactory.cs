@@ -6,7 +6,7 @@ namespace MyMediaEchoService
   class HttpClientFactory
   {
     private static HttpClient _mymediaClient;
-    private static bool useProxy2 = false;
+    private static bool bypassProxy = false;
 
     public static HttpClient GetMyMediaClient()
     {
@@ -14,11 +14,11 @@ namespace MyMediaEchoService
       {
         // The client is rebuilt when the BypassProxy setting changes, so a setting change takes
         // effect without a restart.
-        if (_mymediaClient == null || useProxy2 != DynamicConfigurationManager.DynamicConfiguration.BypassProxy)
+        if (_mymediaClient == null || bypassProxy != DynamicConfigurationManager.DynamicConfiguration.BypassProxy)
         {
-          useProxy2 = DynamicConfigurationManager.DynamicConfiguration.BypassProxy;
+          bypassProxy = DynamicConfigurationManager.DynamicConfiguration.BypassProxy;
 
-          if (useProxy2)
+          if (bypassProxy)
           {
             // An empty WebProxy carries no proxy address, so this handler does not use the default
             // proxy.

@@ -35,8 +35,7 @@ namespace MyMediaEchoService
                 response.EnsureSuccessStatusCode();
 
                 // Parse the response body.
-                var dataObjects = await response.Content.ReadAsAsync<List<MediaClient>>();
-                return dataObjects;
+                return await response.Content.ReadAsAsync<List<MediaClient>>();
             }
 
         }
@@ -196,22 +195,22 @@ namespace MyMediaEchoService
                     {
                         Logger.Log("Server thinks this GUID is deleted, so resetting and creating a new one...");
 
-                        using (HttpResponseMessage response2 = await client.PostAsJsonAsync("api/mediaclients", mediaClient))
+                        using (HttpResponseMessage postResponse = await client.PostAsJsonAsync("api/mediaclients", mediaClient))
                         {
-                            response2.EnsureSuccessStatusCode();
+                            postResponse.EnsureSuccessStatusCode();
 
-                            var mediaClientResp2 = await response2.Content.ReadAsAsync<MediaClient>();
+                            var recreatedClient = await postResponse.Content.ReadAsAsync<MediaClient>();
 
-                            Logger.Log("\tServer created Media Client GUID " + mediaClientResp2.ID.ToString());
-                            SetGuid(mediaClientResp2.ID.ToString());
+                            Logger.Log("\tServer created Media Client GUID " + recreatedClient.ID.ToString());
+                            SetGuid(recreatedClient.ID.ToString());
 
                             Program.ServiceAgent.PushClient.Disconnect();
-                            Program.ServiceAgent.PushClient.Connect(client, mediaClientResp2.ID.ToString());
+                            Program.ServiceAgent.PushClient.Connect(client, recreatedClient.ID.ToString());
 
                             //we ARE registered so load the configuration
                             await ServerConfigurationManager.Load();
 
-                            return mediaClientResp2;
+                            return recreatedClient;
                         }
                     }
 

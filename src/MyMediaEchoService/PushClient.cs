@@ -191,8 +191,8 @@ namespace MyMediaEchoService
                     // This throws a NullReferenceException if the client has no Authorization
                     // header set. The outer catch then aborts this attempt.
                     var auth = _client.DefaultRequestHeaders.Authorization.ToString();
-                    var cookies = new Dictionary<string, string>() { { "Authorization", auth } };
-                    ws.CustomHeaders = cookies;
+                    var headers = new Dictionary<string, string>() { { "Authorization", auth } };
+                    ws.CustomHeaders = headers;
                 }
                 else
                 {
@@ -348,28 +348,28 @@ namespace MyMediaEchoService
                         // The as cast yields null if the payload type doesn't match the
                         // MessageType, and the first member access then throws into the outer
                         // catch.
-                        var req1 = msgBase as PushMessageGetPlaylistRequest;
+                        var playlistRequest = msgBase as PushMessageGetPlaylistRequest;
 
-                        Logger.Log("Search was for : " + req1.Album);
+                        Logger.Log("Search was for : " + playlistRequest.Album);
 
-                        var resp1 = new PushMessageGetPlaylistResponse();
-                        resp1.MessageType = PushMessageType.GetPlaylistResponse;
-                        resp1.TransactionID = msgBase.TransactionID;
+                        var playlistResponse = new PushMessageGetPlaylistResponse();
+                        playlistResponse.MessageType = PushMessageType.GetPlaylistResponse;
+                        playlistResponse.TransactionID = msgBase.TransactionID;
 
                         Playlist pl = null;
 
                         // An empty or null playlist name means a fresh search built from the
                         // album, song, artist, genre and book fields. The result becomes
                         // LastPlaylist, which SPECIAL_LAST later replays.
-                        if (req1.Playlist == null || req1.Playlist == "")
+                        if (playlistRequest.Playlist == null || playlistRequest.Playlist == "")
                         {
                             Logger.Log("About to create new playlist");
-                            pl = Program.ServiceAgent.CreatePlaylist(req1.Album, req1.AlbumEN, req1.Song, req1.SongEN, req1.Artist, req1.ArtistEN, req1.Genre, req1.GenreEN, req1.BookTitle, req1.BookTitleEN, req1.BookChapter, req1.BookResume, true, req1.Locale, req1.Shuffle);
+                            pl = Program.ServiceAgent.CreatePlaylist(playlistRequest.Album, playlistRequest.AlbumEN, playlistRequest.Song, playlistRequest.SongEN, playlistRequest.Artist, playlistRequest.ArtistEN, playlistRequest.Genre, playlistRequest.GenreEN, playlistRequest.BookTitle, playlistRequest.BookTitleEN, playlistRequest.BookChapter, playlistRequest.BookResume, true, playlistRequest.Locale, playlistRequest.Shuffle);
                             Program.ServiceAgent.LastPlaylist = pl;
                         }
                         else
                         {
-                            switch (req1.Playlist)
+                            switch (playlistRequest.Playlist)
                             {
                                 case "SPECIAL_THIS":
                                     // SPECIAL_THIS copies the current playlist rather than
@@ -385,27 +385,27 @@ namespace MyMediaEchoService
                                     if (Program.ServiceAgent.LastPlaylist == null)
                                     {
                                         Logger.Log("Creating everything playlist as no playlist has been requested yet");
-                                        var b1 = BookmarkController.GetBookmark("SPECIAL_LAST");
-                                        if (b1 != null)
+                                        var staleLastBookmark = BookmarkController.GetBookmark("SPECIAL_LAST");
+                                        if (staleLastBookmark != null)
                                         {
-                                            BookmarkController.ClearBookmark(b1.ID);
+                                            BookmarkController.ClearBookmark(staleLastBookmark.ID);
                                         }
-                                        Program.ServiceAgent.LastPlaylist = Program.ServiceAgent.CreatePlaylist(null, null, null, null, null, null, null, null, null, null, 0, false, true, req1.Locale, req1.Shuffle);
+                                        Program.ServiceAgent.LastPlaylist = Program.ServiceAgent.CreatePlaylist(null, null, null, null, null, null, null, null, null, null, 0, false, true, playlistRequest.Locale, playlistRequest.Shuffle);
                                     }
                                     pl = Program.ServiceAgent.CopyPlaylist(Program.ServiceAgent.LastPlaylist);
                                     
                                     // The SPECIAL_LAST bookmark is attached only to the copy, so a
                                     // resume applies to this response alone.
-                                    var b = BookmarkController.GetBookmark("SPECIAL_LAST");
-                                    if (b != null)
+                                    var lastBookmark = BookmarkController.GetBookmark("SPECIAL_LAST");
+                                    if (lastBookmark != null)
                                     {
-                                        pl.Bookmark = b;
+                                        pl.Bookmark = lastBookmark;
                                     }                                    
                                     break;
                                 default:
                                     // The result of a named-playlist search also becomes
                                     // LastPlaylist, even if it is null or empty.
-                                    pl = Program.ServiceAgent.SearchPlaylists(req1.Type, req1.Playlist, req1.Shuffle, true);
+                                    pl = Program.ServiceAgent.SearchPlaylists(playlistRequest.Type, playlistRequest.Playlist, playlistRequest.Shuffle, true);
                                     Program.ServiceAgent.LastPlaylist = pl;
                                     break;
                             }
@@ -414,43 +414,43 @@ namespace MyMediaEchoService
                         // An empty playlist is answered with NotFound, the same as a missing one.
                         if (pl != null && pl.TrackCount > 0)
                         {
-                            resp1.Playlist = pl;
-                            resp1.ResponseCode = System.Net.HttpStatusCode.OK;
+                            playlistResponse.Playlist = pl;
+                            playlistResponse.ResponseCode = System.Net.HttpStatusCode.OK;
                         }
                         else
                         {
-                            resp1.ResponseCode = System.Net.HttpStatusCode.NotFound;
+                            playlistResponse.ResponseCode = System.Net.HttpStatusCode.NotFound;
                         }
 
-                        var s1 = JsonConvert.SerializeObject(resp1);
+                        var playlistJson = JsonConvert.SerializeObject(playlistResponse);
 
-                        Logger.Log("Sending response: " + s1);
-                        ws.Send(s1);
+                        Logger.Log("Sending response: " + playlistJson);
+                        ws.Send(playlistJson);
                         break;
 
                     case PushMessageType.NotifyPlaybackUpdate:                        
-                        var req4 = msgBase as PushMessageNotifyPlaybackUpdateRequest;
+                        var playbackUpdate = msgBase as PushMessageNotifyPlaybackUpdateRequest;
 
-                        // SingleOrDefault throws if two keys share the same ID. pl4 is null for an
-                        // unknown playlist, and mi4 then comes from the media item the device names.
-                        var pl4 = Program.ServiceAgent.LibraryPlaylistMediaItems.Keys.SingleOrDefault(x => x.ID == req4.PlaylistID);
-                        var pmi = Program.ServiceAgent.GetPlaylistMediaItem(req4.PlaylistID, req4.MediaPlaylistItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
+                        // SingleOrDefault throws if two keys share the same ID. updatePlaylist is null for an
+                        // unknown playlist, and updateMediaItem then comes from the media item the device names.
+                        var updatePlaylist = Program.ServiceAgent.LibraryPlaylistMediaItems.Keys.SingleOrDefault(x => x.ID == playbackUpdate.PlaylistID);
+                        var updatePlaylistItem = Program.ServiceAgent.GetPlaylistMediaItem(playbackUpdate.PlaylistID, playbackUpdate.MediaPlaylistItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false);
 
-                        MediaItem mi4 = null;
+                        MediaItem updateMediaItem = null;
                         // Index lookups are serialised on the shared searcher lock. Note that the
                         // later handlers in this switch call GetMediaItem without taking it.
                         lock (Program.ServiceAgent.LuceneManager.SharedIndexSearcherLock)
                         {
-                            mi4 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi == null ? req4.MediaItemID : pmi.MediaItemID);
+                            updateMediaItem = Program.ServiceAgent.LuceneManager.GetMediaItem(updatePlaylistItem == null ? playbackUpdate.MediaItemID : updatePlaylistItem.MediaItemID);
                         }
 
-                        var dispMI = mi4 == null ? "Unknown" : mi4.FileName;
+                        var trackDisplayName = updateMediaItem == null ? "Unknown" : updateMediaItem.FileName;
 
                         // The device is registered before the switch, so the
                         // AlexaDeviceManager.Get calls in the branches below can find it.
-                        Program.ServiceAgent.AlexaDeviceManager.Add(req4.DeviceID);
+                        Program.ServiceAgent.AlexaDeviceManager.Add(playbackUpdate.DeviceID);
 
-                        switch (req4.NotifyType)
+                        switch (playbackUpdate.NotifyType)
                         {                            
                             case PushMessageNotifyPlaybackUpdateRequest.NotifyTypes.PlaybackFailed:
                                 
@@ -461,16 +461,16 @@ namespace MyMediaEchoService
                                 var txt = "";
 
                                 // The ffmpeg advice is shown only when FLAC support is off and the
-                                // track needs transcoding. A track not in the index is named by dispMI.
-                                if (!DynamicConfigurationManager.DynamicConfiguration.FlacSupport && Program.ServiceAgent.FileRequiresTranscoding(mi4))
+                                // track needs transcoding. A track not in the index is named by trackDisplayName.
+                                if (!DynamicConfigurationManager.DynamicConfiguration.FlacSupport && Program.ServiceAgent.FileRequiresTranscoding(updateMediaItem))
                                 {
-                                    msg = "Alexa reported an error streaming the track " + mi4.Title + " - " + req4.ErrorCode + ".  The track is encoded using " + mi4.Codec + " which most Alexa devices cannot decode natively, therefore, please install ffmpeg and enable support for Additional File Formats in the Settings tab.";
-                                    txt = "Your Alexa device reported an error streaming the current track (" + dispMI + ").\n\nThe error code was: " + req4.ErrorCode + "\nThe detailed message was: " + req4.ErrorMessage + ".\n\nThe track is encoded using " + mi4.Codec + " which most Alexa devices cannot decode natively, therefore, please install ffmpeg and enable support for Additional File Formats in the Settings tab.";
+                                    msg = "Alexa reported an error streaming the track " + updateMediaItem.Title + " - " + playbackUpdate.ErrorCode + ".  The track is encoded using " + updateMediaItem.Codec + " which most Alexa devices cannot decode natively, therefore, please install ffmpeg and enable support for Additional File Formats in the Settings tab.";
+                                    txt = "Your Alexa device reported an error streaming the current track (" + trackDisplayName + ").\n\nThe error code was: " + playbackUpdate.ErrorCode + "\nThe detailed message was: " + playbackUpdate.ErrorMessage + ".\n\nThe track is encoded using " + updateMediaItem.Codec + " which most Alexa devices cannot decode natively, therefore, please install ffmpeg and enable support for Additional File Formats in the Settings tab.";
                                 }
                                 else
                                 {
-                                    msg = "Alexa reported an error streaming the track " + (mi4 == null ? dispMI : mi4.Title) + " - " + req4.ErrorCode + ".  If this happens on every track, please check your computer firewall settings or <a href='/index.html#!/faq'>review our FAQ</a>.";
-                                    txt = "Your Alexa device reported an error streaming the current track (" + dispMI + ").\n\nThe error code was: " + req4.ErrorCode + "\nThe detailed message was: " + req4.ErrorMessage + ".\n\nIf this happens on every track, please check your computer firewall settings or <a href='/index.html#!/faq'>review our FAQ</a>.";
+                                    msg = "Alexa reported an error streaming the track " + (updateMediaItem == null ? trackDisplayName : updateMediaItem.Title) + " - " + playbackUpdate.ErrorCode + ".  If this happens on every track, please check your computer firewall settings or <a href='/index.html#!/faq'>review our FAQ</a>.";
+                                    txt = "Your Alexa device reported an error streaming the current track (" + trackDisplayName + ").\n\nThe error code was: " + playbackUpdate.ErrorCode + "\nThe detailed message was: " + playbackUpdate.ErrorMessage + ".\n\nIf this happens on every track, please check your computer firewall settings or <a href='/index.html#!/faq'>review our FAQ</a>.";
                                 }
 
 
@@ -481,29 +481,29 @@ namespace MyMediaEchoService
 
                             case PushMessageNotifyPlaybackUpdateRequest.NotifyTypes.PlaybackPaused:
                             case PushMessageNotifyPlaybackUpdateRequest.NotifyTypes.PlaybackStopped:
-                                Bookmark bm4 = null;
+                                Bookmark pausedBookmark = null;
 
-                                var src = Program.ServiceAgent.AlexaDeviceManager.Get(req4.DeviceID);
-                                // src comes from the registration above. Its NowPlayingInfo holds
+                                var pausedDevice = Program.ServiceAgent.AlexaDeviceManager.Get(playbackUpdate.DeviceID);
+                                // pausedDevice comes from the registration above. Its NowPlayingInfo holds
                                 // whatever the last PlaybackStarted stored.
-                                Logger.Log("Received " + req4.NotifyType.ToString() + " for media item id " + src.NowPlayingInfo.MediaItemId);
+                                Logger.Log("Received " + playbackUpdate.NotifyType.ToString() + " for media item id " + pausedDevice.NowPlayingInfo.MediaItemId);
 
-                                var p1 = Program.ServiceAgent.LibraryPlaylistMediaItems.Keys.SingleOrDefault(x => x.ID == req4.PlaylistID);
+                                var pausedPlaylist = Program.ServiceAgent.LibraryPlaylistMediaItems.Keys.SingleOrDefault(x => x.ID == playbackUpdate.PlaylistID);
 
-                                if (p1 != null)
+                                if (pausedPlaylist != null)
                                 {
                                     // Bookmarks for ordinary playlists are keyed by the playlist's
                                     // SearchHash. Only bookmarks that already exist are updated;
                                     // none are created here.
-                                    bm4 = BookmarkController.GetBookmark(p1.SearchHash);
+                                    pausedBookmark = BookmarkController.GetBookmark(pausedPlaylist.SearchHash);
 
-                                    if (bm4 != null)
+                                    if (pausedBookmark != null)
                                     {
-                                        Logger.Log("Updating bookmark " + bm4.ID + " with current position of " + req4.Offset);
-                                        bm4.CurrentPosition = req4.Offset;
-                                        bm4.CurrentMediaItemID = req4.MediaItemID;
-                                        bm4.LastUsed = DateTime.Now;
-                                        BookmarkController.UpdateBookmark(bm4);
+                                        Logger.Log("Updating bookmark " + pausedBookmark.ID + " with current position of " + playbackUpdate.Offset);
+                                        pausedBookmark.CurrentPosition = playbackUpdate.Offset;
+                                        pausedBookmark.CurrentMediaItemID = playbackUpdate.MediaItemID;
+                                        pausedBookmark.LastUsed = DateTime.Now;
+                                        BookmarkController.UpdateBookmark(pausedBookmark);
                                     }
 
                                 }
@@ -512,33 +512,33 @@ namespace MyMediaEchoService
                                 // Reference equality: only the exact LastPlaylist instance updates
                                 // the SPECIAL_LAST bookmark. This is the bookmark that the
                                 // SPECIAL_LAST request branch reattaches.
-                                if (p1 != null && p1 == Program.ServiceAgent.LastPlaylist)
+                                if (pausedPlaylist != null && pausedPlaylist == Program.ServiceAgent.LastPlaylist)
                                 {
 
                                     var add = false;
-                                    bm4 = BookmarkController.GetBookmark("SPECIAL_LAST");
-                                    if (bm4 == null)
+                                    pausedBookmark = BookmarkController.GetBookmark("SPECIAL_LAST");
+                                    if (pausedBookmark == null)
                                     {
-                                        bm4 = new Bookmark();
-                                        bm4.SearchHash = "SPECIAL_LAST";
+                                        pausedBookmark = new Bookmark();
+                                        pausedBookmark.SearchHash = "SPECIAL_LAST";
                                         add = true;
                                     }
 
                                     // For a new bookmark, the logged ID is whatever a fresh
                                     // Bookmark holds before AddBookmark runs.
-                                    Logger.Log("Updating bookmark " + bm4.ID + " with current position of " + req4.Offset);
-                                    bm4.CurrentPosition = req4.Offset;
-                                    bm4.CurrentMediaItemID = req4.MediaItemID;
-                                    bm4.LastUsed = DateTime.Now;
+                                    Logger.Log("Updating bookmark " + pausedBookmark.ID + " with current position of " + playbackUpdate.Offset);
+                                    pausedBookmark.CurrentPosition = playbackUpdate.Offset;
+                                    pausedBookmark.CurrentMediaItemID = playbackUpdate.MediaItemID;
+                                    pausedBookmark.LastUsed = DateTime.Now;
 
 
                                     if (add)
                                     {
-                                        BookmarkController.AddBookmark(bm4);
+                                        BookmarkController.AddBookmark(pausedBookmark);
                                     }
                                     else
                                     {
-                                        BookmarkController.UpdateBookmark(bm4);
+                                        BookmarkController.UpdateBookmark(pausedBookmark);
                                     }
                                 }                                
                                 break;
@@ -546,20 +546,20 @@ namespace MyMediaEchoService
                             case PushMessageNotifyPlaybackUpdateRequest.NotifyTypes.PlaybackStarted:
                                 TrackPlaySuccesses++;
 
-                                var p3 = Program.ServiceAgent.AlexaDeviceManager.Get(req4.DeviceID);
-                                p3.NowPlayingInfo.PlaylistName = pl4 == null ? null : pl4.Name;
-                                p3.NowPlayingInfo.MediaItem = mi4;
-                                p3.NowPlayingInfo.MediaItemId = req4.MediaItemID;
-                                p3.NowPlayingInfo.PlaylistMediaItemId = req4.MediaPlaylistItemID;
-                                p3.NowPlayingInfo.PlaylistId = req4.PlaylistID;
-                                p3.NowPlayingInfo.Offset = req4.Offset;
+                                var startedDevice = Program.ServiceAgent.AlexaDeviceManager.Get(playbackUpdate.DeviceID);
+                                startedDevice.NowPlayingInfo.PlaylistName = updatePlaylist == null ? null : updatePlaylist.Name;
+                                startedDevice.NowPlayingInfo.MediaItem = updateMediaItem;
+                                startedDevice.NowPlayingInfo.MediaItemId = playbackUpdate.MediaItemID;
+                                startedDevice.NowPlayingInfo.PlaylistMediaItemId = playbackUpdate.MediaPlaylistItemID;
+                                startedDevice.NowPlayingInfo.PlaylistId = playbackUpdate.PlaylistID;
+                                startedDevice.NowPlayingInfo.Offset = playbackUpdate.Offset;
 
                                 // A track that is not in the index gets no message.
-                                var m = mi4 == null ? null : new Message(Message.Contexts.Streaming, Message.MessageTypes.Information, "Streaming the track " + p3.NowPlayingInfo.MediaItem.Title + " by " + p3.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + p3.Name + "'", "My Media for Alexa has started streaming the track " + p3.NowPlayingInfo.MediaItem.Title + " by " + p3.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + p3.Name + "'.\n\nThe filename was: " + p3.NowPlayingInfo.MediaItem.FileName);
+                                var startedMessage = updateMediaItem == null ? null : new Message(Message.Contexts.Streaming, Message.MessageTypes.Information, "Streaming the track " + startedDevice.NowPlayingInfo.MediaItem.Title + " by " + startedDevice.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + startedDevice.Name + "'", "My Media for Alexa has started streaming the track " + startedDevice.NowPlayingInfo.MediaItem.Title + " by " + startedDevice.NowPlayingInfo.MediaItem.ContributingArtists + " to '" + startedDevice.Name + "'.\n\nThe filename was: " + startedDevice.NowPlayingInfo.MediaItem.FileName);
 
                                 // The same create-or-update pattern for SPECIAL_LAST as in the
                                 // pause/stop case.
-                                if (pl4 != null && pl4 == Program.ServiceAgent.LastPlaylist)
+                                if (updatePlaylist != null && updatePlaylist == Program.ServiceAgent.LastPlaylist)
                                 {
                                     var add = false;
                                     var bm = BookmarkController.GetBookmark("SPECIAL_LAST");
@@ -570,9 +570,9 @@ namespace MyMediaEchoService
                                         add = true;
                                     }
 
-                                    Logger.Log("Updating bookmark " + bm.ID + " with current position of " + req4.Offset);
-                                    bm.CurrentPosition = req4.Offset;
-                                    bm.CurrentMediaItemID = req4.MediaItemID;
+                                    Logger.Log("Updating bookmark " + bm.ID + " with current position of " + playbackUpdate.Offset);
+                                    bm.CurrentPosition = playbackUpdate.Offset;
+                                    bm.CurrentMediaItemID = playbackUpdate.MediaItemID;
                                     bm.LastUsed = DateTime.Now;
 
                                     if (add)
@@ -593,8 +593,8 @@ namespace MyMediaEchoService
                                     }));
 
 
-                                if (m != null)
-                                    MessageController.AddMessage(m);
+                                if (startedMessage != null)
+                                    MessageController.AddMessage(startedMessage);
 
                                 // Status 0 moves to 1 after more than 10 successes with fewer than
                                 // 3 failures. Status 1 moves back to 0 once failures exceed 10.
@@ -621,79 +621,79 @@ namespace MyMediaEchoService
                         break;
 
                     case PushMessageType.GetPlaylistItemRequest:
-                        var req2 = msgBase as PushMessageGetPlaylistItemRequest;
+                        var itemRequest = msgBase as PushMessageGetPlaylistItemRequest;
 
-                        Logger.Log("PlaylistItem request was for : PlaylistId:" + req2.PlaylistId + ", PreviousMedaiItemId:" + req2.PreviousPlaylistMediaItem + ", TrackRequest:" + req2.TrackRequest);
+                        Logger.Log("PlaylistItem request was for : PlaylistId:" + itemRequest.PlaylistId + ", PreviousMedaiItemId:" + itemRequest.PreviousPlaylistMediaItem + ", TrackRequest:" + itemRequest.TrackRequest);
 
-                        var resp2 = new PushMessageGetPlaylistItemResponse();
-                        resp2.TransactionID = msgBase.TransactionID;
-                        resp2.MessageType = PushMessageType.GetPlaylistItemResponse;
+                        var itemResponse = new PushMessageGetPlaylistItemResponse();
+                        itemResponse.TransactionID = msgBase.TransactionID;
+                        itemResponse.MessageType = PushMessageType.GetPlaylistItemResponse;
                        
-                        var pmi1 = Program.ServiceAgent.GetPlaylistMediaItem(req2.PlaylistId, req2.PreviousPlaylistMediaItem, req2.TrackRequest, req2.Loop, req2.Shuffle);
-                        Logger.Log("Got playlistmediaitem - " + (pmi1 == null ? "NULL" : pmi1.ID.ToString()));
+                        var itemPlaylistItem = Program.ServiceAgent.GetPlaylistMediaItem(itemRequest.PlaylistId, itemRequest.PreviousPlaylistMediaItem, itemRequest.TrackRequest, itemRequest.Loop, itemRequest.Shuffle);
+                        Logger.Log("Got playlistmediaitem - " + (itemPlaylistItem == null ? "NULL" : itemPlaylistItem.ID.ToString()));
                         
                         // A null item means there is no next or previous track for this request,
                         // and NotFound is sent.
-                        if (pmi1 != null)
+                        if (itemPlaylistItem != null)
                         {
-                            MediaItem mi1 = null;
+                            MediaItem itemMediaItem = null;
                             lock (Program.ServiceAgent.LuceneManager.SharedIndexSearcherLock)
                             {
-                                mi1 = Program.ServiceAgent.LuceneManager.GetMediaItem(pmi1.MediaItemID);
+                                itemMediaItem = Program.ServiceAgent.LuceneManager.GetMediaItem(itemPlaylistItem.MediaItemID);
                             }
 
-                            Logger.Log("Searched for " + pmi1.MediaItemID + ", Got media item - " + (mi1 == null ? "NULL" : mi1.ID.ToString()));
+                            Logger.Log("Searched for " + itemPlaylistItem.MediaItemID + ", Got media item - " + (itemMediaItem == null ? "NULL" : itemMediaItem.ID.ToString()));
 
                             // A track missing from the index is NotFound. A missing local file is
                             // reported both to the user message list and to the caller, while web
                             // streams skip the existence check.
-                            if (mi1 == null)
+                            if (itemMediaItem == null)
                             {
-                                resp2.ResponseCode = System.Net.HttpStatusCode.NotFound;
+                                itemResponse.ResponseCode = System.Net.HttpStatusCode.NotFound;
                             }
-                            else if (!File.Exists(mi1.FileName) && !Program.ServiceAgent.IsWebStream(mi1.FileName))
+                            else if (!File.Exists(itemMediaItem.FileName) && !Program.ServiceAgent.IsWebStream(itemMediaItem.FileName))
                             {
-                                MessageController.AddMessage(new Message(Message.Contexts.Streaming, Message.MessageTypes.Error, "Could not play " + mi1.FileName + " as file not found", "My Media for Alexa could not play the track " + mi1.FileName + " as it was not found.  If this is a NAS or removeable drive, is the drive still connected / contactable?", 13));
-                                resp2.ResponseCode = System.Net.HttpStatusCode.NotFound;
+                                MessageController.AddMessage(new Message(Message.Contexts.Streaming, Message.MessageTypes.Error, "Could not play " + itemMediaItem.FileName + " as file not found", "My Media for Alexa could not play the track " + itemMediaItem.FileName + " as it was not found.  If this is a NAS or removeable drive, is the drive still connected / contactable?", 13));
+                                itemResponse.ResponseCode = System.Net.HttpStatusCode.NotFound;
                             }
                             else
                             {
-                                if (!Program.ServiceAgent.IsWebStream(mi1.FileName))
+                                if (!Program.ServiceAgent.IsWebStream(itemMediaItem.FileName))
                                 {
                                     // Preloading or starting transcoding runs in the background,
                                     // so the device gets its answer without waiting for the file
                                     // to be read.
                                     ExtensionMethods.Forget(Task.Run(async () =>
                                     {
-                                        if (!Program.ServiceAgent.FileRequiresTranscoding(mi1))
+                                        if (!Program.ServiceAgent.FileRequiresTranscoding(itemMediaItem))
                                         {
-                                            Logger.Log("Preloading " + mi1.FileName);
-                                            await Program.ServiceAgent.PreloadFile(mi1.FileName);
+                                            Logger.Log("Preloading " + itemMediaItem.FileName);
+                                            await Program.ServiceAgent.PreloadFile(itemMediaItem.FileName);
                                         }
                                         else
                                         {
-                                            Logger.Log("Initiating transcoding for " + mi1.FileName);
-                                            await FFmpegTranscoder.CreateTranscodeStream(mi1.FileName, true);
+                                            Logger.Log("Initiating transcoding for " + itemMediaItem.FileName);
+                                            await FFmpegTranscoder.CreateTranscodeStream(itemMediaItem.FileName, true);
                                         }
                                     }));
 
-                                    if (req2.SendImages && DynamicConfigurationManager.DynamicConfiguration.SendAlbumArt == 1)
+                                    if (itemRequest.SendImages && DynamicConfigurationManager.DynamicConfiguration.SendAlbumArt == 1)
                                     {
                                         try
                                         {
                                             // Artwork is cached per checksum at a size of 720. The
                                             // same size is passed to MediaItemFromFile below, so
                                             // that call can fill this cache entry.
-                                            var filename = ImageCache.GetImageFilename(mi1.CheckSum, 720);
+                                            var filename = ImageCache.GetImageFilename(itemMediaItem.CheckSum, 720);
                                             var bRetrieveWorked = true;
                                             if (!File.Exists(filename))
                                             {
                                                 // Image hasn't been cached yet so don't wait more than 2s to retrieve it...
                                                 Logger.Log("Generating artwork as we can't find it...");
-                                                var ts = 2000;
-                                                var t = Task.Run(async () =>
+                                                var artworkTimeoutMs = 2000;
+                                                var artworkTask = Task.Run(async () =>
                                                     {
-                                                        Program.ServiceAgent.MediaItemFromFile(mi1.FileName, mi1.CheckSum, new int[] { 720 }, false);
+                                                        Program.ServiceAgent.MediaItemFromFile(itemMediaItem.FileName, itemMediaItem.CheckSum, new int[] { 720 }, false);
                                                         // Return but on a different thread so the main proc isn't blocked
                                                         await Task.Yield();
                                                     });
@@ -702,8 +702,8 @@ namespace MyMediaEchoService
                                                 // task keeps running and may fill the cache for a
                                                 // later request, but this response is sent without
                                                 // an image.
-                                                var task = await Task.WhenAny(t, Task.Delay(ts));
-                                                if (task == t)
+                                                var firstFinished = await Task.WhenAny(artworkTask, Task.Delay(artworkTimeoutMs));
+                                                if (firstFinished == artworkTask)
                                                 {
                                                     Logger.Log("Image generation was within timeout threshold");
                                                 }
@@ -720,7 +720,7 @@ namespace MyMediaEchoService
                                                 // The file is checked again because generation can
                                                 // finish without producing an image.
                                                 if (File.Exists(filename))
-                                                    resp2.SmallImage = File.ReadAllBytes(filename);
+                                                    itemResponse.SmallImage = File.ReadAllBytes(filename);
                                             }
                                         }
                                         catch (Exception ex)
@@ -733,154 +733,154 @@ namespace MyMediaEchoService
 
                                 }
 
-                                resp2.PlaylistMediaItem = pmi1;
-                                resp2.MediaItem = mi1;
+                                itemResponse.PlaylistMediaItem = itemPlaylistItem;
+                                itemResponse.MediaItem = itemMediaItem;
 
-                                resp2.ResponseCode = System.Net.HttpStatusCode.OK;
+                                itemResponse.ResponseCode = System.Net.HttpStatusCode.OK;
                             }
                         }
                         else
                         {
-                            resp2.ResponseCode = System.Net.HttpStatusCode.NotFound;
+                            itemResponse.ResponseCode = System.Net.HttpStatusCode.NotFound;
                         }
 
 
                         Logger.Log("Serializing response...");
-                        var s2 = JsonConvert.SerializeObject(resp2);
+                        var itemJson = JsonConvert.SerializeObject(itemResponse);
 
-                        Logger.Log("Sending response: " + s2);
-                        Logger.Log("Sending response (length): " + s2.Length);
+                        Logger.Log("Sending response: " + itemJson);
+                        Logger.Log("Sending response (length): " + itemJson.Length);
 
-                        ws.Send(s2);
+                        ws.Send(itemJson);
                         break;
 
                     case PushMessageType.PushMediaItemRequest:
-                        var req3 = msgBase as PushMessagePushMediaItemRequest;
+                        var pushRequest = msgBase as PushMessagePushMediaItemRequest;
 
-                        Logger.Log("Push Media Request for : mediaitemid :" + req3.MediaItemID);
+                        Logger.Log("Push Media Request for : mediaitemid :" + pushRequest.MediaItemID);
                             
                         // This request is fire-and-forget and sends no response over the socket.
-                        Program.ServiceAgent.PushMediaClient.PushMediaAsync(req3.MediaItemID);
+                        Program.ServiceAgent.PushMediaClient.PushMediaAsync(pushRequest.MediaItemID);
 
                         break;
 
                     case PushMessageType.GetMediaItemInfoRequest:
-                        var req6 = msgBase as PushMessageGetMediaItemInfoRequest;
+                        var infoRequest = msgBase as PushMessageGetMediaItemInfoRequest;
 
-                        Logger.Log("Getting Playlist Media Item Info Request for : playlistmediaitemid :" + req6.PlaylistMediaItemID);
+                        Logger.Log("Getting Playlist Media Item Info Request for : playlistmediaitemid :" + infoRequest.PlaylistMediaItemID);
 
                         // An unknown item has no media item and is answered NotFound.
-                        var pmi2 = Program.ServiceAgent.GetPlaylistMediaItem(req6.PlaylistID, req6.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
+                        var infoPlaylistItem = Program.ServiceAgent.GetPlaylistMediaItem(infoRequest.PlaylistID, infoRequest.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false);
 
-                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + (pmi2 == null ? "NULL" : pmi2.MediaItemID.ToString()));
+                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + (infoPlaylistItem == null ? "NULL" : infoPlaylistItem.MediaItemID.ToString()));
 
-                        var mi2 = pmi2 == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(pmi2.MediaItemID);
-                        Logger.Log("Got media item - " + (mi2 == null ? "NULL" : mi2.ID.ToString()));
+                        var infoMediaItem = infoPlaylistItem == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(infoPlaylistItem.MediaItemID);
+                        Logger.Log("Got media item - " + (infoMediaItem == null ? "NULL" : infoMediaItem.ID.ToString()));
 
-                        var resp6 = new PushMessageGetMediaItemInfoResponse { MessageType = PushMessageType.GetMediaItemInfoResponse, TransactionID = msgBase.TransactionID, MediaItem = mi2 };
-                        resp6.ResponseCode = mi2 == null ? System.Net.HttpStatusCode.NotFound : System.Net.HttpStatusCode.OK;
+                        var infoResponse = new PushMessageGetMediaItemInfoResponse { MessageType = PushMessageType.GetMediaItemInfoResponse, TransactionID = msgBase.TransactionID, MediaItem = infoMediaItem };
+                        infoResponse.ResponseCode = infoMediaItem == null ? System.Net.HttpStatusCode.NotFound : System.Net.HttpStatusCode.OK;
 
                         Logger.Log("Serializing response...");
-                        var s6 = JsonConvert.SerializeObject(resp6);
+                        var infoJson = JsonConvert.SerializeObject(infoResponse);
 
-                        Logger.Log("Sending response: " + s6);
-                        ws.Send(s6);
+                        Logger.Log("Sending response: " + infoJson);
+                        ws.Send(infoJson);
                         break;
 
                     case PushMessageType.AddMediaItemToPlaylistRequest:
-                        var req7 = msgBase as PushMessageAddMediaItemToPlaylistRequest;
+                        var addRequest = msgBase as PushMessageAddMediaItemToPlaylistRequest;
 
-                        Logger.Log("Add Track to Playlist - Playlist Media Item Info Request for : playlistmediaitemid :" + req7.PlaylistMediaItemID);
+                        Logger.Log("Add Track to Playlist - Playlist Media Item Info Request for : playlistmediaitemid :" + addRequest.PlaylistMediaItemID);
 
                         // The destination is looked up by name among MyMedia playlists only,
                         // without shuffle.
-                        var pl7 = Program.ServiceAgent.SearchPlaylists(Playlist.PlaylistType.MyMedia, req7.DestinationPlaylist, false, false);
+                        var destinationPlaylist = Program.ServiceAgent.SearchPlaylists(Playlist.PlaylistType.MyMedia, addRequest.DestinationPlaylist, false, false);
 
-                        var resp7 = new PushMessageAddMediaItemToPlaylistResponse();
-                        resp7.MessageType = PushMessageType.AddMediaItemToPlaylistResponse;
-                        resp7.TransactionID = msgBase.TransactionID;
+                        var addResponse = new PushMessageAddMediaItemToPlaylistResponse();
+                        addResponse.MessageType = PushMessageType.AddMediaItemToPlaylistResponse;
+                        addResponse.TransactionID = msgBase.TransactionID;
 
-                        if (pl7 == null)
+                        if (destinationPlaylist == null)
                         {
                             Logger.Log("No playlist found");
-                            resp7.ResponseCode = System.Net.HttpStatusCode.NotFound;                            
+                            addResponse.ResponseCode = System.Net.HttpStatusCode.NotFound;                            
                         }
                         else
                         {
-                            Logger.Log("Playlist found - " + pl7.ID + " - " + pl7.Name);
+                            Logger.Log("Playlist found - " + destinationPlaylist.ID + " - " + destinationPlaylist.Name);
 
                             // A missing item fails inside the try and is answered BadRequest.
-                            var pmi7 = Program.ServiceAgent.GetPlaylistMediaItem(req7.PlaylistID, req7.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
+                            var addPlaylistItem = Program.ServiceAgent.GetPlaylistMediaItem(addRequest.PlaylistID, addRequest.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false);
 
-                            Logger.Log("Get Media Item Info Request for : mediaitemid :" + (pmi7 == null ? "NULL" : pmi7.MediaItemID.ToString()));
+                            Logger.Log("Get Media Item Info Request for : mediaitemid :" + (addPlaylistItem == null ? "NULL" : addPlaylistItem.MediaItemID.ToString()));
 
-                            var mi7 = pmi7 == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(pmi7.MediaItemID);
-                            Logger.Log("Got media item - " + (mi7 == null ? "NULL" : mi7.ID.ToString()));
+                            var addMediaItem = addPlaylistItem == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(addPlaylistItem.MediaItemID);
+                            Logger.Log("Got media item - " + (addMediaItem == null ? "NULL" : addMediaItem.ID.ToString()));
 
                             try
                             {
-                                Logger.Log("Adding track " + mi7.ID + " to playlist " + pl7.ID);
-                                Program.ServiceAgent.AddTracksToPlaylist(pl7.ID, new List<string>() { mi7.ID.ToString() });
-                                resp7.ResponseCode = System.Net.HttpStatusCode.OK;
+                                Logger.Log("Adding track " + addMediaItem.ID + " to playlist " + destinationPlaylist.ID);
+                                Program.ServiceAgent.AddTracksToPlaylist(destinationPlaylist.ID, new List<string>() { addMediaItem.ID.ToString() });
+                                addResponse.ResponseCode = System.Net.HttpStatusCode.OK;
                                 Logger.Log("Added track ok");
                             }
                             catch (Exception ex)
                             {
                                 Logger.Log("Error adding playlist - " + ex.ToString());
-                                resp7.ResponseCode = System.Net.HttpStatusCode.BadRequest;
+                                addResponse.ResponseCode = System.Net.HttpStatusCode.BadRequest;
                             }
 
                         }
 
 
                         Logger.Log("Serializing response...");
-                        var s7 = JsonConvert.SerializeObject(resp7);
+                        var addJson = JsonConvert.SerializeObject(addResponse);
 
-                        Logger.Log("Sending response: " + s7);
-                        ws.Send(s7);
+                        Logger.Log("Sending response: " + addJson);
+                        ws.Send(addJson);
                         break;
 
                     case PushMessageType.IgnoreMediaItemRequest:
 
-                        var req8 = msgBase as PushMessageIgnoreMediaItemRequest;
+                        var ignoreRequest = msgBase as PushMessageIgnoreMediaItemRequest;
 
-                        Logger.Log("Ignore Media Item - Playlist Media Item Info Request for : playlistmediaitemid :" + req8.PlaylistMediaItemID);
+                        Logger.Log("Ignore Media Item - Playlist Media Item Info Request for : playlistmediaitemid :" + ignoreRequest.PlaylistMediaItemID);
 
-                        var resp8 = new PushMessageIgnoreMediaItemResponse();
+                        var ignoreResponse = new PushMessageIgnoreMediaItemResponse();
 
-                        resp8.MessageType = PushMessageType.IgnoreMediaItemResponse;
-                        resp8.TransactionID = msgBase.TransactionID;
+                        ignoreResponse.MessageType = PushMessageType.IgnoreMediaItemResponse;
+                        ignoreResponse.TransactionID = msgBase.TransactionID;
 
                         // This is the same lookup chain as above. A missing item fails inside the
                         // try and is answered BadRequest.
-                        var pmi8 = Program.ServiceAgent.GetPlaylistMediaItem(req8.PlaylistID, req8.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false) as PlaylistMediaItem;
+                        var ignorePlaylistItem = Program.ServiceAgent.GetPlaylistMediaItem(ignoreRequest.PlaylistID, ignoreRequest.PlaylistMediaItemID, PushMessageGetPlaylistItemRequest.TrackRequestTypes.CurrentTrack, false, false);
 
-                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + (pmi8 == null ? "NULL" : pmi8.MediaItemID.ToString()));
+                        Logger.Log("Get Media Item Info Request for : mediaitemid :" + (ignorePlaylistItem == null ? "NULL" : ignorePlaylistItem.MediaItemID.ToString()));
 
-                        var mi8 = pmi8 == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(pmi8.MediaItemID);
-                        Logger.Log("Got media item - " + (mi8 == null ? "NULL" : mi8.ID.ToString()));
+                        var ignoreMediaItem = ignorePlaylistItem == null ? null : Program.ServiceAgent.LuceneManager.GetMediaItem(ignorePlaylistItem.MediaItemID);
+                        Logger.Log("Got media item - " + (ignoreMediaItem == null ? "NULL" : ignoreMediaItem.ID.ToString()));
 
                         try
                         {
-                            Logger.Log("Ignoring track " + mi8.ID);
+                            Logger.Log("Ignoring track " + ignoreMediaItem.ID);
                             // The item is hidden rather than deleted. The true argument selects
                             // hiding, not unhiding.
-                            Program.ServiceAgent.HideUnHideMediaItems(true, new List<Guid>() { mi8.ID });
-                            resp8.ResponseCode = System.Net.HttpStatusCode.OK;
+                            Program.ServiceAgent.HideUnHideMediaItems(true, new List<Guid>() { ignoreMediaItem.ID });
+                            ignoreResponse.ResponseCode = System.Net.HttpStatusCode.OK;
                             Logger.Log("Ignored track ok");
                         }
                         catch (Exception ex)
                         {
                             Logger.Log("Error adding playlist - " + ex.ToString());
-                            resp8.ResponseCode = System.Net.HttpStatusCode.BadRequest;
+                            ignoreResponse.ResponseCode = System.Net.HttpStatusCode.BadRequest;
                         }
 
 
                         Logger.Log("Serializing response...");
-                        var s8 = JsonConvert.SerializeObject(resp8);
+                        var ignoreJson = JsonConvert.SerializeObject(ignoreResponse);
 
-                        Logger.Log("Sending response: " + s8);
-                        ws.Send(s8);
+                        Logger.Log("Sending response: " + ignoreJson);
+                        ws.Send(ignoreJson);
                         break;
 
 

@@ -23,7 +23,6 @@ namespace MyMediaEchoService
             }
         }
 
-        static HttpClient _client = null;
         /// <summary>
         /// Seconds before expiry at which a new token is fetched. For example, with expires_in
         /// 3600, the cached token is reused for 3480 seconds after it was received.
@@ -35,7 +34,7 @@ namespace MyMediaEchoService
         /// A zero timestamp together with a null token forces a trade on the next call.
         /// </summary>
         static DateTime lastAccessTokenTimeStamp = new DateTime(0, DateTimeKind.Utc);
-        static SemaphoreSlim _amazonToken = new SemaphoreSlim(1);
+        static SemaphoreSlim _semaphoreAccessToken = new SemaphoreSlim(1);
 
         static HttpClient client
         {
@@ -62,7 +61,7 @@ namespace MyMediaEchoService
         {
             Logger.Log("Expiring access token.");
             // Taken so that a RetrieveAccessToken in progress never reads the cleared token.
-            _amazonToken.Wait();
+            _semaphoreAccessToken.Wait();
             try
             {
                 lastAccessToken = null;
@@ -70,7 +69,7 @@ namespace MyMediaEchoService
             }
             finally
             {
-                _amazonToken.Release();
+                _semaphoreAccessToken.Release();
             }
         }
 
@@ -79,7 +78,7 @@ namespace MyMediaEchoService
             // Only one caller can trade at a time, so concurrent callers never send the same
             // refresh token twice. Wait blocks the calling thread. Release in finally runs on
             // every path, including the throws.
-            _amazonToken.Wait();
+            _semaphoreAccessToken.Wait();
 
             try
             {
@@ -107,17 +106,17 @@ namespace MyMediaEchoService
                     {
                         response.EnsureSuccessStatusCode();
 
-                        var dataObjects = await response.Content.ReadAsAsync<AccessToken>();
+                        var newAccessToken = await response.Content.ReadAsAsync<AccessToken>();
 
                         // The server returns a replacement refresh token, which is stored so that
                         // the next trade uses it.
-                        RefreshTokenRepository.Store(dataObjects.refresh_token); //store the new one
-                        lastAccessToken = dataObjects;
+                        RefreshTokenRepository.Store(newAccessToken.refresh_token); //store the new one
+                        lastAccessToken = newAccessToken;
                         lastAccessTokenTimeStamp = DateTime.Now;
 
-                        Logger.Log("A new Amazon refresh token has been received - it will expire in " + dataObjects.expires_in + " seconds");
+                        Logger.Log("A new Amazon refresh token has been received - it will expire in " + newAccessToken.expires_in + " seconds");
 
-                        return dataObjects.access_token;
+                        return newAccessToken.access_token;
                     }
                 }
                 else
@@ -127,7 +126,7 @@ namespace MyMediaEchoService
             }
             finally
             {
-                _amazonToken.Release();
+                _semaphoreAccessToken.Release();
             }
         }
 
