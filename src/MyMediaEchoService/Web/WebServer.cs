@@ -25,7 +25,7 @@ namespace MyMediaEchoService.Web
     public class WebServer
     {
         private readonly HttpListener _listener = new HttpListener();
-        private DateTime _sourceBuildDate = DateTime.Now;
+        private DateTime _serverStartTime = DateTime.Now;
         private List<string> _lastKnownUserAgents = new List<string>();
         public List<string> RememberedKnownUserAgents { get => _lastKnownUserAgents; }
         private bool _fShuttingDown = false;
@@ -182,10 +182,10 @@ namespace MyMediaEchoService.Web
                 Logger.Log("CurrentRequests Count = " + currentRequests.Count);
             }
 
-            bool fServerStarted = false;
+            bool deleteFileWhenDone = false;
             int id = Interlocked.Increment(ref GlobalRequestID);
             RequestMode requestMode = RequestMode.Download;
-            string requestType = "";
+            string cacheKey = "";
             AlexaDeviceType alexaDevice = AlexaDeviceType.Generic;
             string ipAddress = "";
 
@@ -194,8 +194,8 @@ namespace MyMediaEchoService.Web
             long totalMs = 0;
             long contentLength = 0;
 
-            Stream fileStreamOrCompressed = null;
-            Stream fileStreamUncompressed = null;
+            Stream sourceStream = null;
+            Stream responseStream = null;
             FFmpegTranscoder.TranscodeStreamInstance tsi = null;
             bool fDebugLogging = true;
             long totalLen = long.MaxValue;
@@ -315,7 +315,7 @@ namespace MyMediaEchoService.Web
                         encryptedToken = ctx.Request.QueryString["token"];
                         Logger.Log("WebServer::DoRequest - received a token - " + encryptedToken + ", looking it up now...");
 
-                        string userID = await AmazonLoginManager.Login();
+                        await AmazonLoginManager.Login();
 
                         using (HttpResponseMessage response = await HttpClientFactory.GetMyMediaClient().GetAsync("api/playtoken/" + encryptedToken))
                         {
@@ -416,7 +416,7 @@ namespace MyMediaEchoService.Web
                             ctx.Response.AddHeader("Content-Disposition", "inline; filename = \"" + fileInfo.Name + "\"");
 
                             // delete temp file at end
-                            fServerStarted = true;
+                            deleteFileWhenDone = true;
 
                             Logger.Log("Done.");
 
@@ -437,7 +437,7 @@ namespace MyMediaEchoService.Web
                             ctx.Response.AddHeader("Content-Disposition", "inline; filename = \"" + fileInfo.Name + "\"");
 
                             // delete temp file at end
-                            fServerStarted = true;
+                            deleteFileWhenDone = true;
 
                             Logger.Log("Done.");
 
@@ -454,7 +454,7 @@ namespace MyMediaEchoService.Web
                             if (filePath.ToLower() == "index.html")
                                 filePath = "index.html";
 
-                            fileStreamOrCompressed = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist." + filePath);
+                            sourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist." + filePath);
                         }
 
                         // otherwise serve from disk
@@ -503,8 +503,8 @@ namespace MyMediaEchoService.Web
                     }
                     else if (ctx.Request.Url.LocalPath == "/thumbnailplaceholder")
                     {
-                        fileStreamOrCompressed = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist.img.placeholder.png");
-                        requestType = "thumbnailplaceholder";
+                        sourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist.img.placeholder.png");
+                        cacheKey = "thumbnailplaceholder";
                         filePath = "placeholder.png";
                     }
                     else if (ctx.Request.Url.LocalPath == "/thumbnail")
@@ -515,19 +515,18 @@ namespace MyMediaEchoService.Web
 
                         filePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ImageCacheDirectory, ImageCache.SubFolder(checksum), fileName);
 
-                        requestType = fileName;
+                        cacheKey = fileName;
 
                         if (!File.Exists(filePath))
                         {
                             // serve placeholder
-                            fileStreamOrCompressed = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist.img.placeholder.png");
+                            sourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist.img.placeholder.png");
                         }
                     }
                     else if (ctx.Request.Url.LocalPath == "/image")
                     {
                         // cache this 1200xn256 in memory in case requested again
-                        int[] mds = { 1200 };
-                        Program.ServiceAgent.MediaItemFromFile(mediaItem.FileName, mediaItem.CheckSum, mds, false);
+                        Program.ServiceAgent.MediaItemFromFile(mediaItem.FileName, mediaItem.CheckSum, new int[] { 1200 }, false);
 
                         string checksum = Program.ServiceAgent.CalculateChecksumAsHash(mediaItem.CheckSum);
 
@@ -535,12 +534,12 @@ namespace MyMediaEchoService.Web
 
                         filePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ImageCacheDirectory, ImageCache.SubFolder(checksum), fileName);
 
-                        requestType = fileName;
+                        cacheKey = fileName;
 
                         if (!File.Exists(filePath))
                         {
                             // serve placeholder
-                            fileStreamOrCompressed = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist.img.placeholder.png");
+                            sourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist.img.placeholder.png");
                         }
                     }
                     else if (ctx.Request.Url.LocalPath == "/imageblur")
@@ -549,19 +548,19 @@ namespace MyMediaEchoService.Web
 
                         string inFilename = checksum + ".100x100.jpg";
 
-                        filePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ImageCacheDirectory, ImageCache.SubFolder(checksum), checksum + ".100x100.jpg");
+                        filePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ImageCacheDirectory, ImageCache.SubFolder(checksum), inFilename);
 
                         byte[] buffer = null;
 
-                        requestType = inFilename + ".blur";
+                        cacheKey = inFilename + ".blur";
 
                         if (!File.Exists(filePath))
                         {
                             // serve placeholder
-                            fileStreamOrCompressed = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist.img.placeholder.png");
+                            sourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("MyMediaEchoService.MyMediaEchoWebConsole.dist.img.placeholder.png");
                             using (MemoryStream ms = new MemoryStream())
                             {
-                                fileStreamOrCompressed.CopyTo(ms);
+                                sourceStream.CopyTo(ms);
                                 buffer = ms.ToArray();
                             }
                         }
@@ -579,14 +578,14 @@ namespace MyMediaEchoService.Web
                                 darkenAmount = Convert.ToDouble(ctx.Request.QueryString["darken"]);
                             }
 
-                            using (Bitmap superBmp = new Bitmap(srcImage))
+                            using (Bitmap bitmap = new Bitmap(srcImage))
                             {
-                                FastBlur(superBmp, Math.Min(srcImage.Height,srcImage.Width) / 4, darkenAmount);
-                                buffer = superBmp.ToBinary();
+                                FastBlur(bitmap, Math.Min(srcImage.Height,srcImage.Width) / 4, darkenAmount);
+                                buffer = bitmap.ToBinary();
                             }
                         }
 
-                        fileStreamOrCompressed = new MemoryStream(buffer);
+                        sourceStream = new MemoryStream(buffer);
                     }
 
                     Logger.Log("Found - " + filePath);
@@ -608,7 +607,7 @@ namespace MyMediaEchoService.Web
                     Logger.Log("WebServer::Error getting file information 2 for " + filePath);
                 }
 
-                if (fileStreamOrCompressed == null && !fakeFileExists)
+                if (sourceStream == null && !fakeFileExists)
                 {
                     // check file exists before we try to open it
                     if (fi == null || !fi.Exists)
@@ -638,7 +637,7 @@ namespace MyMediaEchoService.Web
                     {
                         // redirect file stream to a transcode stream
                         tsi = await FFmpegTranscoder.CreateTranscodeStream(filePath, false);
-                        fileStreamOrCompressed = tsi.Stream;
+                        sourceStream = tsi.Stream;
                     }
                     else
                     {
@@ -648,16 +647,16 @@ namespace MyMediaEchoService.Web
                             MessageController.AddMessage(new MyMediaEchoWeb.Models.Message(MyMediaEchoWeb.Models.Message.Contexts.Streaming, MyMediaEchoWeb.Models.Message.MessageTypes.Warning, "A device tried to " + mediaItem.FileName + " which needs transcoding", "A device requested to play " + mediaItem.FileName + " however it may require transcoding to play successfully.  If this track doesn't play, please enable 'Additional Audio File Formats' in Settings", MyMediaEchoWeb.Models.Message.Severities.High, false));
                         }
 
-                        fileStreamOrCompressed = File.OpenRead(filePath);
+                        sourceStream = File.OpenRead(filePath);
                     }
                 }
 
                 totalLen = 2684354559L;     // default just for streams - 2684354560 byte 2.5GB length default http response length (used by Sonos). not sent if stream not seekable.
 
                 // if the stream is seekable and any transcoding is complete, use the real length
-                if (!fakeFileExists && fileStreamOrCompressed.CanSeek && (tsi == null || tsi.TranscodeStream.Complete))
+                if (!fakeFileExists && sourceStream.CanSeek && (tsi == null || tsi.TranscodeStream.Complete))
                 {
-                    totalLen = fileStreamOrCompressed.Length;
+                    totalLen = sourceStream.Length;
                 }
                 else
                 {
@@ -724,14 +723,14 @@ namespace MyMediaEchoService.Web
                 }
                 else
                 {
-                    lastModified = _sourceBuildDate;
+                    lastModified = _serverStartTime;
                 }
                 string strLastModified = lastModified.ToString("r");
                 string sEtag = HttpUtility.UrlEncode(fi.Name, Encoding.UTF8) + strLastModified;
 
                 if (ctx.Request.Headers["If-Range"] != null && ctx.Request.Headers["If-Range"].Replace("\"", "") != sEtag)
                 {
-                    ctx.Response.StatusCode = 412;
+                    ctx.Response.StatusCode = (int)HttpStatusCode.PreconditionFailed;
                     return;
                 }
 
@@ -771,14 +770,14 @@ namespace MyMediaEchoService.Web
                 }
 
                 // cacheable requests (images, thumbnails) get cache headers and may be answered as not modified
-                if (requestType != "")
+                if (cacheKey != "")
                 {
                     TimeSpan cacheFor = new TimeSpan(0, 6, 0, 0);   // images are cacheable for six hours
 
-                    if (requestType == "thumbnailplaceholder")
+                    if (cacheKey == "thumbnailplaceholder")
                         cacheFor = new TimeSpan(7, 0, 0, 0);
 
-                    if (CacheAndCheckModified(ctx, requestType, lastModified, true, cacheFor, "private"))
+                    if (CacheAndCheckModified(ctx, cacheKey, lastModified, true, cacheFor, "private"))
                     {
                         return;
                     }
@@ -839,7 +838,7 @@ namespace MyMediaEchoService.Web
                     }
                 }
 
-                fileStreamUncompressed = ctx.Response.OutputStream;
+                responseStream = ctx.Response.OutputStream;
 
                 int lazyloadAdjustment = 0;
 
@@ -848,17 +847,17 @@ namespace MyMediaEchoService.Web
                     Logger.Log("Slow flushing...");
 
                     // slow flush and initial bytes of media file so any transcoding has a chance to warm up
-                    byte[] flacHeader = null;
+                    byte[] headerBytes = null;
                     if (filePath.ToLower().EndsWith(".mp3"))
-                        flacHeader = new byte[3] { (byte)'I', (byte)'D', (byte)'3' };
+                        headerBytes = new byte[3] { (byte)'I', (byte)'D', (byte)'3' };
                     else if (filePath.ToLower().EndsWith(".flac"))
-                        flacHeader = new byte[4] { (byte)'f', (byte)'L', (byte)'a', (byte)'C' };
+                        headerBytes = new byte[4] { (byte)'f', (byte)'L', (byte)'a', (byte)'C' };
 
-                    lazyloadAdjustment = flacHeader.Length;
+                    lazyloadAdjustment = headerBytes.Length;
                     for (int i = 0; i < lazyloadAdjustment; i++)
                     {
-                        fileStreamUncompressed.Write(flacHeader, i, 1);
-                        fileStreamUncompressed.Flush();
+                        responseStream.Write(headerBytes, i, 1);
+                        responseStream.Flush();
 
                         // 10 seconds / 5 * 2 per byte
                         System.Threading.Thread.Sleep(10000 / lazyloadAdjustment);
@@ -867,7 +866,7 @@ namespace MyMediaEchoService.Web
                     Logger.Log("Finished slow flush.");
 
                     if (File.Exists(filePath))
-                        fileStreamOrCompressed = File.OpenRead(filePath);
+                        sourceStream = File.OpenRead(filePath);
                     else
                     {
                         Logger.Log("WebRequest:" + id + " couldn't find item in lazy load mode");
@@ -888,11 +887,11 @@ namespace MyMediaEchoService.Web
                 {
                     int nBytes = 0;
 
-                    using (Stream stream = fileStreamOrCompressed)
+                    using (Stream stream = sourceStream)
                     {
-                        if (from > 0 && fileStreamOrCompressed.CanSeek)
+                        if (from > 0 && sourceStream.CanSeek)
                         {
-                            fileStreamOrCompressed.Seek(from, SeekOrigin.Begin);
+                            sourceStream.Seek(from, SeekOrigin.Begin);
                         }
 
                         long totalBytesWritten = 0;
@@ -903,7 +902,7 @@ namespace MyMediaEchoService.Web
 
                         if (compressResponse)
                         {
-                            gZipEncoder = new GZipStream(fileStreamUncompressed, CompressionMode.Compress);
+                            gZipEncoder = new GZipStream(responseStream, CompressionMode.Compress);
                         }
 
                         if (fakeFileExists)
@@ -912,8 +911,6 @@ namespace MyMediaEchoService.Web
                             totalBytesWritten += nBytes;
                         }
 
-                        int chunks = 0;
-                        var timeThen = DateTime.Now;
                         var chunksThisPeriod = 0;
 
                         while (totalBytesWritten < contentLength && !_fShuttingDown && (tsi == null || (totalBytesWritten < tsi.TranscodeStream.TotalBytes)))
@@ -923,8 +920,6 @@ namespace MyMediaEchoService.Web
 
                             if (DynamicConfigurationManager.DynamicConfiguration.VerboseLogging)
                                 Logger.Log($"WebRequest:{id} - sending {totalBytesWritten} out of {contentLength}");
-
-                            chunks++;
 
                             nBytes = await stream.ReadAsync(buffer, 0, (int)Math.Min(buffer.Length, contentLength - totalBytesWritten));
 
@@ -944,8 +939,6 @@ namespace MyMediaEchoService.Web
                                 break;
                             }
 
-                            DateTime timeNow = DateTime.Now;
-
                             totalBytesWritten += nBytes;
                             totalBytesSinceLastFlush += nBytes;
 
@@ -960,14 +953,14 @@ namespace MyMediaEchoService.Web
                                     Logger.Log($"WebRequest:" + id + " Writing " + nBytes + " bytes...");
 
                                 // write directly to network
-                                await fileStreamUncompressed.WriteAsync(buffer, 0, nBytes);
+                                await responseStream.WriteAsync(buffer, 0, nBytes);
 
                                 if (totalBytesSinceLastFlush > 0)
                                 {
                                     if (fDebugLogging)
                                         Logger.Log($"WebRequest:" + id + " Flushing " + totalBytesSinceLastFlush + " bytes out of " + contentLength + " in " + chunksThisPeriod + " read(s) (" + (totalBytesSinceLastFlush / chunksThisPeriod) + " bytes read per read)...");
 
-                                    await fileStreamUncompressed.FlushAsync();
+                                    await responseStream.FlushAsync();
 
                                     if (fDebugLogging)
                                         Logger.Log("WebRequest:" + id + " Flushed");
@@ -980,7 +973,7 @@ namespace MyMediaEchoService.Web
 
                         if (fDebugLogging)
                             Logger.Log("WebRequest:" + id + " sent what we agreed to send");
-                        await fileStreamUncompressed.FlushAsync();
+                        await responseStream.FlushAsync();
 
                         if (compressResponse)
                         {
@@ -999,7 +992,7 @@ namespace MyMediaEchoService.Web
                     Logger.Log("WebRequest:" + id + " END");
 
                     // delete temp file
-                    if (fServerStarted)
+                    if (deleteFileWhenDone)
                     {
                         Logger.Log("Deleting temp file " + filePath);
                         try
@@ -1025,11 +1018,11 @@ namespace MyMediaEchoService.Web
             }
             finally
             {
-                if (fileStreamOrCompressed != null)
+                if (sourceStream != null)
                 {
                     try
                     {
-                        fileStreamOrCompressed.Close();
+                        sourceStream.Close();
                     }
                     catch (Exception ex)
                     {
@@ -1038,14 +1031,14 @@ namespace MyMediaEchoService.Web
 
                     try
                     {
-                        fileStreamOrCompressed.Dispose();
+                        sourceStream.Dispose();
                     }
                     catch (Exception ex)
                     {
                         Logger.Log("WebRequest:" + id + " - Error cleaning up file handle - " + ex.ToString());
                     }
 
-                    fileStreamOrCompressed = null;
+                    sourceStream = null;
                 }
 
                 lock (typeof(WebServer))
@@ -1057,12 +1050,12 @@ namespace MyMediaEchoService.Web
                 try
                 {
                     Logger.Log("WebRequest:" + id + " Closing stream.");
-                    if (fileStreamUncompressed != null)
+                    if (responseStream != null)
                     {
-                        await fileStreamUncompressed.FlushAsync();
-                        fileStreamUncompressed.Close();
-                        fileStreamUncompressed.Dispose();
-                        fileStreamUncompressed = null;
+                        await responseStream.FlushAsync();
+                        responseStream.Close();
+                        responseStream.Dispose();
+                        responseStream = null;
                     }
 
                     ctx.Response.Close();
@@ -1193,11 +1186,11 @@ namespace MyMediaEchoService.Web
         {
             Rectangle rct = new Rectangle(0, 0, SourceImage.Width, SourceImage.Height);
 
-            int[] pix = new int[rct.Width * rct.Height];
-            int[] outPix = new int[rct.Width * rct.Height];
+            int[] blurredPixels = new int[rct.Width * rct.Height];
+            int[] sourcePixels = new int[rct.Width * rct.Height];
 
             var bmpData = SourceImage.LockBits(rct, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-            System.Runtime.InteropServices.Marshal.Copy(bmpData.Scan0, outPix, 0, outPix.Length);
+            System.Runtime.InteropServices.Marshal.Copy(bmpData.Scan0, sourcePixels, 0, sourcePixels.Length);
             SourceImage.UnlockBits(bmpData);
 
 
@@ -1232,7 +1225,7 @@ namespace MyMediaEchoService.Web
                 rsum = gsum = bsum = 0;
                 for (i = -radius; i <= radius; i++)
                 {
-                    int p = outPix[yi + min(wm, max(i, 0))];
+                    int p = sourcePixels[yi + min(wm, max(i, 0))];
                     rsum += (p & 0xff0000) >> 16;
                     gsum += (p & 0x00ff00) >> 8;
                     bsum += p & 0x0000ff;
@@ -1249,8 +1242,8 @@ namespace MyMediaEchoService.Web
                         vmin[x] = min(x + radius + 1, wm);
                         vmax[x] = max(x - radius, 0);
                     }
-                    int p1 = outPix[yw + vmin[x]];
-                    int p2 = outPix[yw + vmax[x]];
+                    int p1 = sourcePixels[yw + vmin[x]];
+                    int p2 = sourcePixels[yw + vmax[x]];
 
                     rsum += ((p1 & 0xff0000) - (p2 & 0xff0000)) >> 16;
                     gsum += ((p1 & 0x00ff00) - (p2 & 0x00ff00)) >> 8;
@@ -1263,20 +1256,20 @@ namespace MyMediaEchoService.Web
             for (x = 0; x < w; x++)
             {
                 rsum = gsum = bsum = 0;
-                int yp2 = -radius * w;
+                yp = -radius * w;
                 for (i = -radius; i <= radius; i++)
                 {
-                    yi = max(0, yp2) + x;
+                    yi = max(0, yp) + x;
                     rsum += r[yi];
                     gsum += g[yi];
                     bsum += b[yi];
-                    yp2 += w;
+                    yp += w;
                 }
                 yi = x;
                 for (y = 0; y < h; y++)
                 {
 
-                    pix[yi] = unchecked((int)0xff000000) | ((int)((dv[rsum]) * darkenBy) << 16) | ((int)((dv[gsum]) * darkenBy) << 8) | unchecked((int)((uint)(dv[bsum]) * darkenBy));
+                    blurredPixels[yi] = unchecked((int)0xff000000) | ((int)((dv[rsum]) * darkenBy) << 16) | ((int)((dv[gsum]) * darkenBy) << 8) | unchecked((int)((uint)(dv[bsum]) * darkenBy));
 
                     if (x == 0)
                     {
@@ -1295,7 +1288,7 @@ namespace MyMediaEchoService.Web
             }
 
             bmpData = SourceImage.LockBits(rct, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-            System.Runtime.InteropServices.Marshal.Copy(pix, 0, bmpData.Scan0, pix.Length);
+            System.Runtime.InteropServices.Marshal.Copy(blurredPixels, 0, bmpData.Scan0, blurredPixels.Length);
             SourceImage.UnlockBits(bmpData);
         }
 
