@@ -21,7 +21,7 @@ namespace MyMediaEchoService
 		{
 			// get the image
 			Rectangle sourceRect = new Rectangle(0, 0, SourceImage.Width, SourceImage.Height);
-			int[] source = new int[sourceRect.Width * sourceRect.Height];
+			int[] blurred = new int[sourceRect.Width * sourceRect.Height];
 			int[] pixels = new int[sourceRect.Width * sourceRect.Height];
 			BitmapData sourceData = SourceImage.LockBits(sourceRect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
 			System.Runtime.InteropServices.Marshal.Copy(sourceData.Scan0, pixels, 0, pixels.Length);
@@ -103,7 +103,7 @@ namespace MyMediaEchoService
 				{
 					// Alpha is forced opaque; each channel average is scaled by darkenBy, so 0.5
 					// halves brightness.
-					source[yi] = unchecked((int)0xff000000) | (unchecked((int)((uint)dv[rsum] * darkenBy)) << 16) | (unchecked((int)((uint)dv[gsum] * darkenBy)) << 8) | (unchecked((int)((uint)dv[bsum] * darkenBy)));
+					blurred[yi] = unchecked((int)0xff000000) | (unchecked((int)(dv[rsum] * darkenBy)) << 16) | (unchecked((int)(dv[gsum] * darkenBy)) << 8) | (unchecked((int)(dv[bsum] * darkenBy)));
 					if (x == 0)
 					{
 						// Row offsets entering and leaving the vertical window, premultiplied by w
@@ -121,7 +121,7 @@ namespace MyMediaEchoService
 			}
 
 			sourceData = SourceImage.LockBits(sourceRect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-			System.Runtime.InteropServices.Marshal.Copy(source, 0, sourceData.Scan0, source.Length);
+			System.Runtime.InteropServices.Marshal.Copy(blurred, 0, sourceData.Scan0, blurred.Length);
 			SourceImage.UnlockBits(sourceData);
 		}
 

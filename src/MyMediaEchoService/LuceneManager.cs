@@ -101,8 +101,7 @@ namespace MyMediaEchoService
             if (indexisdirty)
             {
                 Logger.Log("Clearing existing index..");
-                var sCommonApplicationDocumentsPath = ConfigurationStatic.UserSpecificDirectory;
-                var luceneIndexDownloadDirectory = Path.Combine(sCommonApplicationDocumentsPath, ConfigurationStatic.LuceneIndex);
+                var luceneIndexDirectory = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.LuceneIndex);
                 // Searcher, reader and writer are disposed before the directory, so no open handle
                 // holds index files while the folder is deleted.
                 if (this.sharedIndexWriterSearcher != null) this.sharedIndexWriterSearcher.Dispose();
@@ -117,9 +116,9 @@ namespace MyMediaEchoService
                 // After deleting the folder, the directory is reopened and an empty index, new
                 // indexers and a new shared writer are rebuilt. The import below needs that shared
                 // writer.
-                if (System.IO.Directory.Exists(luceneIndexDownloadDirectory))
-                    System.IO.Directory.Delete(luceneIndexDownloadDirectory, true);
-                Utils.CreateDirectory(luceneIndexDownloadDirectory);
+                if (System.IO.Directory.Exists(luceneIndexDirectory))
+                    System.IO.Directory.Delete(luceneIndexDirectory, true);
+                Utils.CreateDirectory(luceneIndexDirectory);
                 this.OpenDirectory();
                 this.CreateIndexers();
                 this.CreateSharedIndexWriter();
@@ -189,8 +188,7 @@ namespace MyMediaEchoService
         /// </summary>
         private void FixCorruptIndex()
         {
-            var sCommonApplicationDocumentsPath = ConfigurationStatic.UserSpecificDirectory;
-            var luceneIndexDownloadDirectory = Path.Combine(sCommonApplicationDocumentsPath, ConfigurationStatic.LuceneIndex);
+            var luceneIndexDirectory = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.LuceneIndex);
 
             Logger.Log("Clearing existing index...");
 
@@ -207,24 +205,24 @@ namespace MyMediaEchoService
 
                 // Only one corrupt copy is kept, because Directory.Move fails if the target
                 // already exists.
-                if (System.IO.Directory.Exists(luceneIndexDownloadDirectory + ".corrupt")) System.IO.Directory.Delete(luceneIndexDownloadDirectory + ".corrupt", true);
+                if (System.IO.Directory.Exists(luceneIndexDirectory + ".corrupt")) System.IO.Directory.Delete(luceneIndexDirectory + ".corrupt", true);
 
                 Logger.Log("Backing up existing corrupt index...");
 
-                System.IO.Directory.Move(luceneIndexDownloadDirectory, luceneIndexDownloadDirectory + ".corrupt");
-                if (System.IO.Directory.Exists(luceneIndexDownloadDirectory + ".backup"))
+                System.IO.Directory.Move(luceneIndexDirectory, luceneIndexDirectory + ".corrupt");
+                if (System.IO.Directory.Exists(luceneIndexDirectory + ".backup"))
                 {
                     Logger.Log("Restoring backup...");
                     // The backup folder is moved rather than copied, so it is used up.
                     // CheckIntegrity makes a new backup only after a later clean check.
-                    System.IO.Directory.Move(luceneIndexDownloadDirectory + ".backup", luceneIndexDownloadDirectory);
+                    System.IO.Directory.Move(luceneIndexDirectory + ".backup", luceneIndexDirectory);
                     MessageController.AddMessage(new MyMediaEchoWeb.Models.Message(MyMediaEchoWeb.Models.Message.Contexts.WatchFolder, MyMediaEchoWeb.Models.Message.MessageTypes.Warning, "Successfully restored index backup.", "My Media for Alexa has successfully restored its index from the last knwon backup.", 10));
                 }
                 else
                 {
                     Logger.Log("Creating new index...");
-                    if (System.IO.Directory.Exists(luceneIndexDownloadDirectory)) System.IO.Directory.Delete(luceneIndexDownloadDirectory, true);
-                    Utils.CreateDirectory(luceneIndexDownloadDirectory);
+                    if (System.IO.Directory.Exists(luceneIndexDirectory)) System.IO.Directory.Delete(luceneIndexDirectory, true);
+                    Utils.CreateDirectory(luceneIndexDirectory);
                     MessageController.AddMessage(new MyMediaEchoWeb.Models.Message(MyMediaEchoWeb.Models.Message.Contexts.WatchFolder, MyMediaEchoWeb.Models.Message.MessageTypes.Warning, "Could not restore backup index as none existed, clearing index.", "My Media for Alexa could not find a valid backup index so has cleared the index to avoid further corruption.", 10));
                 }
             }
@@ -267,8 +265,7 @@ namespace MyMediaEchoService
                 Logger.Log("Error checking integrity - " + ex.ToString());
                 MessageController.AddMessage(new MyMediaEchoWeb.Models.Message(MyMediaEchoWeb.Models.Message.Contexts.WatchFolder, MyMediaEchoWeb.Models.Message.MessageTypes.Error, "Corrupt index", "My Media for Alexa found a corrupt index and will attempt to repair.  The error was "+ex.ToString(), 10));
             }
-            var sCommonApplicationDocumentsPath = ConfigurationStatic.UserSpecificDirectory;
-            luceneIndexDirectory = Path.Combine(sCommonApplicationDocumentsPath, ConfigurationStatic.LuceneIndex);
+            luceneIndexDirectory = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.LuceneIndex);
             // Any one of these flags is enough to treat the index as corrupt and roll back.
             if (Result == null || !Result.clean || Result.missingSegments || Result.cantOpenSegments)
             {
@@ -319,9 +316,8 @@ namespace MyMediaEchoService
 
         private void OpenDirectory()
         {
-            var sCommonApplicationDocumentsPath = ConfigurationStatic.UserSpecificDirectory;
-            var luceneIndexDownloadDirectory = Path.Combine(sCommonApplicationDocumentsPath, ConfigurationStatic.LuceneIndex);
-            LuceneDirectory = Lucene.Net.Store.FSDirectory.Open(new System.IO.DirectoryInfo(luceneIndexDownloadDirectory));
+            var luceneIndexDirectory = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.LuceneIndex);
+            LuceneDirectory = Lucene.Net.Store.FSDirectory.Open(new System.IO.DirectoryInfo(luceneIndexDirectory));
 
 
         }
@@ -607,7 +603,7 @@ namespace MyMediaEchoService
         /// A writer supplied by the caller is left open for the caller. When null is passed, a
         /// temporary writer is opened here and disposed in finally, which also commits its changes.
         /// </summary>
-        public void AddPlaylistToLucene(Playlist mi, IndexWriter w)
+        public void AddPlaylistToLucene(Playlist playlist, IndexWriter w)
         {
             bool disposewriter = false;
           
@@ -622,8 +618,8 @@ namespace MyMediaEchoService
                 this.InitializeLucenePlaylist();    
 
        
-                this.LucenePlaylistDocumentStub.GetField("name").SetValue(PreProcessTextForLucene(mi.Name));
-                this.LucenePlaylistDocumentStub.GetField("guid").SetValue(mi.ID.ToString());
+                this.LucenePlaylistDocumentStub.GetField("name").SetValue(PreProcessTextForLucene(playlist.Name));
+                this.LucenePlaylistDocumentStub.GetField("guid").SetValue(playlist.ID.ToString());
 
               
                 // The playlist stub is reused, so every call overwrites name and guid before
@@ -650,7 +646,7 @@ namespace MyMediaEchoService
         #region Watch Folder Indexer
 
 
-        public void AddWatchFolderToLucene(WatchFolder mi, IndexWriter w)
+        public void AddWatchFolderToLucene(WatchFolder watchFolder, IndexWriter w)
         {
             bool disposewriter = false;
 
@@ -665,8 +661,8 @@ namespace MyMediaEchoService
                 this.InitializeLuceneWatchFolder();
 
 
-                this.LuceneWatchFolderDocumentStub.GetField("name").SetValue(PreProcessTextForLucene(mi.Label));
-                this.LuceneWatchFolderDocumentStub.GetField("guid").SetValue(mi.Guid.ToString());
+                this.LuceneWatchFolderDocumentStub.GetField("name").SetValue(PreProcessTextForLucene(watchFolder.Label));
+                this.LuceneWatchFolderDocumentStub.GetField("guid").SetValue(watchFolder.Guid.ToString());
 
 
                 w.AddDocument(this.LuceneWatchFolderDocumentStub);
@@ -887,10 +883,10 @@ namespace MyMediaEchoService
                     {
                         var doc = reader.Document(itemdocs.Doc);
 
-                       // Group counts are adjusted below only while wasHidden stays true. When
+                       // Group counts are adjusted below only while visibilityChanges stays true. When
                        // hiding, it becomes false if the track is hidden already. When
                        // unhiding, it becomes false only if "hidden" is absent.
-                       var wasHidden = true;
+                       var visibilityChanges = true;
                        var field = doc.GetField("hidden");
                        if(hide)
                             {
@@ -899,7 +895,7 @@ namespace MyMediaEchoService
 
                                     if(field.StringValue=="true")
                                     {
-                                        wasHidden = false;
+                                        visibilityChanges = false;
                                     }
                                 }
                             }
@@ -907,7 +903,7 @@ namespace MyMediaEchoService
                             {
                             if(field==null)
                                 {
-                                    wasHidden = false;
+                                    visibilityChanges = false;
                                 }
                             }
 
@@ -929,7 +925,7 @@ namespace MyMediaEchoService
                         this.SharedIndexWriter.UpdateDocument(new Term("guid", doc.GetField("guid").StringValue), newdoc);
 
 
-                        if(wasHidden)
+                        if(visibilityChanges)
                         {
                             if(hide)
                             {
@@ -1020,7 +1016,6 @@ namespace MyMediaEchoService
 
         public void AddMediaItemToLuceneGroup(string prefix, string fieldvalue, bool isAudioBook, Guid firstmediaitemid)
         {
-            List<MediaItem> results = new List<MediaItem>();
             using (var reader = this.SharedIndexWriter.GetReader())
             {
                 // Groups are found by their lowercased name, so "ABBA" and "abba" share one group
@@ -1079,7 +1074,6 @@ namespace MyMediaEchoService
         /// </summary>
         public void DeleteMediaItemFromLuceneGroup(string prefix, string fieldvalue)
         {
-            List<MediaItem> results = new List<MediaItem>();
             using (var reader =this.SharedIndexWriter.GetReader())
             {
                 Term term = new Term(prefix + "_name_na", PreProcessTextForLucene(fieldvalue.ToLower()));
@@ -1142,7 +1136,7 @@ namespace MyMediaEchoService
 
 
                             DateTime indexed= DateTime.Now;
-                            MediaItem i_result = this.GetMediaItem(Guid.Parse(item_guid));
+                            MediaItem firstTrack = this.GetMediaItem(Guid.Parse(item_guid));
 
                             if(doc.Get(groupname+"_dateindexed")==null)
                             {
@@ -1155,7 +1149,7 @@ namespace MyMediaEchoService
                            
                             // A media item whose "dateindexed" is later than the group's date is
                             // treated as a different item that reused the guid slot.
-                            if (i_result == null || i_result.Indexed> indexed)
+                            if (firstTrack == null || firstTrack.Indexed> indexed)
                             {
                               
                                 var query_name_na = doc.GetField(groupname + "_name_na").StringValue;
@@ -1165,11 +1159,11 @@ namespace MyMediaEchoService
                                 // becomes "albums". A group with no items left is skipped.
                                 var groupItems = Program.ServiceAgent.GetQueryItems(groupname + 's', query_name_na);
                                 if (groupItems.Count == 0) continue;
-                                Guid repl_id = groupItems[0].ID;
+                                Guid replacementId = groupItems[0].ID;
 
-                                Logger.Log("Replacing first track for group " + groupname + " " +query_name_na+ " with "+repl_id.ToString());
+                                Logger.Log("Replacing first track for group " + groupname + " " +query_name_na+ " with "+replacementId.ToString());
                   
-                                doc.GetField(groupname + "_firstguid").SetValue(repl_id.ToString());
+                                doc.GetField(groupname + "_firstguid").SetValue(replacementId.ToString());
                                 if(doc.Get(groupname + "_dateindexed")!=null)
                                 {
                                     doc.GetField(groupname + "_dateindexed").SetValue(DateTools.DateToString(DateTime.Now, DateTools.Resolution.SECOND));
@@ -1355,7 +1349,7 @@ namespace MyMediaEchoService
         /// <summary>
         /// Same writer ownership as AddPlaylistToLucene: a null writer is opened and disposed here.
         /// </summary>
-        public void DeletePlaylistFromLucene(Guid mi, IndexWriter w)
+        public void DeletePlaylistFromLucene(Guid playlistId, IndexWriter w)
         {
 
             bool disposewriter = false;
@@ -1370,7 +1364,7 @@ namespace MyMediaEchoService
                 this.InitializeLucenePlaylist();
 
 
-                w.DeleteDocuments(new Term("guid", mi.ToString()));
+                w.DeleteDocuments(new Term("guid", playlistId.ToString()));
 
             }
 
@@ -1393,7 +1387,7 @@ namespace MyMediaEchoService
 
         #region Watch Folder Indexer
 
-        public void DeleteWatchFolderFromLucene(Guid mi, IndexWriter w)
+        public void DeleteWatchFolderFromLucene(Guid watchFolderId, IndexWriter w)
         {
             bool disposewriter = false;
             try
@@ -1407,7 +1401,7 @@ namespace MyMediaEchoService
                 this.InitializeLuceneWatchFolder();
 
 
-                w.DeleteDocuments(new Term("guid", mi.ToString()));
+                w.DeleteDocuments(new Term("guid", watchFolderId.ToString()));
 
             }
             catch (Exception ex)

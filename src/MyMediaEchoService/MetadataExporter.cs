@@ -24,40 +24,40 @@ namespace MyMediaEchoService
         {
 
 
-            string ABSPATH = "/Users/devuser/tmp/musicskill/albums.txt";
-            string ABSPATH2 = "/Users/devuser/tmp/musicskill/albums.json";
+            string albumsTextPath = "/Users/devuser/tmp/musicskill/albums.txt";
+            string albumsJsonPath = "/Users/devuser/tmp/musicskill/albums.json";
 
-            List<string> L = new List<string>();
+            List<string> seenIds = new List<string>();
 
-            using (StreamReader sr = new StreamReader(ABSPATH))
+            using (StreamReader sr = new StreamReader(albumsTextPath))
             {
-                using (StreamWriter st = new StreamWriter(ABSPATH2))
+                using (StreamWriter jsonWriter = new StreamWriter(albumsJsonPath))
                 {
-                    st.WriteLine("{\n\"type\": \"AMAZON.MusicAlbum\", \"version\": 2.0, \"locales\": [{ \"country\": \"US\", \"language\": \"en\" } ], \"entities\": [");
+                    jsonWriter.WriteLine("{\n\"type\": \"AMAZON.MusicAlbum\", \"version\": 2.0, \"locales\": [{ \"country\": \"US\", \"language\": \"en\" } ], \"entities\": [");
 
                     bool first = true;
                     while (!sr.EndOfStream)
                     {
                        
-                        var s = sr.ReadLine();
+                        var albumName = sr.ReadLine();
                         // Quotes are stripped because the name is spliced straight into JSON text.
-                        s = s.Replace("\"", "");
-                        s = s.Trim();
-                        if (s == "") continue;
+                        albumName = albumName.Replace("\"", "");
+                        albumName = albumName.Trim();
+                        if (albumName == "") continue;
 
-                        string id = s.Replace(" ", "_");
+                        string id = albumName.Replace(" ", "_");
                         id = id.ToLower();
-                        if (!L.Contains(id))
+                        if (!seenIds.Contains(id))
                         {
-                            L.Add(id);
+                            seenIds.Add(id);
                             // A comma goes before every entity except the first, so the array
                             // stays valid JSON.
-                            st.WriteLine((first ? "" : ",") + @"{""id"": """ + id + @""", ""names"": [ { ""language"": ""en"", ""value"": """+ s + @"""} ],""popularity"": { ""default"": 100}, ""lastUpdatedTime"": ""2018-08-01T00:00:00.000Z"",""locales"": [{""country"": ""US"",""language"": ""en""}]}");
+                            jsonWriter.WriteLine((first ? "" : ",") + @"{""id"": """ + id + @""", ""names"": [ { ""language"": ""en"", ""value"": """+ albumName + @"""} ],""popularity"": { ""default"": 100}, ""lastUpdatedTime"": ""2018-08-01T00:00:00.000Z"",""locales"": [{""country"": ""US"",""language"": ""en""}]}");
                             first = false;
                         }
                     }
 
-                    st.WriteLine(@"]}");
+                    jsonWriter.WriteLine(@"]}");
                 }
 
             }
@@ -75,12 +75,12 @@ namespace MyMediaEchoService
             {
                 try
                 {
-                    using (var searcher = Program.ServiceAgent.LuceneManager.SharedIndexWriter.GetReader())
+                    using (var reader = Program.ServiceAgent.LuceneManager.SharedIndexWriter.GetReader())
                     {
-                        for (var i = 0; i < searcher.MaxDoc; i++)
+                        for (var i = 0; i < reader.MaxDoc; i++)
                         {
-                            if (searcher.IsDeleted(i)) continue;
-                            var doc = searcher.Document(i);
+                            if (reader.IsDeleted(i)) continue;
+                            var doc = reader.Document(i);
                             if (doc.GetField("song") == null) continue;
                             if (doc.GetField("hidden") != null) continue;
                             // A track counts as an audiobook only when the flag is present and its

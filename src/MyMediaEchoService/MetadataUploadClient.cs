@@ -53,8 +53,6 @@ namespace MyMediaEchoService
 						return;
 					}
 
-					// We now have a way to do delta uploads!
-
 					var filename = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.MetadataDumpFilename);
 					var laststate = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.MetadataDumpFilename + "." + MediaClientController.GetGuid() + ".processed");
 					var deltastate = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.MetadataDumpFilename + ".delta");
@@ -68,11 +66,11 @@ namespace MyMediaEchoService
 					Logger.Log("Creating delta file...");
 
 					var liblist = new List<string>();
-					using (var sr2 = new StreamReader(filename))
+					using (var exportReader = new StreamReader(filename))
 					{
-						while (!sr2.EndOfStream)
+						while (!exportReader.EndOfStream)
 						{
-							liblist.Add(sr2.ReadLine());
+							liblist.Add(exportReader.ReadLine());
 						}
 					}
 
@@ -131,7 +129,7 @@ namespace MyMediaEchoService
 						Logger.Log("IN - Zipping export...");
 
 						FileInfo fi = new FileInfo(deltastate);
-						string fnOut = Path.Combine(deltastate+ ".zip");
+						string fnOut = deltastate + ".zip";
 
 						ZipOutputStream zipoutputstream = new ZipOutputStream(File.Create(fnOut));
 						zipoutputstream.SetLevel(9); // setting the level to max

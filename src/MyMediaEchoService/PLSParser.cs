@@ -75,10 +75,7 @@ namespace MyMediaEchoService
                                     // not lose the rest of the list.
                                     try
                                     {
-                                        string temppath = path;
-                                        temppath = Path.GetFullPath(temppath);
-
-                                        ret.Add(temppath);
+                                        ret.Add(Path.GetFullPath(path));
                                     }
                                     catch (Exception ex)
                                     {

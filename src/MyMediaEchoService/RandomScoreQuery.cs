@@ -5,7 +5,7 @@ namespace MyMediaEchoService
 {
     public class RandomScoreQuery : CustomScoreQuery
     {
-		private Random r = new Random	((int)(DateTime.Now.Ticks & 2147483647L));
+		private Random random = new Random	((int)(DateTime.Now.Ticks & int.MaxValue));
 		public RandomScoreQuery(Lucene.Net.Search.Query q) : base(q) { 
          
         }
@@ -16,7 +16,7 @@ namespace MyMediaEchoService
         /// </summary>
         public override float CustomScore(int doc, float subQueryScore, float valSrcScore)
         {
-			return r.Next(10000) / 1000f;
+			return random.Next(10000) / 1000f;
         }
 
 	}

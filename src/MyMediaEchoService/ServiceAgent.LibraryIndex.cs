@@ -59,7 +59,7 @@ namespace MyMediaEchoService
                                 {
                                     Document results_doc = searcher.Doc(topDocs.ScoreDocs[i].Doc);
 
-                                    results.Add(this.LuceneManager.MediaItemFromLucene(results_doc)); ;
+                                    results.Add(this.LuceneManager.MediaItemFromLucene(results_doc));
                                 }
                             }
                             Logger.Log("4");
@@ -111,19 +111,19 @@ namespace MyMediaEchoService
                                     Logger.Log("2s");
                                     // Setup song query                   
                                     BooleanQuery booleanQuery = new BooleanQuery();
-                                    Query q1 = new WildcardQuery(new Term("song_na", "*" + (filter ?? "").ToLower() + "*"));                         // Song and filename appear on Index fields, to allow song field to be edited                    
-                                    booleanQuery.Add(q1, Occur.SHOULD);
+                                    Query songQuery = new WildcardQuery(new Term("song_na", "*" + (filter ?? "").ToLower() + "*"));                         // Song and filename appear on Index fields, to allow song field to be edited                    
+                                    booleanQuery.Add(songQuery, Occur.SHOULD);
                                     if ((filter != null) && (filter != ""))
                                     {
-                                        Query q2 = new WildcardQuery(new Term("album_na", "*" + filter.ToLower() + "*"));
-                                        Query q3 = new WildcardQuery(new Term("artist_na", "*" + filter.ToLower() + "*"));
-                                        Query q4 = new WildcardQuery(new Term("genre_na", "*" + filter.ToLower() + "*"));
-                                        Query q5 = new WildcardQuery(new Term("filename", "*" + filter + "*"));
+                                        Query albumQuery = new WildcardQuery(new Term("album_na", "*" + filter.ToLower() + "*"));
+                                        Query artistQuery = new WildcardQuery(new Term("artist_na", "*" + filter.ToLower() + "*"));
+                                        Query genreQuery = new WildcardQuery(new Term("genre_na", "*" + filter.ToLower() + "*"));
+                                        Query filenameQuery = new WildcardQuery(new Term("filename", "*" + filter + "*"));
 
-                                        booleanQuery.Add(q2, Occur.SHOULD);
-                                        booleanQuery.Add(q3, Occur.SHOULD);
-                                        booleanQuery.Add(q4, Occur.SHOULD);
-                                        booleanQuery.Add(q5, Occur.SHOULD);
+                                        booleanQuery.Add(albumQuery, Occur.SHOULD);
+                                        booleanQuery.Add(artistQuery, Occur.SHOULD);
+                                        booleanQuery.Add(genreQuery, Occur.SHOULD);
+                                        booleanQuery.Add(filenameQuery, Occur.SHOULD);
                                     }
                                     // When sort matches no case, luceneSort stays null and hits
                                     // come back in relevance order.
@@ -193,8 +193,7 @@ namespace MyMediaEchoService
                                         for (int i = (pagesize * page); i < Math.Min((pagesize * (page + 1)), topDocs.ScoreDocs.Length); i++)
                                         {
                                             Document results_doc = searcher.Doc(topDocs.ScoreDocs[i].Doc);
-                                            var m = this.LuceneManager.MediaItemFromLucene(results_doc);
-                                            results.Add(m);
+                                            results.Add(this.LuceneManager.MediaItemFromLucene(results_doc));
                                         }
                                     }
                                 }
@@ -329,12 +328,12 @@ namespace MyMediaEchoService
                                 // Cached images are named by the hash of the stored checksum plus
                                 // any extension. They sit in the subfolder that
                                 // ImageCache.SubFolder picks for that hash.
-                                String checksum = CalculateChecksumAsHash(metadata.CheckSum);
-                                if (checksum != null && checksum != "")
+                                String checksumHash = CalculateChecksumAsHash(metadata.CheckSum);
+                                if (checksumHash != null && checksumHash != "")
                                 {
-                                    DirectoryInfo localMedia = new DirectoryInfo(Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ImageCacheDirectory, ImageCache.SubFolder(checksum)));
+                                    DirectoryInfo imageCacheFolder = new DirectoryInfo(Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ImageCacheDirectory, ImageCache.SubFolder(checksumHash)));
 
-                                    foreach (var file in localMedia.EnumerateFiles(checksum + ".*"))
+                                    foreach (var file in imageCacheFolder.EnumerateFiles(checksumHash + ".*"))
                                     {
                                         file.Delete();
                                     }
@@ -403,7 +402,7 @@ namespace MyMediaEchoService
 
                     result.MigrationProgress = LuceneManager.MigrationProgress;
 
-                    result.NextResync = Program.ServiceAgent.NextResync;
+                    result.NextResync = Program.ServiceAgent.LastWatchFolderSync;
 
                     result.ConnectionStatus = Program.ServiceAgent.PushClient.IsConnected ? ConnectionStatus.Connected : Program.ServiceAgent.PushClient.IsConnecting ? ConnectionStatus.Connecting : ConnectionStatus.Disconnected;
 
@@ -513,9 +512,7 @@ namespace MyMediaEchoService
         /// <returns></returns>
         private async Task<MediaItem> ProcessFile(String filename, MediaItem metadata)
         {
-            MediaItem result = await ProcessFile(filename, metadata, false);
-
-            return result;
+            return await ProcessFile(filename, metadata, false);
         }
         /// <summary>
         /// With forceUpdate set, an existing entry is re-read and rewritten even when its checksum
@@ -523,9 +520,9 @@ namespace MyMediaEchoService
         /// </summary>
         internal async Task<MediaItem> ProcessFile(String filename, MediaItem metadata, bool forceUpdate)
         {
-            bool VERBOSE_ServiceAgentFileOp = DynamicConfigurationManager.DynamicConfiguration.VerboseLogging;
+            bool verbose = DynamicConfigurationManager.DynamicConfiguration.VerboseLogging;
 
-            if (VERBOSE_ServiceAgentFileOp) Logger.Log("Processing " + filename);
+            if (verbose) Logger.Log("Processing " + filename);
             try
             {
                 // The semaphore serializes file adds. The finally block releases it on every path,
@@ -542,9 +539,9 @@ namespace MyMediaEchoService
 
                 // First, look in the Library to see if this file is already imported.  If the checsum has changed, then reap this
                 // old entry and fall through to add the new enry.  Otherwise, return the information we already have in the DB.
-                if (VERBOSE_ServiceAgentFileOp) Logger.Log("GetMediaItem IN");
+                if (verbose) Logger.Log("GetMediaItem IN");
                 var checkMetadata = this.LuceneManager.GetMediaItem(filename);
-                if (VERBOSE_ServiceAgentFileOp) Logger.Log("GetMediaItem OUT");
+                if (verbose) Logger.Log("GetMediaItem OUT");
 
                 if (checkMetadata != null)
                 {
@@ -599,9 +596,9 @@ namespace MyMediaEchoService
                 {
                     // Didn't find in the index, therefore we know it doesn't exist in the Library
 
-                    if (VERBOSE_ServiceAgentFileOp) Logger.Log("MedaItemFromFile IN");
+                    if (verbose) Logger.Log("MedaItemFromFile IN");
                     var newMetadata = this.MediaItemFromFile(filename, checkSum, false);
-                    if (VERBOSE_ServiceAgentFileOp) Logger.Log("MedaItemFromFile OUT");
+                    if (verbose) Logger.Log("MedaItemFromFile OUT");
 
                     if (newMetadata != null)
                     {
@@ -615,9 +612,9 @@ namespace MyMediaEchoService
                         {
                             if (newMetadata != null)
                             {
-                                if (VERBOSE_ServiceAgentFileOp) Logger.Log("AddMediaItemToLucene IN");
+                                if (verbose) Logger.Log("AddMediaItemToLucene IN");
                                 this.LuceneManager.AddMediaItemToLucene(newMetadata);
-                                if (VERBOSE_ServiceAgentFileOp) Logger.Log("AddMediaItemToLucene OUT");
+                                if (verbose) Logger.Log("AddMediaItemToLucene OUT");
                             }
 
                             _summaryInfoStale = true;

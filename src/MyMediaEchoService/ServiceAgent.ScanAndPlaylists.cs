@@ -38,7 +38,7 @@ namespace MyMediaEchoService
         public PushClient PushClient = new PushClient();
         public AlexaDeviceManager AlexaDeviceManager = new AlexaDeviceManager();
         // No cap: a learning is kept until the user deletes it.
-        public GenericController<LearnableSubstitution> LearnableSubstitutionManager = new GenericController<LearnableSubstitution>(0, ConfigurationStatic.LearingSubstitutionsDatafile);
+        public GenericController<LearnableSubstitution> LearnableSubstitutionManager = new GenericController<LearnableSubstitution>(0, ConfigurationStatic.LearnedSubstitutionsDatafile);
 
         private System.Timers.Timer _tmrMain;
         private System.Timers.Timer _tmrMemory;

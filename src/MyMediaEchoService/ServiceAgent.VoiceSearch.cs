@@ -157,7 +157,7 @@ namespace MyMediaEchoService
 
             // Hidden tracks are excluded from every search. The same clause is reused in both
             // queries.
-            TermQuery tq = new TermQuery(new Term("hidden", "true")); //hide hidden tracks        
+            TermQuery hiddenQuery = new TermQuery(new Term("hidden", "true")); //hide hidden tracks        
             TermQuery audiobookQuery = new TermQuery(new Lucene.Net.Index.Term("is_audiobook", "true"));
 
             //We need to do a preliminary fuzzy match here if our searach takes talents or books
@@ -322,54 +322,54 @@ namespace MyMediaEchoService
                         songF = (songQuery == null) ? null : new QueryParser(Lucene.Net.Util.Version.LUCENE_30, "song", LuceneManager.LuceneAnalyzer).Parse((songQuery + " ").Replace(" ", fuzzyTerms ? "~ " : " "));
                         bookF = (bookQuery == null) ? null : new QueryParser(Lucene.Net.Util.Version.LUCENE_30, "album_name", LuceneManager.LuceneAnalyzer).Parse((bookQuery + " ").Replace(" ", fuzzyTerms ? "~ " : " "));
 
-                        var bq = new BooleanQuery();
+                        var fuzzyQuery = new BooleanQuery();
 
                         if (albumF != null)
                         {
-                            bq.Add(albumF, Occur.MUST);
+                            fuzzyQuery.Add(albumF, Occur.MUST);
                         }
                         if (artistF != null)
                         {
-                            bq.Add(artistF, Occur.MUST);
+                            fuzzyQuery.Add(artistF, Occur.MUST);
                         }
                         if (genreF != null)
                         {
-                            bq.Add(genreF, Occur.MUST);
+                            fuzzyQuery.Add(genreF, Occur.MUST);
                         }
                         if (songF != null)
                         {
-                            bq.Add(songF, Occur.MUST);
+                            fuzzyQuery.Add(songF, Occur.MUST);
                         }
                         if (bookF != null)
                         {
-                            bq.Add(bookF, Occur.MUST);
+                            fuzzyQuery.Add(bookF, Occur.MUST);
                         }
 
-                        bq.Add(tq, Occur.MUST_NOT); //hide hidden tracks
+                        fuzzyQuery.Add(hiddenQuery, Occur.MUST_NOT); //hide hidden tracks
 
                         // A book search is restricted to audiobook documents, and every other
                         // search excludes them. This flag later decides IsAudioBook and keeps the
                         // play order sequential.
                         if (bookF != null)
                         {
-                            bq.Add(audiobookQuery, Occur.MUST);
+                            fuzzyQuery.Add(audiobookQuery, Occur.MUST);
                             searchAudioBookFlag = true;
                         }
                         else
                         {
-                            bq.Add(audiobookQuery, Occur.MUST_NOT);
+                            fuzzyQuery.Add(audiobookQuery, Occur.MUST_NOT);
                         }
 
                         // Only the ten best hits are examined when choosing the exact match or the
                         // top hit.
-                        int nFuzzyAlbumResults = 10;
+                        int nFuzzyResults = 10;
                     
                         // The shared searcher is only used while holding this lock.
                         lock (LuceneManager.SharedIndexSearcherLock)
                         {
                             var searcher = LuceneManager.SharedIndexWriterSearcher;
                             {
-                                var hits = searcher.Search(bq, nFuzzyAlbumResults).ScoreDocs;
+                                var hits = searcher.Search(fuzzyQuery, nFuzzyResults).ScoreDocs;
                                                                 
                                 if (hits.Length != 0)
                                 {
@@ -486,36 +486,36 @@ namespace MyMediaEchoService
                 }
             }
             List<Guid> songs = new List<Guid>();
-            BooleanQuery bq1 = new BooleanQuery();
+            BooleanQuery exactQuery = new BooleanQuery();
             string hashComponents = "";
             if (songQuery != null)
             {
                 // The second query matches whole exact terms in the _na fields, lowercased. It
                 // relies on the fields holding values copied from an index document by the fuzzy
                 // pass, not the spoken text.
-                bq1.Add(new TermQuery(new Term("song_na", songQuery.ToLower())), Occur.MUST);
+                exactQuery.Add(new TermQuery(new Term("song_na", songQuery.ToLower())), Occur.MUST);
             }
 
             if (albumQuery != null)
             {
-                bq1.Add(new TermQuery(new Term("album_na", albumQuery.ToLower())), Occur.MUST);
+                exactQuery.Add(new TermQuery(new Term("album_na", albumQuery.ToLower())), Occur.MUST);
             }
 
             if (artistQuery != null)
             {
-                bq1.Add(new TermQuery(new Term("artist_na", artistQuery.ToLower())), Occur.MUST);
+                exactQuery.Add(new TermQuery(new Term("artist_na", artistQuery.ToLower())), Occur.MUST);
             }
 
             if (genreQuery != null)
             {
-                bq1.Add(new TermQuery(new Term("genre_na", genreQuery.ToLower())), Occur.MUST);
+                exactQuery.Add(new TermQuery(new Term("genre_na", genreQuery.ToLower())), Occur.MUST);
                 // Any genre request is always shuffled, whatever the caller asked for.
                 shuffle = true;
             }
 
             if (bookQuery != null)
             {
-                bq1.Add(new TermQuery(new Term("album_na", bookQuery.ToLower())), Occur.MUST);
+                exactQuery.Add(new TermQuery(new Term("album_na", bookQuery.ToLower())), Occur.MUST);
             }
 
             // The hash joins the non-null fields, lowercased, in a fixed order, each followed by a
@@ -535,7 +535,7 @@ namespace MyMediaEchoService
 
             // No clauses means every field ended up null, which is handled below by playing the
             // whole library.
-            if (bq1.Clauses.Count > 0)
+            if (exactQuery.Clauses.Count > 0)
             {
                 // Criteria were given but no fuzzy pass found a hit. The failure is recorded in
                 // history and the caller gets null.
@@ -550,9 +550,9 @@ namespace MyMediaEchoService
 
                 history.CriteriaEverything = false;
 
-                bq1.Add(tq, Occur.MUST_NOT);
+                exactQuery.Add(hiddenQuery, Occur.MUST_NOT);
 
-                bq1.Add(audiobookQuery, Occur.MUST_NOT);
+                exactQuery.Add(audiobookQuery, Occur.MUST_NOT);
 
 
                 lock (LuceneManager.SharedIndexSearcherLock)
@@ -594,12 +594,11 @@ namespace MyMediaEchoService
                         {
                             // Ranking by random scores replaces the sort, so the order differs on
                             // every call. Both branches cap the result at 1000 documents.
-                            Query randomScoreQuery =  new RandomScoreQuery(bq1);
-                            td = searcher.Search(randomScoreQuery, null, 1000); //search the whole library
+                            td = searcher.Search(new RandomScoreQuery(exactQuery), null, 1000); //search the whole library
                         }
                         else
                         {
-                            td = searcher.Search(bq1, null, 1000, sorter); //search the whole library
+                            td = searcher.Search(exactQuery, null, 1000, sorter); //search the whole library
                         }
 
                         var mediaClientID = MediaClientController.GetGuidAsGuid();
@@ -636,19 +635,18 @@ namespace MyMediaEchoService
                 {
                     if (reader.MaxDoc > 0)
                     {
-                        var nNum = reader.MaxDoc;
-                        var randomNumbers = Enumerable.Range(0, nNum)
+                        var shuffledDocNumbers = Enumerable.Range(0, reader.MaxDoc)
                                       .OrderBy(g => Guid.NewGuid()).ToArray();
 
-                        for (int nLoop = 0; nLoop < randomNumbers.Length; nLoop++)
+                        for (int nLoop = 0; nLoop < shuffledDocNumbers.Length; nLoop++)
                         {
                             // Document numbers that have been deleted in the reader are skipped.
-                            if (reader.IsDeleted(randomNumbers[nLoop]))
+                            if (reader.IsDeleted(shuffledDocNumbers[nLoop]))
                             {
                                 continue; //the document has been deleted since the query
                             }
 
-                            var doc = reader.Document(randomNumbers[nLoop]);
+                            var doc = reader.Document(shuffledDocNumbers[nLoop]);
 
                             if (doc.GetField("song") != null)                            
                             {
@@ -676,11 +674,10 @@ namespace MyMediaEchoService
                 Logger.Log("Copying full library to playlist END - " + nTrackCount + " added");
             }
 
-            List<Guid> playlistItems = new List<Guid>();
             List<PlaylistMediaItem> pmis = new List<PlaylistMediaItem>();
 
             int count = 0;
-            var rnd1 = new Random();
+            var random = new Random();
             List<Guid> lstMediaItems = null;
 
             int maxPlaylist = 500;
@@ -700,7 +697,6 @@ namespace MyMediaEchoService
 
             foreach (var i in lstMediaItems)
             {
-                playlistItems.Add(i);
                 
                 PlaylistMediaItem pmi = new PlaylistMediaItem();
                 pmi.ID = Guid.NewGuid();
@@ -709,7 +705,7 @@ namespace MyMediaEchoService
                 pmi.PlayOrder = count;
                 // Audiobooks keep their sorted order for random play as well. Other items get a
                 // random key from 0 to 999, and duplicate keys are possible.
-                pmi.PlayOrderRandom = playlist.IsAudioBook ? count : rnd1.Next(1000);  
+                pmi.PlayOrderRandom = playlist.IsAudioBook ? count : random.Next(1000);  
                 
 
                 pmis.Add(pmi);

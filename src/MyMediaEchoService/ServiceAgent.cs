@@ -19,21 +19,20 @@ namespace MyMediaEchoService
     {
 
         private bool _inTmrMain = false;
-        private bool _libraryNeedsSaving = false;
         private bool _shuttingDown = false;
         public PushMediaClient PushMediaClient;
         public MetadataUploadClient MetadataUploadClient;
 
         /// <summary>
-        /// A new client is fetched from the factory on every access; this property neither caches
-        /// nor disposes it.
+        /// The client is fetched from HttpClientFactory on every access (the factory caches one
+        /// shared client and rebuilds it only when BypassProxy changes); this property neither
+        /// caches nor disposes it.
         /// </summary>
         private static HttpClient client
         {
             get
             {
-                var client = HttpClientFactory.GetMyMediaClient();
-                return client;
+                return HttpClientFactory.GetMyMediaClient();
             }
         }
 
@@ -91,12 +90,12 @@ namespace MyMediaEchoService
                 {
                     if (Directory.Exists("/medialibrary"))
                     {
-                        DirectoryInfo F = new DirectoryInfo("/medialibrary");
-                        if ((F.GetDirectories().Count() > 0 || F.GetFiles().Count() > 0))
+                        DirectoryInfo mediaLibraryFolder = new DirectoryInfo("/medialibrary");
+                        if ((mediaLibraryFolder.GetDirectories().Count() > 0 || mediaLibraryFolder.GetFiles().Count() > 0))
                         {
                             Logger.Log("Autoadding /medialibrary folder as it exists and has content");
                             var WF = new MyMediaEchoWeb.Models.WatchFolder();
-                            WF.Path = F.FullName;
+                            WF.Path = mediaLibraryFolder.FullName;
                             WF.Type = MyMediaEchoWeb.Models.WatchFolder.WatchFolderType.Folder;
                             WF.Guid = Guid.NewGuid();
                             WF.Status = MyMediaEchoWeb.Models.WatchFolder.Statuses.Queued;
@@ -120,18 +119,18 @@ namespace MyMediaEchoService
                 }
             }
 
-            string playlist1filepath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.iTunesPlaylistDatafile);
-            string playlist2filepath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ServerPlaylistDatafile);
+            string iTunesPlaylistFilePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.iTunesPlaylistDatafile);
+            string serverPlaylistFilePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ServerPlaylistDatafile);
 
             // One-time migration: the old file maps playlists to full media items, the new one to
             // their IDs. The old file is deleted only after the new one is written, so a failure
             // leaves it in place for the next start.
-            if (File.Exists(playlist1filepath))
+            if (File.Exists(iTunesPlaylistFilePath))
             {
                 try
                 {
                     Logger.Log("Migrating from old playlist persisted model to new one");
-                    var oldFormat = PersistanceManager.DeSerializeObject<Dictionary<MyMediaEchoWeb.Models.Playlist, List<MyMediaEchoWeb.Models.MediaItem>>>(playlist1filepath);
+                    var oldFormat = PersistanceManager.DeSerializeObject<Dictionary<MyMediaEchoWeb.Models.Playlist, List<MyMediaEchoWeb.Models.MediaItem>>>(iTunesPlaylistFilePath);
                     var newFormat = new Dictionary<MyMediaEchoWeb.Models.Playlist, List<Guid>>();
                     foreach (var key in oldFormat.Keys)
                     {
@@ -143,8 +142,8 @@ namespace MyMediaEchoService
                         newFormat.Add(key, newguids);
                     }
                     // Overwrites any existing new-format file with the migrated content.
-                    PersistanceManager.SerializeObject(newFormat, playlist2filepath);
-                    File.Delete(playlist1filepath);
+                    PersistanceManager.SerializeObject(newFormat, serverPlaylistFilePath);
+                    File.Delete(iTunesPlaylistFilePath);
                     Logger.Log("Done.");
                 }
                 catch (Exception e)
@@ -153,10 +152,10 @@ namespace MyMediaEchoService
                 }
             }
 
-            if (File.Exists(playlist2filepath))
+            if (File.Exists(serverPlaylistFilePath))
             {
 
-                var playlistsTemp = PersistanceManager.DeSerializeObject<Dictionary<MyMediaEchoWeb.Models.Playlist, List<System.Guid>>>(playlist2filepath);
+                var playlistsTemp = PersistanceManager.DeSerializeObject<Dictionary<MyMediaEchoWeb.Models.Playlist, List<System.Guid>>>(serverPlaylistFilePath);
                 if (playlistsTemp == null)
                 {
                     playlistsTemp = new Dictionary<MyMediaEchoWeb.Models.Playlist, List<Guid>>();
@@ -227,8 +226,7 @@ namespace MyMediaEchoService
         {
             // The live list is serialised directly, not a copy, so other threads changing it
             // during the write can affect what is saved.
-            var WatchFolderSaveList = WatchFolders;
-            PersistanceManager.SerializeObject(WatchFolderSaveList, Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.WatchFolderDatafile));
+            PersistanceManager.SerializeObject(WatchFolders, Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.WatchFolderDatafile));
         
         }
 
@@ -252,8 +250,8 @@ namespace MyMediaEchoService
 
         private void Timer_ElapsedCallback(IAsyncResult result)
         {
-            var asyncResult = result.AsyncState as ElapsedEventHandler;
-            if (asyncResult != null) asyncResult.EndInvoke(result);
+            var handler = result.AsyncState as ElapsedEventHandler;
+            if (handler != null) handler.EndInvoke(result);
         }
 
         /// <summary>
@@ -284,10 +282,10 @@ namespace MyMediaEchoService
                 await SaveState();
 
                 Logger.Log("\tClearing iTunes Library cache...");
-                var playlist1filepath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.iTunesPlaylistDatafile);
+                var iTunesPlaylistFilePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.iTunesPlaylistDatafile);
                 try
                 {
-                    if (File.Exists(playlist1filepath)) File.Delete(playlist1filepath);
+                    if (File.Exists(iTunesPlaylistFilePath)) File.Delete(iTunesPlaylistFilePath);
                 }
                 catch (Exception e)
                 {
@@ -296,10 +294,10 @@ namespace MyMediaEchoService
                 Logger.Log("\tClearing iTunes Library in memory cache...");
                 _iTunesSourcedFiles.Clear();
                 Logger.Log("\tClearing Playlist Library cache...");
-                var playlist2filepath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ServerPlaylistDatafile);
+                var serverPlaylistFilePath = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.ServerPlaylistDatafile);
                 try
                 {
-                    if (File.Exists(playlist2filepath)) File.Delete(playlist2filepath);
+                    if (File.Exists(serverPlaylistFilePath)) File.Delete(serverPlaylistFilePath);
                 }
                 catch (Exception e)
                 {
@@ -349,8 +347,8 @@ namespace MyMediaEchoService
                     {
                         // Get our current version
                         var assembly = Assembly.GetExecutingAssembly();
-                        var vOld = assembly.GetName().Version;
-                        var current = vOld.ToString();
+                        var runningVersion = assembly.GetName().Version;
+                        var current = runningVersion.ToString();
 
                         Logger.Log("Checking with My Media server for version updates...");
                         Logger.Log("\tCurrent Version: " + current);
@@ -364,7 +362,7 @@ namespace MyMediaEchoService
                             Logger.Log("\tLatest Version: " + info.LatestVersion);
                             // The result is compared as a Version, not as text, so "1.10.0" counts
                             // as later than "1.9.0".
-                            if (Version.Parse(info.LatestVersion) > vOld)
+                            if (Version.Parse(info.LatestVersion) > runningVersion)
                             {
                                 Logger.Log("\tLater version is available from " + info.UpdateLink);
                                 upgradeAvailable = info;
@@ -413,7 +411,7 @@ namespace MyMediaEchoService
              
 
                 // Query the service backend for the active subscription.
-                var uri = string.Format("api/account/subscriptions/active");
+                var uri = "api/account/subscriptions/active";
 
                 // Login runs before the request so the shared client carries current credentials.
                 await AmazonLoginManager.Login();
@@ -474,9 +472,7 @@ namespace MyMediaEchoService
         private MyMediaEchoWeb.Models.SummaryInfo _summaryInfo;
         private bool _inCriticalSection;
         private bool _inCheckSubscription;
-        private bool _iTunesHasChanged;
-        private bool iTunesScanQueued = false;
-        public DateTime NextResync { get => _lastWatchFolderSync; }
+        public DateTime LastWatchFolderSync { get => _lastWatchFolderSync; }
 
 
         #endregion

@@ -176,7 +176,7 @@ namespace MyMediaEchoService
         /// long, string, DateTime, bool, nested dicts or lists. Data values are stored as null.
         /// dict/plist wrappers are stored under the empty key.
         /// </summary>
-        public Dictionary<string, object> GetKeyValues2(string xpath, XmlTextReader root)
+        public Dictionary<string, object> GetKeyValues(string xpath, XmlTextReader root)
         {
             Dictionary<string, object> dict = new Dictionary<string, object>();
             int depth = root.Depth;
@@ -205,7 +205,6 @@ namespace MyMediaEchoService
                         // elements move past their text and closing tag.
                         if (!root.IsEmptyElement)
                         {
-                            var tempValue = root.Value;
                             root.Read();
                             text = root.Value;
 
@@ -238,7 +237,7 @@ namespace MyMediaEchoService
                     if (type == "dict")
                     {
                         AdvanceWhitespace(root);
-                        value = GetKeyValues2(xpath + "/" + name, root);
+                        value = GetKeyValues(xpath + "/" + name, root);
 
                         // The path is four slashes because the plist and outer dict levels both
                         // add an empty name. Each track is turned into a MediaItem and its raw
@@ -274,7 +273,7 @@ namespace MyMediaEchoService
                             while (!root.EOF && root.Depth == d)
                             {
                                 AdvanceWhitespace(root); // Should skip <dict>
-                                Dictionary<string, object> dic = GetKeyValues2(xpath + "/" + name, root);
+                                Dictionary<string, object> dic = GetKeyValues(xpath + "/" + name, root);
                                 objArray.Add(dic);
                                 AdvanceWhitespace(root);
                             }
@@ -338,7 +337,7 @@ namespace MyMediaEchoService
                 else if (root.Name == "dict" || root.Name == "plist")
                 {
                     AdvanceWhitespace(root);
-                    value = GetKeyValues2(xpath + "/" + name, root);
+                    value = GetKeyValues(xpath + "/" + name, root);
                     if ((xpath + "/" + name).Contains("Playlists"))
                     {
                         Logger.Log("");
@@ -381,9 +380,9 @@ namespace MyMediaEchoService
                         settings.ProhibitDtd = false;
                         settings.XmlResolver = null;
 
-                        using (XmlReader strb = XmlReader.Create(sr, settings))
+                        using (XmlReader xmlReader = XmlReader.Create(sr, settings))
                         {
-                            _document.Load(strb);
+                            _document.Load(xmlReader);
                         }
                     }
                     Logger.Log("Validated: " + strXMLFile);
@@ -446,10 +445,10 @@ namespace MyMediaEchoService
                 }
                 strXMLFile = cleansedFilename;
             }
-            using (XmlTextReader base_doc = new XmlTextReader(strXMLFile))
+            using (XmlTextReader xmlReader = new XmlTextReader(strXMLFile))
             {
-                base_doc.XmlResolver = null;
-                base_doc.ProhibitDtd = false;
+                xmlReader.XmlResolver = null;
+                xmlReader.ProhibitDtd = false;
                 if (_MediaItemDict == null)
                 {
                     _MediaItemDict = new Dictionary<string, MediaItem>();
@@ -457,7 +456,7 @@ namespace MyMediaEchoService
                 _MediaItemDict.Clear();
                 _cache.Clear();
                 _playlists.Clear();
-                _dictionary = GetKeyValues2("", base_doc);
+                _dictionary = GetKeyValues("", xmlReader);
                 // Three unwraps through the empty keys of the plist, outer dict and inner dict
                 // wrappers reach the library's top-level keys.
                 _dictionary = (Dictionary<string, object>)_dictionary[""];

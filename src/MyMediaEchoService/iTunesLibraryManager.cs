@@ -35,22 +35,22 @@ namespace MyMediaEchoService
                     {
                         if (children[i].Name == "key" && children[i].InnerText == "User Preferences")
                         {
-                            XmlNodeList children2 = children[i + 1].ChildNodes;
-                            for (int j = 0; j < children2.Count; j++)
+                            XmlNodeList userPreferences = children[i + 1].ChildNodes;
+                            for (int j = 0; j < userPreferences.Count; j++)
                             {
-                                if (children2[j].Name == "key" && children2[j].InnerText == "iTunes Library XML Location:1")
+                                if (userPreferences[j].Name == "key" && userPreferences[j].InnerText == "iTunes Library XML Location:1")
                                 {
                                     // The stored path is base64 of UTF-16 text and may be wrapped
                                     // across lines, so line breaks and tabs are removed before
                                     // decoding.
-                                    var base64 = children2[j + 1].InnerText.Replace("\n", "").Replace("\r", "").Replace("\t", "");
+                                    var base64 = userPreferences[j + 1].InnerText.Replace("\n", "").Replace("\r", "").Replace("\t", "");
                                     byte[] data = Convert.FromBase64String(base64);
-                                    string decodedString = System.Text.Encoding.Unicode.GetString(data);
+                                    string libraryPath = System.Text.Encoding.Unicode.GetString(data);
                                     // A path that no longer exists returns an empty string at
                                     // once, with no search for another entry.
-                                    if (File.Exists(decodedString))
+                                    if (File.Exists(libraryPath))
                                     {
-                                        return decodedString;
+                                        return libraryPath;
                                     }
                                     else
                                     {
