@@ -17,8 +17,8 @@ namespace MyMediaEchoService
 
         static Timer _tmrMain = null;
         static bool _inTmrMain = false;
-        //What's the polling frequency for checking where we are? If it's too much, the app can go unresponsive, but if it's the right balance, it can save the user time.
-        static int _persist = 60000;
+        //How often pending changes are written to disk (ms).
+        static int _saveIntervalMs = 60000;
         static int _maxMessages = 200;
         static ulong _index = 1;
         public static void Init()
@@ -30,7 +30,7 @@ namespace MyMediaEchoService
             {
                 // The interval is 60000 ms, so pending changes are written at most about once a
                 // minute.
-                _tmrMain = new Timer(_persist);
+                _tmrMain = new Timer(_saveIntervalMs);
                 _tmrMain.Elapsed += _tmrMain_Elapsed;
                 _tmrMain.Start();
             }
@@ -137,7 +137,7 @@ namespace MyMediaEchoService
         }
         static bool stale = false;
 
-        public static void AddBookmark(Bookmark msg)
+        public static void AddBookmark(Bookmark bookmark)
         {
             lock (typeof(BookmarkController))
             {
@@ -145,8 +145,8 @@ namespace MyMediaEchoService
                 {
                     // A duplicate or null bookmark throws here. It is only logged, so the existing
                     // entry stays and the caller is not told.
-                    _Bookmarks.Add(msg.ID, msg);
-                    Logger.Log("Added " + msg.ID + "; " + msg.ToString());
+                    _Bookmarks.Add(bookmark.ID, bookmark);
+                    Logger.Log("Added " + bookmark.ID + "; " + bookmark.ToString());
                     stale = true;
                 }
                 catch (Exception Ex)
@@ -165,20 +165,20 @@ namespace MyMediaEchoService
                 {
                     lock (typeof(BookmarkController))
                     {
-                        var tempCommands = PersistanceManager.DeSerializeObject<Dictionary<Guid, Bookmark>>(filePath);
+                        var loaded = PersistanceManager.DeSerializeObject<Dictionary<Guid, Bookmark>>(filePath);
                         // A null result means the file could not be read, and the bookmarks in
                         // memory are emptied.
-                        if (tempCommands == null)
+                        if (loaded == null)
                         {
                             Logger.Log("Cannot load bookmarks, resetting...");
-                            tempCommands = new Dictionary<Guid, Bookmark>();
+                            loaded = new Dictionary<Guid, Bookmark>();
                             Save();
                         }
                         // Load replaces everything in memory, so unsaved changes are lost. The
                         // same dictionary instance is refilled rather than swapped.
                         _Bookmarks.Clear();
-                        foreach (var item in tempCommands.Keys)
-                            _Bookmarks.Add(item, tempCommands[item]);
+                        foreach (var item in loaded.Keys)
+                            _Bookmarks.Add(item, loaded[item]);
                         _index++;
                     }
                 }

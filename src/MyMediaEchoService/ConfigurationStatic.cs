@@ -28,12 +28,12 @@ namespace MyMediaEchoService
         public static string ServerReadyFile = "serverready.mark";
         public static string MessagesDatafile = "Messages.xml";
         public static string PlaylistHistoryDatafile = "PlaylistHistory.xml";
-        public static string LearingSubstitutionsDatafile = "LearnedSubstitutions.xml";
+        public static string LearnedSubstitutionsDatafile = "LearnedSubstitutions.xml";
         public static string BookmarksDatafile = "Bookmarks.xml";
         public static string CredentialFile = "Credentials.xml";
         public static string AlexaDevicesFile = "Devices.xml";
         public static string PublicKeyFile = "Encryption.key";
-        public static string CredentialStore = "MyMediaForAlexaKeys";
+        public static string CredentialKeyContainer = "MyMediaForAlexaKeys";
         public static string LibraryDatafile = "Library.xml";
         public static string ImageCacheDirectory = "ImageCache";
         public static string TranscodeCacheDirectory = "TranscodeCache";
@@ -108,7 +108,7 @@ namespace MyMediaEchoService
         {
             get
             {
-                return (MyMediaEchoService.ConfigurationStatic.UseHTTPS ? "https" : "http") + "://127.0.0.1:52051/api";
+                return (MyMediaEchoService.ConfigurationStatic.UseHTTPS ? "https" : "http") + "://127.0.0.1:" + WebPortAPI + "/api";
             }
         }
 
@@ -118,15 +118,13 @@ namespace MyMediaEchoService
 
         public static string CreatePasswordHash(string password)
         {
-            string strPasswordHash;
             string strPasswordKey = "PASSWORD_SALT_PLACEHOLDER";
             byte[] byteValue;
             byte[] byteHash;
             byteValue = System.Text.Encoding.ASCII.GetBytes(strPasswordKey + password);
             System.Security.Cryptography.SHA1CryptoServiceProvider SHA = new System.Security.Cryptography.SHA1CryptoServiceProvider();
             byteHash = SHA.ComputeHash(byteValue);
-            strPasswordHash = BitConverter.ToString(byteHash);
-            return strPasswordHash;
+            return BitConverter.ToString(byteHash);
         }
 
         private static string _programDirectory = "";

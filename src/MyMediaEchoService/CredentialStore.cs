@@ -63,9 +63,9 @@ namespace MyMediaEchoService
                     while (allocated)
                     {
                         allocated = false;
-                        foreach (DriveInfoPassive drive2 in drives)
+                        foreach (DriveInfoPassive existingDrive in drives)
                         {
-                            if (drive2.Name.ToUpper() == drive.ToString().ToUpper() + ":\\")
+                            if (existingDrive.Name.ToUpper() == drive.ToString().ToUpper() + ":\\")
                             {
                                 allocated = true;
                                 break;
@@ -130,17 +130,17 @@ namespace MyMediaEchoService
             lock (Lock)
             {
                 //First get a public and private key for this system
-                RSACryptoServiceProvider RSA = GetKeyFromContainer(ConfigurationStatic.CredentialStore);
+                RSACryptoServiceProvider RSA = GetKeyFromContainer(ConfigurationStatic.CredentialKeyContainer);
                 string publicKeyFile = System.IO.Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.PublicKeyFile);
                 //Store the public key to file, rewriting it the first time we've been run
                 if (_FirstRun)
                 {
                     Logger.Log("Rewriting public key...", "CreateKeyPair");
-                    using (System.IO.StreamWriter sw2 = new System.IO.StreamWriter(publicKeyFile))
+                    using (System.IO.StreamWriter writer = new System.IO.StreamWriter(publicKeyFile))
                     {
-                        string RSAexport = RSA.ToXmlString(false); // Export the public key and save it to file
-                        sw2.Write(RSAexport);
-                        sw2.Flush();
+                        string publicKeyXml = RSA.ToXmlString(false); // Export the public key and save it to file
+                        writer.Write(publicKeyXml);
+                        writer.Flush();
                         _FirstRun = false;
                     }
                 }
@@ -160,11 +160,11 @@ namespace MyMediaEchoService
                 throw new System.IO.FileNotFoundException();
             }
 
-            using (System.IO.StreamReader sr2 = new System.IO.StreamReader(publicKeyFile))
+            using (System.IO.StreamReader reader = new System.IO.StreamReader(publicKeyFile))
             {
-                string RSAexport = sr2.ReadToEnd();
+                string publicKeyXml = reader.ReadToEnd();
                 RSACryptoServiceProvider RSA = new RSACryptoServiceProvider();
-                RSA.FromXmlString(RSAexport);
+                RSA.FromXmlString(publicKeyXml);
                 return RSA;
             }
         }
@@ -204,17 +204,15 @@ namespace MyMediaEchoService
                 throw new InvalidOperationException("Unable to allocatenecessary unmanaged resources.");
             }
 
-            Char[] base64CharArray = new Char[password.Length];
+            Char[] passwordChars = new Char[password.Length];
             try
             {
                 for (var i = 0; i < password.Length; i++)
                 {
-                    Char unicodeChar;
-                    unicodeChar = (Char)System.Runtime.InteropServices.Marshal.ReadInt16(unmanagedChars, (i * 2));
-                    base64CharArray[i] = unicodeChar;
+                    passwordChars[i] = (Char)System.Runtime.InteropServices.Marshal.ReadInt16(unmanagedChars, (i * 2));
                 }
                 // Convert that array of chars to a Byte Array
-                byte[] passwordByteArray = _utf8.GetBytes(base64CharArray);
+                byte[] passwordByteArray = _utf8.GetBytes(passwordChars);
                 try
                 {
                     // Encrypt the array of bytes using the public key
@@ -276,7 +274,7 @@ namespace MyMediaEchoService
             }
         }
 
-        public static System.Security.SecureString GetCredential(Credential cred)
+        public static System.Security.SecureString GetPassword(Credential cred)
         {
             RSACryptoServiceProvider RSA = CredentialStore.CreateKeyPair(); //Should already have this
             System.Security.SecureString ret = null;
@@ -315,12 +313,12 @@ namespace MyMediaEchoService
             }
             catch (Exception e)
             {
-                Logger.Log("Error - " + e.ToString(), "GetCredential");
+                Logger.Log("Error - " + e.ToString(), "GetPassword");
             }
             return null;
         }
 
-        public static string DecryptJSString(string str)
+        public static string DecryptJSString(string encryptedBase64)
         {
             // You should store the keys somewhere safe, as this is all you need to decrypt the string.
             RSACryptoServiceProvider RSA = CredentialStore.CreateKeyPair(); //Should already have this
@@ -329,9 +327,9 @@ namespace MyMediaEchoService
                 // Decrypt the array of bytes using the related private key'
                 byte[] decryptedBytes = null;
 
-                decryptedBytes = RSA.Decrypt(Convert.FromBase64String(str), false);
+                decryptedBytes = RSA.Decrypt(Convert.FromBase64String(encryptedBase64), false);
 
-                //Now wrap them into a secure string
+                //Now build the plain string
                 char[] decryptedCharacters = null;
 
                 decryptedCharacters = _utf8.GetChars(decryptedBytes);

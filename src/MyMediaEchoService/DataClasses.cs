@@ -79,7 +79,6 @@ namespace MyMediaEchoService
                         d.RootDirectory = drive.RootDirectory;
                         d.TotalFreeSpace = drive.TotalFreeSpace;
                         d.TotalSize = drive.TotalSize;
-                        d.TotalFreeSpace = drive.TotalFreeSpace;
 
                     }
                 }

@@ -62,7 +62,7 @@ namespace MyMediaEchoService
 
             Logger.Log("Stage 7");
 
-            DynamicConfiguration.VPNConnectedWarning = 0;
+            DynamicConfiguration.VPNConnectedWarning = DynamicConfiguration.VPNStatus.NoVPNConnected;
 
 			// Without an FFmpeg location FLAC support is forced off.
 			if (_cached.FFmpegLocation == null || _cached.FFmpegLocation== "")

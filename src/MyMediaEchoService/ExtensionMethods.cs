@@ -43,20 +43,19 @@ namespace MyMediaEchoService
             return dt.Day.ToString().PadLeft(2, '0') + "/" + dt.Month.ToString().PadLeft(2, '0') + "/" + dt.Year.ToString().PadLeft(4, '0') + " " + dt.Hour.ToString().PadLeft(2, '0') + ":" + dt.Minute.ToString().PadLeft(2, '0') + ":" + dt.Second.ToString().PadLeft(2, '0') + "." + dt.Millisecond.ToString().PadLeft(3, '0');
         }
 
-        public static Image ToImage(this byte[] byt)
+        public static Image ToImage(this byte[] bytes)
         {
-            byte[] imgByte = byt;
-            Image x = null; //declare an image x
-            if (imgByte != null)
+            Image image = null;
+            if (bytes != null)
             {
-                MemoryStream stmByte = new MemoryStream(imgByte, 0, imgByte.Length);
+                MemoryStream stream = new MemoryStream(bytes, 0, bytes.Length);
                 // The stream is left open because the image returned by Image.FromStream may still
                 // read from it.
-                stmByte.Write(imgByte, 0, imgByte.Length);
+                stream.Write(bytes, 0, bytes.Length);
                 // A byte array that is not a valid image throws here; null input gives null.
-                x = Image.FromStream(stmByte, true);
+                image = Image.FromStream(stream, true);
             }
-            return x;
+            return image;
         }
 
         public static byte[] ToBinary(this Image image)

@@ -35,7 +35,7 @@ namespace MyMediaEchoService
 
         using var data = wmiData.Get();
         // Only entries that carry both displayName and pathToSignedProductExe are kept.
-        var virusCheckerNames = data
+        var products = data
             .OfType<ManagementObject>()
             .Select(i => i.Properties.OfType<PropertyData>())
             .Where(pd => pd.Any(p => p.Name == "displayName") && pd.Any(p => p.Name == "pathToSignedProductExe"))
@@ -45,17 +45,17 @@ namespace MyMediaEchoService
               Path = pd.Single(p => p.Name == "pathToSignedProductExe").Value,
             }).ToArray();
 
-        string Name = "";
+        string names = "";
         // Several products are joined with a comma between them.
-        foreach (var name in virusCheckerNames)
+        foreach (var product in products)
         {
-          Name = Name + (Name == "" ? "" : ", ") + name.Name;
+          names = names + (names == "" ? "" : ", ") + product.Name;
         }
 
-        Name = Name.Replace("McAfee", "MA");
-        Name = Name.Replace("VirusScan", "VS");
+        names = names.Replace("McAfee", "MA");
+        names = names.Replace("VirusScan", "VS");
 
-        return Name;
+        return names;
 
       }
       catch (Exception ex)

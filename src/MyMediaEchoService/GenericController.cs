@@ -18,7 +18,7 @@ namespace MyMediaEchoService
     /// </summary>
     private Dictionary<Guid, T> _History = new Dictionary<Guid, T>();
     private System.Timers.Timer _tmrMain;
-    private int _persist = 60000;
+    private int _saveIntervalMs = 60000;
     private int _maxMessages = 200; 
     private bool _inTmrMain = false;
     private ulong _index = 1;
@@ -38,7 +38,7 @@ namespace MyMediaEchoService
 
       if (_tmrMain == null)
       {
-        _tmrMain = new System.Timers.Timer(_persist);
+        _tmrMain = new System.Timers.Timer(_saveIntervalMs);
         _tmrMain.Elapsed += _tmrMain_Elapsed;
         _tmrMain.Start();
       }
@@ -60,48 +60,48 @@ namespace MyMediaEchoService
       }
     }
 
-    public void Update(Guid MessageID, T newValue)
+    public void Update(Guid id, T newValue)
     {
       lock (this)
       {
-        if (_History.ContainsKey(MessageID))
+        if (_History.ContainsKey(id))
         {
           // Empty ID, zero Index or a pre-1970 TimeStamp mean "not set", so the stored values are
           // kept.
           if (newValue.ID == Guid.Empty)
           {
             // cloning values that may need to be preserved
-            newValue.ID = _History[MessageID].ID;
+            newValue.ID = _History[id].ID;
           }
           if (newValue.Index == 0)
           {
             // cloning values that may need to be preserved
-            newValue.Index = _History[MessageID].Index;
+            newValue.Index = _History[id].Index;
           }
           if (newValue.TimeStamp < new DateTime(1970, 1, 1))
           {
-            newValue.TimeStamp = _History[MessageID].TimeStamp;
+            newValue.TimeStamp = _History[id].TimeStamp;
           }
 
 
-          _History[MessageID] = newValue;
+          _History[id] = newValue;
           stale = true;
         }
         else
         {
-          throw new KeyNotFoundException("Record " + MessageID.ToString() + " was not found so could not be updated.");
+          throw new KeyNotFoundException("Record " + id.ToString() + " was not found so could not be updated.");
         }
       }
 
     }
 
-    public void Delete(Guid MessageID)
+    public void Delete(Guid id)
     {
       lock (this)
       {
-        if (_History.ContainsKey(MessageID))
+        if (_History.ContainsKey(id))
         {
-          _History.Remove(MessageID);
+          _History.Remove(id);
           stale = true;
         }
       }
@@ -145,21 +145,21 @@ namespace MyMediaEchoService
       }
     }
 
-    public void Add(T msg)
+    public void Add(T record)
     {
       // The ID must be set before the record is used as its dictionary key.
-      if (msg.ID == Guid.Empty) msg.ID = Guid.NewGuid();
+      if (record.ID == Guid.Empty) record.ID = Guid.NewGuid();
 
       lock (this)
       {
         try
         {
-          msg.Index = _index; // store in index
+          record.Index = _index; // store in index
           _index++;
-          msg.TimeStamp = DateTime.Now;
+          record.TimeStamp = DateTime.Now;
 
           // A duplicate ID makes Add throw; the catch below logs it and the record is not stored.
-          _History.Add(msg.ID, msg);
+          _History.Add(record.ID, record);
 
           int count = _History.Count();
           // A cap of zero or less means no limit. Otherwise only the lowest Index is evicted, e.g.
@@ -167,11 +167,11 @@ namespace MyMediaEchoService
           if (_maxMessages > 0 && count > _maxMessages)
           {
             // find oldest item
-            var f = _History.Values.OrderBy(y => y.Index).First();
-            if (f != null) _History.Remove(f.ID);
+            var oldest = _History.Values.OrderBy(y => y.Index).First();
+            if (oldest != null) _History.Remove(oldest.ID);
           }
 
-          Logger.Log("Added " + msg.ID + "; " + msg.ToString());
+          Logger.Log("Added " + record.ID + "; " + record.ToString());
 
           stale = true;
         }
@@ -192,23 +192,23 @@ namespace MyMediaEchoService
           // load from file
           lock (this)
           {
-            var mydict = PersistanceManager.DeSerializeObject<Dictionary<Guid, T>>(fname);
-            if (mydict == null)
+            var loaded = PersistanceManager.DeSerializeObject<Dictionary<Guid, T>>(fname);
+            if (loaded == null)
             {
               Logger.Log("Cannot load playlist history, resetting...");
-              mydict = new Dictionary<Guid, T>();
+              loaded = new Dictionary<Guid, T>();
               stale = true;
               Save();
             }
 
             _History.Clear();
-            foreach (var key in mydict.Keys)
+            foreach (var key in loaded.Keys)
             {
               // Records without a valid TimeStamp get the load time, so Update's pre-1970 check
               // keeps working.
-              if (mydict[key].TimeStamp < new DateTime(1970,1,1)) mydict[key].TimeStamp = DateTime.Now; 
-              _History.Add(key, mydict[key]);
-              if (mydict[key].Index > _index) _index = mydict[key].Index;
+              if (loaded[key].TimeStamp < new DateTime(1970,1,1)) loaded[key].TimeStamp = DateTime.Now; 
+              _History.Add(key, loaded[key]);
+              if (loaded[key].Index > _index) _index = loaded[key].Index;
             }
             // Goes one past the highest loaded Index, e.g. if the highest stored Index is 57, the
             // next Add gets 58.

@@ -53,13 +53,13 @@ namespace MyMediaEchoService
                     {
                         // Counts active TAP-Windows adapters that have a gateway. One or more sets
                         // the VPN status to YesVPNConnected, otherwise NoVPNConnected.
-                        int TAP = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                        int tapAdapterCount = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
                            .Where(n => { return n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up
                                && n.Description.Contains("TAP-Windows")
                                && !n.Description.Contains("Apple Mobile Device Ethernet")
                                && (n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Ethernet || n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211)
                                && (n.GetIPProperties().GatewayAddresses.Count > 0); }).Count();
-                        if (TAP > 0)
+                        if (tapAdapterCount > 0)
                         {
                             DynamicConfigurationManager.DynamicConfiguration.VPNConnectedWarning = DynamicConfiguration.VPNStatus.YesVPNConnected;
                         }
@@ -72,13 +72,11 @@ namespace MyMediaEchoService
                 catch (Exception)
                 {
                 }
-                string ip;
                 // A configured UseIP4Address overrides every adapter search and is returned
                 // unchecked.
                 if (DynamicConfigurationManager.DynamicConfiguration.UseIP4Address != "")
                 {
-                    ip = DynamicConfigurationManager.DynamicConfiguration.UseIP4Address;
-                    return ip;
+                    return DynamicConfigurationManager.DynamicConfiguration.UseIP4Address;
                 }
                 // First pass is the strictest: an up, non-TAP, non-Apple-mobile Ethernet or Wi-Fi
                 // adapter with a gateway. Only its first IPv4 unicast address is used.
@@ -95,8 +93,7 @@ namespace MyMediaEchoService
                 }
                 if (addr != null)
                 {
-                    ip = addr.Address.ToString();
-                    return ip;
+                    return addr.Address.ToString();
                 }
 
                 // Second pass drops the gateway and Apple-mobile filters, so an up adapter with no
@@ -113,8 +110,7 @@ namespace MyMediaEchoService
                 }
                 if (addr != null)
                 {
-                    ip = addr.Address.ToString();
-                    return ip;
+                    return addr.Address.ToString();
                 }
 
                 // Third pass also accepts Unknown status but requires a gateway again. The throw
@@ -133,8 +129,7 @@ namespace MyMediaEchoService
                 }
                 if (addr != null)
                 {
-                    ip = addr.Address.ToString();
-                    return ip;
+                    return addr.Address.ToString();
                 }
                 throw new System.Exception("Local IP Address Not Found!");
             }

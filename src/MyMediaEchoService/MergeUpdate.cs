@@ -41,7 +41,6 @@ namespace MyMediaEchoService
         /// </summary>
         public static void CopyPropertyValues(object source, object destination, string[] properties, string[] bypassproperties)
         {
-            var type = destination.GetType();
             var destinationProps = destination.GetType().GetProperties();
 
             foreach (PropertyInfo sourceProp in source.GetType().GetProperties())
@@ -73,8 +72,6 @@ namespace MyMediaEchoService
         /// </summary>
         public static bool HasChanged(this object source, object destination, string[] properties, string[] bypassproperties)
         {
-            var type = destination.GetType();
-
             foreach (PropertyInfo sourceProp in source.GetType().GetProperties())
             {
                 PropertyInfo destProp = destination.GetType().GetProperty(sourceProp.Name);
@@ -116,8 +113,6 @@ namespace MyMediaEchoService
 
         public static void MergeUpdateFields<T>(this ObservableCollection<T> oldCollection, IEnumerable<T> newCollection, string UniqueKeyProperty)
         {
-            var listOfIngestMessagesFromChannel = newCollection;
-
             Dictionary<object, T> dictOld = new Dictionary<object, T>();
             Dictionary<object, T> dictNew = new Dictionary<object, T>();
 
@@ -125,7 +120,7 @@ namespace MyMediaEchoService
             {
                 dictOld.Add(item.GetPropertyByName(UniqueKeyProperty), item);
             }
-            foreach (var item in listOfIngestMessagesFromChannel)
+            foreach (var item in newCollection)
             {
                 dictNew.Add(item.GetPropertyByName(UniqueKeyProperty), item);
             }
@@ -134,21 +129,21 @@ namespace MyMediaEchoService
             {
                 List<T> toRemove = new List<T>();
                 //Item already exists, all we need to check is if its updated
-                foreach (var oldSong in oldCollection)
+                foreach (var existingItem in oldCollection)
                 {
                     //Dont exist so mark for deletion
-                    if (!dictNew.ContainsKey(oldSong.GetPropertyByName(UniqueKeyProperty)))
+                    if (!dictNew.ContainsKey(existingItem.GetPropertyByName(UniqueKeyProperty)))
                     {
-                        toRemove.Add(oldSong);
+                        toRemove.Add(existingItem);
                     }
                     else //Update
                     {
-                        oldSong.MergeFrom(dictNew[oldSong.GetPropertyByName(UniqueKeyProperty)],
+                        existingItem.MergeFrom(dictNew[existingItem.GetPropertyByName(UniqueKeyProperty)],
                             null, new string[] { "Artwork", "ArtworkThumbnail", "ArtworkImageSource", "ArtworkThumbnailImageSource" });
                     }
                 }
 
-                foreach (var item in listOfIngestMessagesFromChannel)
+                foreach (var item in newCollection)
                 {
                     if (!dictOld.ContainsKey(item.GetPropertyByName(UniqueKeyProperty)))
                     {
@@ -170,7 +165,7 @@ namespace MyMediaEchoService
                 }
 
                 int newIndex = 0;
-                foreach (var item in listOfIngestMessagesFromChannel)
+                foreach (var item in newCollection)
                 {
                     T oldItem = dictOld[item.GetPropertyByName(UniqueKeyProperty)];
 
@@ -200,8 +195,6 @@ namespace MyMediaEchoService
         public static void WhatsChanged<T>(this IEnumerable<T> oldCollection, IEnumerable<T> newCollection, ref IList<T> added,
                                         ref IList<T> removed, ref IList<T> changed, string UniqueKeyProperty, string [] propertiesToIgnore)
         {
-            var listOfIngestMessagesFromChannel = newCollection;
-
             Dictionary<object, T> dictOld = new Dictionary<object, T>();
             Dictionary<object, T> dictNew = new Dictionary<object, T>();
 
@@ -216,7 +209,7 @@ namespace MyMediaEchoService
                     Logger.Log("MergeUpdate::WhatsChanged - duplicate unique key in old collection", "WhatsChanged");
                 }
             }
-            foreach (var item in listOfIngestMessagesFromChannel)
+            foreach (var item in newCollection)
             {
                 if (!dictNew.ContainsKey(item.GetPropertyByName(UniqueKeyProperty)))
                 {
@@ -232,23 +225,23 @@ namespace MyMediaEchoService
             {
                 List<T> toRemove = new List<T>();
                 //Item already exists, all we need to check is if its updated
-                foreach (var oldSong in oldCollection)
+                foreach (var existingItem in oldCollection)
                 {
                     //Dont exist so mark for deletion
-                    if (!dictNew.ContainsKey(oldSong.GetPropertyByName(UniqueKeyProperty)))
+                    if (!dictNew.ContainsKey(existingItem.GetPropertyByName(UniqueKeyProperty)))
                     {
-                        toRemove.Add(oldSong);
+                        toRemove.Add(existingItem);
                     }
                     else //Update
                     {
-                        if (oldSong.HasChanged(dictNew[oldSong.GetPropertyByName(UniqueKeyProperty)], null, propertiesToIgnore))
+                        if (existingItem.HasChanged(dictNew[existingItem.GetPropertyByName(UniqueKeyProperty)], null, propertiesToIgnore))
                         {
-                            changed.Add(dictNew[oldSong.GetPropertyByName(UniqueKeyProperty)]);
+                            changed.Add(dictNew[existingItem.GetPropertyByName(UniqueKeyProperty)]);
                         }
                     }
                 }
 
-                foreach (var item in listOfIngestMessagesFromChannel)
+                foreach (var item in newCollection)
                 {
                     if (!dictOld.ContainsKey(item.GetPropertyByName(UniqueKeyProperty)))
                     {

@@ -19,7 +19,7 @@ namespace MyMediaEchoService
         private static Dictionary<Guid, Message> _Messages = new Dictionary<Guid, Message>();
         private static System.Timers.Timer _tmrMain = null;
         static private bool _inTmrMain = false;
-        static private int _persist = 60000; // 1 minute
+        static private int _saveIntervalMs = 60000; // 1 minute
 
         static private int _maxMessages = 200; // after this many messages the oldest make way for the new
 
@@ -37,7 +37,7 @@ namespace MyMediaEchoService
             Load();
             if (_tmrMain == null)
             {
-                _tmrMain = new System.Timers.Timer(_persist);
+                _tmrMain = new System.Timers.Timer(_saveIntervalMs);
                 _tmrMain.Elapsed += _tmrMain_Elapsed;
                 _tmrMain.Start();
             }
@@ -119,8 +119,8 @@ namespace MyMediaEchoService
                     // with the lowest Index.
                     if (_Messages.Count > _maxMessages)
                     {
-                        Message m = _Messages.Values.OrderBy(y => y.Index).First(); // earliest saved message
-                        if (m != null) _Messages.Remove(m.ID);
+                        Message oldest = _Messages.Values.OrderBy(y => y.Index).First(); // earliest saved message
+                        if (oldest != null) _Messages.Remove(oldest.ID);
                     }
                     Logger.Log("Added " + msg.ID + "; Title:" + msg.Title + "; Description:" + msg.Description);
                     stale = true;
@@ -141,23 +141,23 @@ namespace MyMediaEchoService
                 {
                     lock (typeof(MessageController))
                     {
-                        Dictionary<Guid, Message> tmp = PersistanceManager.DeSerializeObject<Dictionary<Guid, Message>>(path);
-                        if (tmp == null)
+                        Dictionary<Guid, Message> loaded = PersistanceManager.DeSerializeObject<Dictionary<Guid, Message>>(path);
+                        if (loaded == null)
                         {
                             Logger.Log("Could not load messages data, resetting...");
-                            tmp = new Dictionary<Guid, Message>();
+                            loaded = new Dictionary<Guid, Message>();
                             stale = true;
                             Save(); // re create the file as a new one
                         };
                         _Messages.Clear(); // Prefered to overwriting the original in case of error via exception - preserves in memory data on Load Exception
 
-                        foreach (Guid g in tmp.Keys)
+                        foreach (Guid g in loaded.Keys)
                         {
-                            _Messages.Add(g, tmp[g]);
+                            _Messages.Add(g, loaded[g]);
                             // After the loop _index ends one above the highest loaded Index, so
                             // new messages sort after old ones. Loaded indexes 4 and 9 give a next
                             // index of 10.
-                            if (tmp[g].Index > _index) _index = tmp[g].Index;
+                            if (loaded[g].Index > _index) _index = loaded[g].Index;
                         }
                         _index++;
                     }

@@ -384,9 +384,9 @@ namespace MyMediaEchoService
                         try
                         {
                             Logger.Log("Creating connection " + c.LocalDrive + ": to " + c.URI + " using user account " + c.Username + "...");
-                            string resp = connectToRemote(c.LocalDrive, false);
-                            if (resp == null) Logger.Log("Success");
-                            else Logger.Log("Error - " + resp);
+                            string error = connectToRemote(c.LocalDrive, false);
+                            if (error == null) Logger.Log("Success");
+                            else Logger.Log("Error - " + error);
                         }
                         catch (Exception ex)
                         {
@@ -411,9 +411,9 @@ namespace MyMediaEchoService
         {
             Credential c = CredentialStore.GetCredential(localPath);
             if (c == null) return "No credential found";
-            string useruri = c.Username;
-            System.Security.SecureString ss = CredentialStore.GetCredential(c);
-            IntPtr ssPtr = new IntPtr();
+            string userName = c.Username;
+            System.Security.SecureString password = CredentialStore.GetPassword(c);
+            IntPtr passwordPtr = new IntPtr();
             try
             {
                 // Create addition parameters needed for WNetUseConnection
@@ -426,11 +426,11 @@ namespace MyMediaEchoService
                 if (disconnectResp == null) Logger.Log("Success");
                 else Logger.Log("Response was - " + disconnectResp);
 
-                Logger.Log("Now trying to connect to " + c.URI + " using username " + useruri + "...");
+                Logger.Log("Now trying to connect to " + c.URI + " using username " + userName + "...");
                 // Allocated only after the disconnect so the plain-text copy exists for as short a
-                // time as possible; if anything before this throws, ssPtr is still zero when the
+                // time as possible; if anything before this throws, passwordPtr is still zero when the
                 // finally block runs.
-                ssPtr = Marshal.SecureStringToGlobalAllocAnsi(ss);
+                passwordPtr = Marshal.SecureStringToGlobalAllocAnsi(password);
                 
                 NETRESOURCE nr = new NETRESOURCE();
                 nr.dwType = RESOURCETYPE_DISK;
@@ -439,17 +439,14 @@ namespace MyMediaEchoService
 
                 // The password goes across as an ANSI global buffer built from the SecureString;
                 // the finally block zeroes and frees it whatever the outcome.
-                int ret = WNetUseConnection(IntPtr.Zero, nr, ssPtr, useruri, RESOURCETYPE_DISK, null, null, null);
-                if (ret == ERROR_NO_SUCH_LOGON_SESSION && !useruri.Contains(@"\"))
+                int ret = WNetUseConnection(IntPtr.Zero, nr, passwordPtr, userName, CONNECT_UPDATE_PROFILE, null, null, null);
+                if (ret == ERROR_NO_SUCH_LOGON_SESSION && !userName.Contains(@"\"))
                 {
                     // if there is no such logon session, it may be due to a NAS where the user
                     // didn't specify the local domain, so try again with local domain added.
                     string hostname = c.URI.Replace(@"\\", @"\").Split('\\')[1];
-                    string newuri = hostname + @"\" + useruri;
-                    ret = WNetUseConnection(IntPtr.Zero, nr, ssPtr, newuri, RESOURCETYPE_DISK, null, null, null);
-                    // The qualified name is kept only for the log line above; the stored
-                    // credential is not rewritten.
-                    if (ret == 0) useruri = newuri;
+                    string qualifiedUserName = hostname + @"\" + userName;
+                    ret = WNetUseConnection(IntPtr.Zero, nr, passwordPtr, qualifiedUserName, CONNECT_UPDATE_PROFILE, null, null, null);
                 }
                 string response = null;
                 // Nonzero means failure; the returned message comes from the error table, or
@@ -461,8 +458,6 @@ namespace MyMediaEchoService
                     // Rollback cache is basically this: if it was a new entry that didn't
                     // connect, just remove it from cache, otherwise leave as is.
                     Logger.Log("Error response was " + response);
-                    // rollBack is meant for a credential that was just added: if it cannot connect
-                    // it is removed from the store, while an existing entry stays as it is.
                     if(rollBack)
                     {
                         Logger.Log("Rolling back credential cache...");
@@ -481,7 +476,7 @@ namespace MyMediaEchoService
             }
             finally
             {
-                if (ssPtr != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocAnsi(ssPtr);
+                if (passwordPtr != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocAnsi(passwordPtr);
             }
 
         }

@@ -319,7 +319,7 @@ namespace MyMediaEchoService
                     // elsewhere in the same buffer, so each step advances by the struct size. In a
                     // 64-bit process SHARE_INFO_2 is 56 bytes, so the entry at current = 3 starts
                     // 168 bytes in.
-                    int offset = Marshal.SizeOf(type);
+                    int entrySize = Marshal.SizeOf(type);
                     long current = 0;
 
                     // Pointer arithmetic in a long works for both 32-bit and 64-bit pointers.
@@ -361,7 +361,7 @@ namespace MyMediaEchoService
                         }
 
                         ++current;
-                        bufptr += offset;
+                        bufptr += entrySize;
                     }
                 }
             }

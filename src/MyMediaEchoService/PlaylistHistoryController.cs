@@ -20,7 +20,7 @@ namespace MyMediaEchoService
 		static Dictionary<Guid, PlaylistHistory> _History = new Dictionary<Guid, PlaylistHistory>();
 		static Timer _tmrMain = null;
 		static bool _inTmrMain = false;
-		static int _persist = 60000 * 1;  // Write History every 1 minutes
+		static int _saveIntervalMs = 60000 * 1;  // Write History every 1 minutes
 		static int _maxMessages = 200; // Maximum supported history
 		static ulong _index = 1;
         static bool stale = false;
@@ -32,7 +32,7 @@ namespace MyMediaEchoService
 
 			if (_tmrMain == null)
 			{
-				_tmrMain = new Timer(_persist);
+				_tmrMain = new Timer(_saveIntervalMs);
 				_tmrMain.Elapsed += _tmrMain_Elapsed;
 				_tmrMain.Start();
 			}
@@ -50,13 +50,13 @@ namespace MyMediaEchoService
 			}
 		}
 
-		public static void ClearHistory(Guid MessageID)
+		public static void ClearHistory(Guid id)
 		{
 			lock (typeof(PlaylistHistoryController))
 			{
-				if (_History.ContainsKey(MessageID))
+				if (_History.ContainsKey(id))
 				{
-                    _History.Remove(MessageID);
+                    _History.Remove(id);
                     stale = true;
 				}
 			}
@@ -105,18 +105,18 @@ namespace MyMediaEchoService
 			}
 		}
 
-		public static void AddHistory(PlaylistHistory msg)
+		public static void AddHistory(PlaylistHistory entry)
 		{
 			lock (typeof(PlaylistHistoryController))
 			{
 				try
 				{
-					msg.Index = _index;
+					entry.Index = _index;
 					_index++;
 
 					// A duplicate ID throws here. The error is logged and the message is not
 					// stored, but its index number is already used up.
-					_History.Add(msg.ID, msg);
+					_History.Add(entry.ID, entry);
 
 					// Each add removes at most one item, the one with the lowest Index, which
 					// keeps the count at _maxMessages.
@@ -128,7 +128,7 @@ namespace MyMediaEchoService
                             _History.Remove(itemToRemove.ID);
 						}
 					}
-					Logger.Log("Added " + msg.ID + "; " + msg.ToString());
+					Logger.Log("Added " + entry.ID + "; " + entry.ToString());
 					stale = true;
 
 				}
@@ -144,33 +144,33 @@ namespace MyMediaEchoService
 		{
 			try
 			{
-				var thefile = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.PlaylistHistoryDatafile);
+				var path = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.PlaylistHistoryDatafile);
 
-				if (File.Exists(thefile))
+				if (File.Exists(path))
 				{
 					lock (typeof(PlaylistHistoryController))
 					{
-						var tempHistory = PersistanceManager.DeSerializeObject<Dictionary<Guid, PlaylistHistory>>(thefile);
-						if (tempHistory == null)
+						var loaded = PersistanceManager.DeSerializeObject<Dictionary<Guid, PlaylistHistory>>(path);
+						if (loaded == null)
 						{
 							Logger.Log("Cannot load playlist history, resetting...");
-							tempHistory = new Dictionary<Guid, PlaylistHistory>();
+							loaded = new Dictionary<Guid, PlaylistHistory>();
 							stale = true;
 							Save();
 						}
                         _History.Clear();
 						
-						foreach (var id in tempHistory.Keys)
+						foreach (var id in loaded.Keys)
 						{
 							// Timestamps earlier than the Unix epoch are clamped up to it.
-							if (tempHistory[id].TimeStamp < new DateTime(1970, 1, 1))
+							if (loaded[id].TimeStamp < new DateTime(1970, 1, 1))
 							{
-								tempHistory[id].TimeStamp = new DateTime(1970, 1, 1);
+								loaded[id].TimeStamp = new DateTime(1970, 1, 1);
 							}
-							_History.Add(id, tempHistory[id]);
-							if (tempHistory[id].Index > _index)
+							_History.Add(id, loaded[id]);
+							if (loaded[id].Index > _index)
 							{
-								_index = tempHistory[id].Index;
+								_index = loaded[id].Index;
 							}
 						}
 						// Numbering continues above the highest loaded Index, e.g. a maximum of 57
@@ -196,9 +196,9 @@ namespace MyMediaEchoService
 				{
                     // The write is skipped unless something has changed since the last save.
                     if (!stale) return; // No need to write history
-                    var thefile = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.PlaylistHistoryDatafile);
+                    var path = Path.Combine(ConfigurationStatic.UserSpecificDirectory, ConfigurationStatic.PlaylistHistoryDatafile);
     
-					PersistanceManager.SerializeObject(_History, thefile);
+					PersistanceManager.SerializeObject(_History, path);
                     stale = false;
 
                 }

@@ -16,7 +16,7 @@ namespace MyMediaEchoService
     {
         public static IPCServer IPCServer = null;
 
-        private static System.Threading.ManualResetEvent mrse = new System.Threading.ManualResetEvent(false);
+        private static System.Threading.ManualResetEvent _keepAliveEvent = new System.Threading.ManualResetEvent(false);
 
         [DllImport("libc")]
         static extern int uname(IntPtr buf);
@@ -81,10 +81,7 @@ namespace MyMediaEchoService
 
             // on with the show
 
-            string arg = "/server";
-            // Overwrites the "/server" default, so running with no arguments takes the service
-            // path below.
-            arg = "";
+            string arg = "";
             foreach (string a in args)
             {
                 if (a.StartsWith("/"))
@@ -111,12 +108,12 @@ namespace MyMediaEchoService
 
                 Application.Run(new WaitToStartForm());
             }
-            // Waits on mrse, which nothing in this class ever sets, so the process stays here
+            // Waits on _keepAliveEvent, which nothing in this class ever sets, so the process stays here
             // until it exits some other way, such as Shutdown calling Environment.Exit.
             if (arg.ToLower() == "/server" || arg.ToLower() == "/debug")
             {
                 Logger.Log("Waiting for server...");
-                mrse.WaitOne();
+                _keepAliveEvent.WaitOne();
             }
 
             // Only when no argument starts with "/" does control pass to the Service Control

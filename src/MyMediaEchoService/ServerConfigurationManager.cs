@@ -34,8 +34,7 @@ namespace MyMediaEchoService
 				using (HttpResponseMessage response = await client.GetAsync("api/mediaclients/" + MediaClientController.GetGuid() + "/configuration"))
 				{
 					response.EnsureSuccessStatusCode();
-					ServerConfiguration cachedConfiguration = await response.Content.ReadAsAsync<ServerConfiguration>();
-					_cached = cachedConfiguration;
+					_cached = await response.Content.ReadAsAsync<ServerConfiguration>();
 				}
 
 			}

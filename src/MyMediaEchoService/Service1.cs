@@ -27,8 +27,8 @@ namespace MyMediaEchoService
             Logger.Log("Service OnStart START");
 
             // The thread is a foreground thread by default.
-            System.Threading.Thread thread1 = new System.Threading.Thread(() => { Program.Run(); });
-            thread1.Start();
+            System.Threading.Thread serverThread = new System.Threading.Thread(() => { Program.Run(); });
+            serverThread.Start();
 
 
             Logger.Log("Service OnStart END");

@@ -149,14 +149,14 @@ namespace MyMediaEchoService
             while ((DateTime.Now - startTime) < maxWait)
             {
                 System.ServiceProcess.ServiceController[] services = System.ServiceProcess.ServiceController.GetServices();
-                foreach (System.ServiceProcess.ServiceController scTemp in services)
+                foreach (System.ServiceProcess.ServiceController service in services)
                 {
-                    if (scTemp.ServiceName.ToLower() == servicename.ToLower() &&
-                        scTemp.Status == System.ServiceProcess.ServiceControllerStatus.Running)
+                    if (service.ServiceName.ToLower() == servicename.ToLower() &&
+                        service.Status == System.ServiceProcess.ServiceControllerStatus.Running)
                     {
                         return true;
                     }
-                    scTemp.Dispose();
+                    service.Dispose();
                 }
 
                 Thread.Sleep(500);
@@ -223,11 +223,11 @@ namespace MyMediaEchoService
             try
             {
                 System.ServiceProcess.ServiceController[] services = System.ServiceProcess.ServiceController.GetServices();
-                foreach (System.ServiceProcess.ServiceController scTemp in services)
+                foreach (System.ServiceProcess.ServiceController service in services)
                 {
-                    if (scTemp.ServiceName.ToLower() == serviceName.ToLower())
+                    if (service.ServiceName.ToLower() == serviceName.ToLower())
                     {
-                        return scTemp.Status;
+                        return service.Status;
                     }
                 }
                 return System.ServiceProcess.ServiceControllerStatus.Stopped;
@@ -270,9 +270,9 @@ namespace MyMediaEchoService
                 if (!domainUser.Contains("\\"))
                     return;
 
-                string[] comp = domainUser.Split(new char[] { '\\' }, 2);
-                Domain = comp[0];
-                Username = comp[1];
+                string[] parts = domainUser.Split(new char[] { '\\' }, 2);
+                Domain = parts[0];
+                Username = parts[1];
 
             }
 
@@ -294,16 +294,12 @@ namespace MyMediaEchoService
         {
             IntPtr tokenHandle = IntPtr.Zero;
             DomainAuthCredentials cred = new DomainAuthCredentials(domainUser, password);
-            int iType = 0;
-            {
-                iType = (int)MyMediaEchoService.ServiceController.LogonType.LOGON32_LOGON_INTERACTIVE;
-            }
 
             bool returnValue = MyMediaEchoService.ServiceController.LogonUser(
                 cred.Username,
                 cred.Domain,
                 cred.Password,
-                iType,
+                (int)MyMediaEchoService.ServiceController.LogonType.LOGON32_LOGON_INTERACTIVE,
                 (int)MyMediaEchoService.ServiceController.LogonProvider.LOGON32_PROVIDER_DEFAULT,
                 out tokenHandle);
             if (false == returnValue)

@@ -10,14 +10,14 @@ namespace MyMediaEchoService
         /// Both methods forward to LINQ for Task sequences. ToList returns a materialized List
         /// typed as IEnumerable.
         /// </summary>
-        public static Boolean Any(this IEnumerable<Task> te)
+        public static Boolean Any(this IEnumerable<Task> tasks)
         {
-            return System.Linq.Enumerable.Any(te);
+            return System.Linq.Enumerable.Any(tasks);
         }
 
-        public static IEnumerable<Task> ToList(this IEnumerable<Task> te)
+        public static IEnumerable<Task> ToList(this IEnumerable<Task> tasks)
         {
-            return System.Linq.Enumerable.ToList(te);
+            return System.Linq.Enumerable.ToList(tasks);
         }
     }
 }
